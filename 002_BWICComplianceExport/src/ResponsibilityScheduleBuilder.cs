@@ -21,7 +21,7 @@ namespace BWICCompliance.Export
         /// <summary>The statuses this attachment exists for.</summary>
         public static IReadOnlyList<ComplianceStatus> Reported { get; } = new[]
         {
-            ComplianceStatus.OutsideTestedScope,
+            ComplianceStatus.NonCompliant,
             ComplianceStatus.ReviewRequired,
             ComplianceStatus.InsufficientData,
         };

@@ -12,6 +12,8 @@ namespace DalviRo.Licensing
         DeviceNotAuthorized,
         ServerError,
         CheckLimitReached,
-        ExportLimitReached
+        ExportLimitReached,
+        Revoked,
+        FeatureNotEnabled
     }
 }

@@ -19,7 +19,13 @@ namespace DalviRo.Licensing
         Team,
         MultiUser,
         Business,
-        Corporate
+        Corporate,
+        Internal,
+        Custom,
+        Dev,
+        Dev_Support,
+        Verified,
+        Certified
     }
 
     public enum LicenseStatus
@@ -27,7 +33,14 @@ namespace DalviRo.Licensing
         Unlicensed,
         Licensed,
         Expired,
-        Unconfirmed
+        /// <summary>
+        /// A valid token the licence server has not confirmed within the offline grace.
+        /// </summary>
+        Unconfirmed,
+        /// <summary>
+        /// The stored licence could not be read at all; the state's warning says why.
+        /// </summary>
+        InternalError
     }
 
     public enum TrialResultCode

@@ -61,7 +61,7 @@ namespace DalviRo.Licensing
                 header = Parse(parts[0]);
                 payload = Parse(parts[1]);
             }
-            catch (JsonException) { return TokenValidation.Invalid("The licence token's contents are not readable."); }
+            catch (Exception ex) when (ex is JsonException || ex is FormatException) { return TokenValidation.Invalid("The licence token's contents are not readable."); }
 
             // Header values are compared ordinally, so "rs256" is rejected.
             if (!string.Equals(Text(header, "alg"), "RS256", StringComparison.Ordinal))
@@ -126,8 +126,8 @@ namespace DalviRo.Licensing
         /// </summary>
         private static JsonElement Parse(string part)
         {
-            // Decode failures surface as FormatException here, which the caller's JsonException
-            // handler does not catch.
+            // Decode failures surface as FormatException here, which the caller catches with
+            // JsonException.
             using (var doc = JsonDocument.Parse(Base64Url.Decode(part)))
                 return doc.RootElement.Clone();
         }
@@ -153,7 +153,7 @@ namespace DalviRo.Licensing
 
         private static RSA CreateRsa()
         {
-            return new RSACng();
+            return RSA.Create();
         }
 
         /// <summary>

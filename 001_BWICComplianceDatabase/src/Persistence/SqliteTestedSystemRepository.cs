@@ -47,7 +47,7 @@ namespace BWICCompliance.Database.Persistence
         {
             // Load gathers every system along the query's scope chain; the resolver then decides
             // which survive and which are reported as excluded.
-            var resolution = LibraryScopeResolver.Resolve(Load(query), query, matchableOnly: true);
+            var resolution = LibraryScopeResolver.Resolve(Load(query), query, forMatching: true);
 
             _logger.Info(
                 $"Library: {resolution.Systems.Count} systems available for matching, " +
@@ -60,7 +60,7 @@ namespace BWICCompliance.Database.Persistence
             LibraryQuery query, CancellationToken cancellationToken = default)
         {
             return Task.FromResult(LibraryScopeResolver.Resolve(
-                Load(query), query, matchableOnly: false).Systems);
+                Load(query), query, forMatching: false).Systems);
         }
 
         public Task<TestedSystem?> GetByIdAsync(
@@ -76,7 +76,7 @@ namespace BWICCompliance.Database.Persistence
             // scope chain.
             foreach (var pair in _stores)
             {
-                var rows = LibraryReader.Systems(pair.Value, id, matchableOnly: false);
+                var rows = LibraryReader.Systems(pair.Value, id, demoOnly: false);
                 if (rows.Count > 0)
                 {
                     return Task.FromResult<TestedSystem?>(
@@ -432,7 +432,7 @@ namespace BWICCompliance.Database.Persistence
                     continue;
                 }
 
-                foreach (var row in LibraryReader.Systems(store, id: null, matchableOnly: false))
+                foreach (var row in LibraryReader.Systems(store, id: null, demoOnly: false))
                 {
                     all.Add(LibraryMapper.ToDomain(row));
                 }

@@ -66,8 +66,8 @@ namespace BWICCompliance.Database.Serialisation
                 // A pack that states no provenance is read as manual data; an AI-extracted pack
                 // is named as such by a warning below.
                 DataProvenance packProvenance = Enum(
-                    Optional(root, "provenance") ?? nameof(DataProvenance.MANUAL),
-                    DataProvenance.MANUAL, source, "provenance");
+                    Optional(root, "provenance") ?? nameof(DataProvenance.Manual),
+                    DataProvenance.Manual, source, "provenance");
 
                 var manufacturers = new List<Manufacturer>();
                 var products = new List<Product>();
@@ -117,7 +117,7 @@ namespace BWICCompliance.Database.Serialisation
 
                 // This warning is appended after all per-system problems, so it always comes last
                 // in the list.
-                if (packProvenance == DataProvenance.AI_EXTRACTED)
+                if (packProvenance == DataProvenance.AiExtractedUnverified)
                 {
                     problems.Add(ValidationProblem.Warning(
                         "provenance",
@@ -148,13 +148,13 @@ namespace BWICCompliance.Database.Serialisation
                 host++;
                 hostSpecs.Add(new HostSpec(
                     id: clientReference + "-H" + host.ToString(CultureInfo.InvariantCulture),
-                    hostKind: Enum(Optional(extractedHost, "hostKind") ?? nameof(HostKind.UNKNOWN),
-                        HostKind.UNKNOWN, source, "hostKind"),
+                    hostKind: Enum(Optional(extractedHost, "hostKind") ?? nameof(HostKind.Unknown),
+                        HostKind.Unknown, source, "hostKind"),
                     materialFamily: Enum(
-                        Optional(extractedHost, "materialFamily") ?? nameof(HostMaterialFamily.UNKNOWN),
-                        HostMaterialFamily.UNKNOWN, source, "materialFamily"),
-                    rigidity: Enum(Optional(extractedHost, "rigidity") ?? nameof(RigidityClass.UNSTATED),
-                        RigidityClass.UNSTATED, source, "rigidity"),
+                        Optional(extractedHost, "materialFamily") ?? nameof(HostMaterialFamily.Unknown),
+                        HostMaterialFamily.Unknown, source, "materialFamily"),
+                    rigidity: Enum(Optional(extractedHost, "rigidity") ?? nameof(RigidityClass.Unstated),
+                        RigidityClass.Unstated, source, "rigidity"),
                     thickness: Range(extractedHost, "thicknessMillimetres", source),
                     requiredFireRatingText: Optional(extractedHost, "requiredFireRatingText"),
                     notes: Optional(extractedHost, "notes"),
@@ -179,28 +179,28 @@ namespace BWICCompliance.Database.Serialisation
                     insulationRules.Add(new InsulationSpecRule(
                         id: serviceId + "-I" + rule.ToString(CultureInfo.InvariantCulture),
                         requirement: Enum(
-                            Optional(extractedInsulation, "requirement") ?? nameof(InsulationRequirement.UNSTATED),
-                            InsulationRequirement.UNSTATED, source, "insulation.requirement"),
+                            Optional(extractedInsulation, "requirement") ?? nameof(InsulationRequirement.Unstated),
+                            InsulationRequirement.Unstated, source, "insulation.requirement"),
                         // A rule with no kind stated keeps a null kind rather than being fed
                         // through Enum().
                         kind: kind == null ? (InsulationKind?)null
-                            : Enum(kind, InsulationKind.UNKNOWN, source, "insulation.kind"),
+                            : Enum(kind, InsulationKind.Unknown, source, "insulation.kind"),
                         thickness: Range(extractedInsulation, "thicknessMillimetres", source),
                         continuity: Enum(
-                            Optional(extractedInsulation, "continuity") ?? nameof(InsulationContinuity.UNKNOWN),
-                            InsulationContinuity.UNKNOWN, source, "insulation.continuity"),
+                            Optional(extractedInsulation, "continuity") ?? nameof(InsulationContinuity.Unknown),
+                            InsulationContinuity.Unknown, source, "insulation.continuity"),
                         notes: Optional(extractedInsulation, "notes"),
                         kindDetail: Optional(extractedInsulation, "kindDetail")));
                 }
 
                 serviceSpecs.Add(new ServiceSpec(
                     id: serviceId,
-                    serviceType: Enum(Optional(extractedService, "serviceType") ?? nameof(ServiceType.UNKNOWN),
-                        ServiceType.UNKNOWN, source, "serviceType"),
-                    material: Enum(Optional(extractedService, "material") ?? nameof(ServiceMaterial.UNKNOWN),
-                        ServiceMaterial.UNKNOWN, source, "material"),
-                    formFactor: Enum(Optional(extractedService, "formFactor") ?? nameof(ServiceFormFactor.UNKNOWN),
-                        ServiceFormFactor.UNKNOWN, source, "formFactor"),
+                    serviceType: Enum(Optional(extractedService, "serviceType") ?? nameof(ServiceType.Unknown),
+                        ServiceType.Unknown, source, "serviceType"),
+                    material: Enum(Optional(extractedService, "material") ?? nameof(ServiceMaterial.Unknown),
+                        ServiceMaterial.Unknown, source, "material"),
+                    formFactor: Enum(Optional(extractedService, "formFactor") ?? nameof(ServiceFormFactor.Unknown),
+                        ServiceFormFactor.Unknown, source, "formFactor"),
                     outerDiameter: Range(extractedService, "outerDiameterMillimetres", source),
                     width: Range(extractedService, "widthMillimetres", source),
                     height: Range(extractedService, "heightMillimetres", source),
@@ -219,8 +219,8 @@ namespace BWICCompliance.Database.Serialisation
                 extractedOpening.ValueKind == JsonValueKind.Object)
             {
                 opening = new OpeningSpec(
-                    shape: Enum(Optional(extractedOpening, "shape") ?? nameof(OpeningShape.UNKNOWN),
-                        OpeningShape.UNKNOWN, source, "shape"),
+                    shape: Enum(Optional(extractedOpening, "shape") ?? nameof(OpeningShape.Unknown),
+                        OpeningShape.Unknown, source, "shape"),
                     width: Range(extractedOpening, "widthMillimetres", source),
                     height: Range(extractedOpening, "heightMillimetres", source),
                     diameter: Range(extractedOpening, "diameterMillimetres", source),
@@ -241,8 +241,8 @@ namespace BWICCompliance.Database.Serialisation
                 requirement++;
                 installationRequirements.Add(new InstallationRequirement(
                     id: clientReference + "-R" + requirement.ToString(CultureInfo.InvariantCulture),
-                    category: Enum(Optional(extractedRequirement, "category") ?? nameof(InstallationRequirementCategory.OTHER),
-                        InstallationRequirementCategory.OTHER, source, "category"),
+                    category: Enum(Optional(extractedRequirement, "category") ?? nameof(InstallationRequirementCategory.Other),
+                        InstallationRequirementCategory.Other, source, "category"),
                     requirement: Text(extractedRequirement, "requirement", source),
                     isMandatory: !extractedRequirement.TryGetProperty("isMandatory", out JsonElement m) ||
                                  m.ValueKind != JsonValueKind.False,
@@ -269,8 +269,8 @@ namespace BWICCompliance.Database.Serialisation
                 evidence.Add(new EvidenceDocument(
                     id: clientReference + "-E" + evidenceIndex.ToString(CultureInfo.InvariantCulture),
                     documentName: Text(extractedEvidence, "documentName", source),
-                    documentType: Enum(Optional(extractedEvidence, "documentType") ?? nameof(EvidenceDocumentType.OTHER),
-                        EvidenceDocumentType.OTHER, source, "documentType"),
+                    documentType: Enum(Optional(extractedEvidence, "documentType") ?? nameof(EvidenceDocumentType.Other),
+                        EvidenceDocumentType.Other, source, "documentType"),
                     documentReference: reference,
                     revision: Optional(extractedEvidence, "revision"),
                     issueDate: Date(extractedEvidence, "issueDate", source),
@@ -302,9 +302,9 @@ namespace BWICCompliance.Database.Serialisation
                 clientReference: clientReference,
                 manufacturerClientReference: Text(entry, "manufacturerId", source),
                 title: Text(entry, "title", source),
-                evidenceBasis: Enum(Optional(entry, "evidenceBasis") ?? nameof(EvidenceBasis.TESTED),
-                    EvidenceBasis.TESTED, source, "evidenceBasis"),
-                lifecycleState: LifecycleState.DRAFT,
+                evidenceBasis: Enum(Optional(entry, "evidenceBasis") ?? nameof(EvidenceBasis.Tested),
+                    EvidenceBasis.Tested, source, "evidenceBasis"),
+                lifecycleState: LifecycleState.Draft,
                 version: 1,
                 systemReference: Optional(entry, "systemReference"),
                 classification: Optional(entry, "classification"),
@@ -317,8 +317,8 @@ namespace BWICCompliance.Database.Serialisation
                 installationRequirements: installationRequirements,
                 evidence: evidence,
                 verification: null,
-                scope: Enum(Optional(entry, "scope") ?? nameof(LibraryScope.COMPANY),
-                    LibraryScope.COMPANY, source, "scope"),
+                scope: Enum(Optional(entry, "scope") ?? nameof(LibraryScope.Company),
+                    LibraryScope.Company, source, "scope"),
                 validFrom: Date(entry, "validFrom", source),
                 validTo: Date(entry, "validTo", source),
                 isMasterLock: false,

@@ -236,7 +236,7 @@ internal static class AddinBootstrapper
             System.Collections.Generic.Dictionary<BWICCompliance.Core.Model.Library.LibraryScope, string> paths =
                 new System.Collections.Generic.Dictionary<BWICCompliance.Core.Model.Library.LibraryScope, string>
                 {
-                    [BWICCompliance.Core.Model.Library.LibraryScope.GlobalMaster] = AddinPaths.GlobalDatabasePath,
+                    [BWICCompliance.Core.Model.Library.LibraryScope.Global] = AddinPaths.GlobalDatabasePath,
                     [BWICCompliance.Core.Model.Library.LibraryScope.Company] = AddinPaths.CompanyDatabasePath
                 };
 

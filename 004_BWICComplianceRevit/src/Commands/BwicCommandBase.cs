@@ -163,7 +163,7 @@ public abstract class BwicCommandBase : IExternalCommand
                 content = state.Message +
                           "\n\nRenew it at info@licensing.example, then activate again from the Help screen.";
                 break;
-            case LicenseStatus.Unverified:
+            case LicenseStatus.Unconfirmed:
                 instruction = "The licence could not be confirmed.";
                 content = state.Message +
                           "\n\nThis is a connection problem, not a problem with your licence key. The add-in runs for 14 days " +
@@ -181,7 +181,7 @@ public abstract class BwicCommandBase : IExternalCommand
 
         // A trial is offered only when no licence exists yet; an expired or unverified licence can
         // only be activated again.
-        var offersTrial = state.Status != LicenseStatus.Expired && state.Status != LicenseStatus.Unverified;
+        var offersTrial = state.Status != LicenseStatus.Expired && state.Status != LicenseStatus.Unconfirmed;
         var dialog = new TaskDialog("BWIC Compliance — Licence")
         {
             MainInstruction = instruction,

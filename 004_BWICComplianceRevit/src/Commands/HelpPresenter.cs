@@ -59,9 +59,9 @@ namespace BWICCompliance.Revit.Commands
 
             var status = current.Status switch
             {
-                LicenseStatus.Valid => current.IsWithinGrace ? "Licensed" : "Confirmation overdue",
+                LicenseStatus.Licensed => current.IsWithinGrace ? "Licensed" : "Confirmation overdue",
                 LicenseStatus.Expired => "Expired",
-                LicenseStatus.VerificationRequired => "Could not be confirmed",
+                LicenseStatus.Unconfirmed => "Could not be confirmed",
                 _ => "Not activated"
             };
 

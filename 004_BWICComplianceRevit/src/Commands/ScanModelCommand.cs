@@ -85,7 +85,7 @@ public sealed class ScanModelCommand : BwicCommandBase
 
             new TaskDialog("BWIC Compliance — Scan Model")
             {
-                MainInstruction = grant.Permission.Cause == PermissionCause.LicenceServerUnavailable
+                MainInstruction = grant.Permission.Cause == PermissionCause.NotConfirmed
                     ? "The licence server could not be reached."
                     : "This scan is not available on the current licence.",
                 MainContent = grant.Permission.Reason + "\n\n" + grant.Permission.NextStep

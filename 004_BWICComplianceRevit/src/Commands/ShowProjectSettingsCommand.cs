@@ -70,11 +70,11 @@ public sealed class ShowProjectSettingsCommand : BwicCommandBase
             sections =
             [
                 new ReportSection(
-                    Title: "The ruleset could not be read",
-                    Body: "No ruleset could be loaded, so what the engine would compare cannot be shown here and no compliance " +
+                    title: "The ruleset could not be read",
+                    body: "No ruleset could be loaded, so what the engine would compare cannot be shown here and no compliance " +
                           "check can run either." + Environment.NewLine + Environment.NewLine + problem.Message +
                           Environment.NewLine + Environment.NewLine + "Help lists every ruleset found and why any of them was refused.",
-                    RulesetVersion: "unavailable", Severity: ReportSeverity.Fail, IsGenerated: true)
+                    badge: "unavailable", severity: ReportSeverity.Problem, startsExpanded: true)
             ];
         }
 

@@ -612,25 +612,25 @@ internal static class FabricationPartReader
     {
         try
         {
-            // An uninsulated part is stated outright with Absent continuity, so that case stays
+            // An uninsulated part is stated outright with NotApplicable continuity, so that case stays
             // distinct from a null result, which means the insulation could not be read.
             if (!part.HasInsulation)
                 return new InsulationSpec(
                     InsulationKind.None,
                     null,
                     null,
-                    InsulationContinuity.Absent,
+                    InsulationContinuity.NotApplicable,
                     ValueProvenance.FromBuiltInParameter("the fabrication part states it is not insulated"),
                     false);
 
-            // An insulated part with zero thickness keeps its Applied kind but has a null
+            // An insulated part with zero thickness keeps its Unknown kind but has a null
             // thickness, so rules that need the depth can refuse.
             var thicknessFeet = part.InsulationThickness;
             return new InsulationSpec(
-                InsulationKind.Applied,
+                InsulationKind.Unknown,
                 part.InsulationType,
                 thicknessFeet > 0 ? Length.FromRevitFeet(thicknessFeet) : null,
-                InsulationContinuity.Continuous,
+                InsulationContinuity.Unknown,
                 ValueProvenance.FromBuiltInParameter("fabrication part insulation thickness"),
                 true);
         }

@@ -58,13 +58,13 @@ internal static class FittingCrossSection
         // Connectors come first; parameters and neighbouring runs are only fallbacks when the
         // connectors give no form factor.
         var fromConnectors = ConnectorSections.Read(instance, logger);
-        if (fromConnectors.FormFactor != ServiceFormFactor.Unspecified)
+        if (fromConnectors.FormFactor != ServiceFormFactor.Unknown)
         {
             return fromConnectors;
         }
 
         var fromParameters = FromParameters(instance);
-        if (fromParameters.FormFactor != ServiceFormFactor.Unspecified)
+        if (fromParameters.FormFactor != ServiceFormFactor.Unknown)
         {
             Say(logger, instance,
                 "its own size parameters state " + Describe(fromParameters) + ". Its connectors describe no profile - an electrical connector has a voltage and a number of poles, not a shape.");
@@ -74,7 +74,7 @@ internal static class FittingCrossSection
         // neighbour names the first run that gave a usable size. It is null when the size came
         // from elsewhere or nothing was found.
         var fromRun = FromTheRun(instance, out var neighbour);
-        if (fromRun.FormFactor != ServiceFormFactor.Unspecified)
+        if (fromRun.FormFactor != ServiceFormFactor.Unknown)
         {
             Say(logger, instance,
                 "it has the size of the run it sits in, " + Describe(fromRun) + ", read from " + (neighbour ?? "what it connects to") + ". Neither its connectors nor its own parameters state one.");
@@ -270,7 +270,7 @@ internal static class FittingCrossSection
     }
 
     private static string Describe(ConnectorSection section) =>
-        section.FormFactor == ServiceFormFactor.RoundDuct ? Millimetres(section.OuterDiameter) + " mm diameter" : Millimetres(section.Width) + " x " + Millimetres(section.Height) + " mm";
+        section.FormFactor == ServiceFormFactor.Circular ? Millimetres(section.OuterDiameter) + " mm diameter" : Millimetres(section.Width) + " x " + Millimetres(section.Height) + " mm";
 
     private static string Describe(Element element)
     {

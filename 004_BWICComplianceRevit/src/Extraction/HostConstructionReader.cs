@@ -190,7 +190,7 @@ internal sealed class HostConstructionReader
         var parameter = element.get_Parameter(BuiltInParameter.WALL_STRUCTURAL_SIGNIFICANT);
         if (parameter is null || !parameter.HasValue || parameter.StorageType != StorageType.Integer)
         {
-            return Trilean.Unknown;
+            return Trilean.Indeterminate;
         }
 
         return parameter.AsInteger() == 0 ? Trilean.False : Trilean.True;

@@ -551,10 +551,10 @@ internal sealed class MepCandidateProvider : IMepCandidateProvider, IUnsearchedE
             thickest = new InsulationRecord(
                 lining,
                 new InsulationSpec(
-                    InsulationKind.Material,
+                    InsulationKind.Unknown,
                     lining.Name,
                     thickness,
-                    InsulationContinuity.Continuous,
+                    InsulationContinuity.Unknown,
                     ValueProvenance.FromBuiltInParameter("insulation element thickness, read from the host"),
                     false),
                 GeometryTransforms.TryReadBoundingBox(lining, entry.Transform));
@@ -595,10 +595,10 @@ internal sealed class MepCandidateProvider : IMepCandidateProvider, IUnsearchedE
             : null;
 
         var spec = new InsulationSpec(
-            InsulationKind.Material,
+            InsulationKind.Unknown,
             lining.Name,
             thickness,
-            InsulationContinuity.Continuous,
+            InsulationContinuity.Unknown,
             ValueProvenance.FromBuiltInParameter("insulation element thickness"),
             false);
 

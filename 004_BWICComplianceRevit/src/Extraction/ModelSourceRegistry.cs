@@ -49,7 +49,7 @@ internal sealed class ModelSourceRegistry
     internal readonly struct Entry
     {
         public Entry(ModelSource source, Document document, Transform transform,
-            ViewVisibility? visibility = null, ScanPurpose purpose = ScanPurpose.All)
+            ViewVisibility? visibility = null, ScanPurpose purpose = ScanPurpose.Both)
         {
             Source = source;
             Document = document;
@@ -75,8 +75,8 @@ internal sealed class ModelSourceRegistry
         /// <summary>What of this model the scan looks at.</summary>
         public ViewVisibility Visibility { get; }
 
-        public bool ReadsHosts => (Purpose & ScanPurpose.Compliance) != 0;
-        public bool ReadsServices => (Purpose & ScanPurpose.HostCheck) != 0;
+        public bool ReadsHosts => (Purpose & ScanPurpose.Hosts) != 0;
+        public bool ReadsServices => (Purpose & ScanPurpose.Services) != 0;
 
         /// <summary>
         /// A model is searched only if some purpose reads it and its visibility can yield elements.

@@ -190,9 +190,9 @@ internal sealed class RevitHostResolver : IHostResolver
 
             switch (attribution.Primary?.ResolvedBy)
             {
-                case HostResolutionMethod.Revit: revitHosts++; break;
-                case HostResolutionMethod.Containment: byContainment++; break;
-                case HostResolutionMethod.CrossingGeometry: byCrossing++; break;
+                case HostResolutionMethod.RevitHost: revitHosts++; break;
+                case HostResolutionMethod.GeometricContainment: byContainment++; break;
+                case HostResolutionMethod.PassesThrough: byCrossing++; break;
                 case HostResolutionMethod.NearestFace: byNearestFace++; break;
                 // Openings with no primary host land here, which includes the case where every
                 // strategy returned null.
@@ -288,7 +288,7 @@ internal sealed class RevitHostResolver : IHostResolver
             // A crossing's Index points into the footprints list. That list was filled in step
             // with crossed, so the same index finds the host.
             IndexedHost host = crossed[crossing.Index];
-            constructions.Add(Describe(factory, host.Element, host.Source, HostResolutionMethod.CrossingGeometry));
+            constructions.Add(Describe(factory, host.Element, host.Source, HostResolutionMethod.PassesThrough));
             log.Append(' ').Append(Describe(host))
                 .Append(" - spans ").Append(crossing.SpannedMillimetres.ToString("0.#", Culture))
                 .Append(" of ").Append(crossing.ThicknessMillimetres.ToString("0.#", Culture)).Append(" mm")
@@ -333,7 +333,7 @@ internal sealed class RevitHostResolver : IHostResolver
             return null;
         }
 
-        return Describe(factory, host, entry, HostResolutionMethod.Revit);
+        return Describe(factory, host, entry, HostResolutionMethod.RevitHost);
     }
 
     // Compares the category id's value through the version adapter, so it is free of the
@@ -432,12 +432,12 @@ internal sealed class RevitHostResolver : IHostResolver
                 $"Opening {opening.OpeningMark} lies inside {choice.Containing} hosts and none is decisively the " +
                 $"closer fit, so it is attributed FOR REVIEW.");
 
-            // An ambiguous containment pick is recorded as NearestFace rather than Containment, so
+            // An ambiguous containment pick is recorded as NearestFace rather than GeometricContainment, so
             // it is counted and flagged with the openings that need review.
             return Describe(factory, chosen.Element, chosen.Source, HostResolutionMethod.NearestFace);
         }
 
-        return Describe(factory, chosen.Element, chosen.Source, HostResolutionMethod.Containment);
+        return Describe(factory, chosen.Element, chosen.Source, HostResolutionMethod.GeometricContainment);
     }
 
     /// <summary>

@@ -295,7 +295,7 @@ internal sealed class RevitMaterialSurveyProvider : IMaterialSurveyProvider
                         MaterialSide.Service,
                         entry.Source.DisplayName,
                         categoryName,
-                        Core.Model.Modelling.HostKind.Generic,
+                        Core.Model.Modelling.HostKind.Unknown,
                         Core.Model.Values.ServiceType.Unknown,
                         typeName,
                         elementId,
@@ -303,7 +303,7 @@ internal sealed class RevitMaterialSurveyProvider : IMaterialSurveyProvider
                     continue;
                 }
 
-                // Service rows always carry HostKind.Generic and ServiceType.Unknown; the survey
+                // Service rows always carry HostKind.Unknown and ServiceType.Unknown; the survey
                 // records material names, not the classification of the service.
                 foreach (var material in materials)
                 {
@@ -312,7 +312,7 @@ internal sealed class RevitMaterialSurveyProvider : IMaterialSurveyProvider
                         MaterialSide.Service,
                         entry.Source.DisplayName,
                         categoryName,
-                        Core.Model.Modelling.HostKind.Generic,
+                        Core.Model.Modelling.HostKind.Unknown,
                         Core.Model.Values.ServiceType.Unknown,
                         typeName,
                         elementId,

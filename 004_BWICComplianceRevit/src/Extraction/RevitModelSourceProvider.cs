@@ -92,7 +92,7 @@ internal sealed class RevitModelSourceProvider : IModelSourceProvider
             view is null ? ViewVisibility.WholeModel(document) : ViewVisibility.ActiveDocumentView(document, view),
             hostPurpose));
 
-        if (hostPurpose == ScanPurpose.Neither)
+        if (hostPurpose == ScanPurpose.None)
         {
             // Still resolved — the elements inside remain resolvable — but
             // never searched. Logged rather than warned: it is the engineer's
@@ -204,13 +204,13 @@ internal sealed class RevitModelSourceProvider : IModelSourceProvider
             // invisible link still needs resolving so the inspector can say
             // where it is rather than inventing a centre.
             var purpose = PurposeOf(scope, instance.UniqueId);
-            if (purpose is ScanPurpose.Neither)
+            if (purpose is ScanPurpose.None)
             {
                 // Registered, so its elements resolve and a problem inside
                 // the file can name it — but never read.
                 excludedLinks++;
                 entries.Add(new ModelSourceRegistry.Entry(source, linkDocument, transform,
-                    ViewVisibility.WholeModel(linkDocument), ScanPurpose.Neither));
+                    ViewVisibility.WholeModel(linkDocument), ScanPurpose.None));
                 sources.Add(new ModelSourceStatus(source, ModelSourceAvailability.Excluded,
                     "Not searched — the scan settings exclude this link."));
                 continue;
@@ -261,8 +261,8 @@ internal sealed class RevitModelSourceProvider : IModelSourceProvider
     private static ScanPurpose PurposeOf(ScanScopeSettings scope, string? key)
         => scope is ScanScopeSettings { IsConfigured: false }
             ? ScanPurpose.Both
-            : (scope.Reads(key, ScanPurpose.Hosts) ? ScanPurpose.Hosts : ScanPurpose.Neither)
-            | (scope.Reads(key, ScanPurpose.Services) ? ScanPurpose.Services : ScanPurpose.Neither);
+            : (scope.Reads(key, ScanPurpose.Hosts) ? ScanPurpose.Hosts : ScanPurpose.None)
+            | (scope.Reads(key, ScanPurpose.Services) ? ScanPurpose.Services : ScanPurpose.None);
 
     private static Dictionary<string, int> CountNames(Document document, IReadOnlyList<RevitLinkInstance> instances)
     {

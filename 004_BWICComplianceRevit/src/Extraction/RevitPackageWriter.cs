@@ -237,7 +237,7 @@ internal sealed class RevitPackageWriter : IPackageWriter
             failures.Add(new PackageWriteFailure(
                 write.Ref,
                 write.FamilyName,
-                ParameterWriteProblem.ElementNotFound,
+                ParameterWriteProblem.ElementMissing,
                 "The element is no longer in the model."));
             return;
         }
@@ -248,7 +248,7 @@ internal sealed class RevitPackageWriter : IPackageWriter
             failures.Add(new PackageWriteFailure(
                 write.Ref,
                 write.FamilyName,
-                ParameterWriteProblem.ParameterNotFound,
+                ParameterWriteProblem.NotPresent,
                 "'" + write.ParameterName + "' is not on this element."));
             return;
         }
@@ -273,7 +273,7 @@ internal sealed class RevitPackageWriter : IPackageWriter
             failures.Add(new PackageWriteFailure(
                 write.Ref,
                 write.FamilyName,
-                ParameterWriteProblem.NotTextParameter,
+                ParameterWriteProblem.WrongStorageType,
                 "'" + write.ParameterName + "' does not hold text."));
             return;
         }
@@ -298,7 +298,7 @@ internal sealed class RevitPackageWriter : IPackageWriter
                 failures.Add(new PackageWriteFailure(
                     write.Ref,
                     write.FamilyName,
-                    ParameterWriteProblem.Refused,
+                    ParameterWriteProblem.Rejected,
                     "Revit refused the value."));
             }
         }
@@ -307,7 +307,7 @@ internal sealed class RevitPackageWriter : IPackageWriter
             failures.Add(new PackageWriteFailure(
                 write.Ref,
                 write.FamilyName,
-                ParameterWriteProblem.Refused,
+                ParameterWriteProblem.Rejected,
                 exception.Message));
         }
     }

@@ -184,13 +184,13 @@ internal sealed class RevitParameterWriter : IParameterWriter
         // would send the person hunting for the wrong problem.
         var element = FindElement(document, write);
 
-        // Every value of a vanished element gets its own ElementGone failure, and none is added to
+        // Every value of a vanished element gets its own ElementMissing failure, and none is added to
         // everMissing, so a deleted opening never makes a parameter look unbound.
         if (element is null)
         {
             foreach (var value in write.Values)
                 failures.Add(new ParameterWriteFailure(
-                    value.ParameterName, ParameterWriteProblem.ElementGone,
+                    value.ParameterName, ParameterWriteProblem.ElementMissing,
                     "The element is no longer in the model."));
 
             return new OpeningWriteOutcome(write.Ref, write.OpeningMark, 0, 0, failures);
@@ -206,7 +206,7 @@ internal sealed class RevitParameterWriter : IParameterWriter
                 // parameter is absent everywhere.
                 everMissing.Add(value.ParameterName);
                 failures.Add(new ParameterWriteFailure(
-                    value.ParameterName, ParameterWriteProblem.ParameterNotFound, null));
+                    value.ParameterName, ParameterWriteProblem.NotPresent, null));
 
                 continue;
             }
@@ -253,12 +253,12 @@ internal sealed class RevitParameterWriter : IParameterWriter
                     written++;
                 else
                     failures.Add(new ParameterWriteFailure(
-                        value.ParameterName, ParameterWriteProblem.SetFailed, null));
+                        value.ParameterName, ParameterWriteProblem.Rejected, null));
             }
             catch (ApplicationException ex)
             {
                 failures.Add(new ParameterWriteFailure(
-                    value.ParameterName, ParameterWriteProblem.SetFailed, ex.Message));
+                    value.ParameterName, ParameterWriteProblem.Rejected, ex.Message));
             }
         }
 

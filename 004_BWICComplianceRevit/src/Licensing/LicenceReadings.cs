@@ -35,7 +35,7 @@ public static class LicenceReadings
                 // left with when it stopped.
                 return LicenceReading.Expired(state.Message, Claims(state.Claims));
             // Once offline grace has run out, the reading is unconfirmed rather than refused.
-            case LicenseStatus.OfflineGraceExpired:
+            case LicenseStatus.Unconfirmed:
                 return LicenceReading.Unconfirmed(state.Message);
             case LicenseStatus.InternalError:
                 // The library's own word for "its data could not be read";
@@ -73,8 +73,8 @@ public static class LicenceReadings
         // Codes not listed become ServerRefusal.
         switch (code)
         {
-            case LicenseResultCode.Exhausted:
-                return PermissionCause.AllowanceReached;
+            case LicenseResultCode.CheckLimitReached:
+                return PermissionCause.TrialLimitReached;
 
             case LicenseResultCode.FeatureNotEnabled:
                 return PermissionCause.FeatureNotIncluded;
@@ -84,10 +84,10 @@ public static class LicenceReadings
 
             // These all read the same to the user: nothing is allowed until
             // they attend to the licence in Settings.
-            case LicenseResultCode.NoLicense:
+            case LicenseResultCode.DeviceNotAuthorized:
             case LicenseResultCode.Revoked:
-            case LicenseResultCode.DeviceLimit:
-                return PermissionCause.NotActivated;
+            case LicenseResultCode.ActivationLimitExceeded:
+                return PermissionCause.NotLicensed;
 
             default:
                 return PermissionCause.ServerRefusal;

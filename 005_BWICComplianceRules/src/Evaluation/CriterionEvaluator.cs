@@ -45,16 +45,16 @@ namespace BWICCompliance.Rules.Evaluation
 
             switch (criterion.Operator)
             {
-                case CriterionOperator.AtLeast: return Bound(criterion, model, system, settings, true, specRowId);
-                case CriterionOperator.AtMost: return Bound(criterion, model, system, settings, false, specRowId);
-                case CriterionOperator.WithinRange: return Range(criterion, model, system, settings, specRowId);
+                case CriterionOperator.Minimum: return Bound(criterion, model, system, settings, true, specRowId);
+                case CriterionOperator.Maximum: return Bound(criterion, model, system, settings, false, specRowId);
+                case CriterionOperator.Range: return Range(criterion, model, system, settings, specRowId);
                 case CriterionOperator.Exact: return Exact(criterion, model, system, specRowId);
                 case CriterionOperator.Enumeration: return Enumeration(criterion, model, system, specRowId);
                 case CriterionOperator.Taxonomy: return Taxonomy(criterion, model, system, specRowId);
-                case CriterionOperator.OrderedScale: return Ordered(criterion, model, system, specRowId);
-                case CriterionOperator.BooleanMatch: return Boolean(criterion, model, system, specRowId);
-                case CriterionOperator.RatingCovers: return FireRating(criterion, model, system, settings, specRowId);
-                case CriterionOperator.RequirementDependency: return Dependency(criterion, model, system, settings, specRowId);
+                case CriterionOperator.EnumerationOrdered: return Ordered(criterion, model, system, specRowId);
+                case CriterionOperator.Boolean: return Boolean(criterion, model, system, specRowId);
+                case CriterionOperator.FireRatingSatisfies: return FireRating(criterion, model, system, settings, specRowId);
+                case CriterionOperator.Dependency: return Dependency(criterion, model, system, settings, specRowId);
                 default: throw new NotSupportedException($"'{criterion.Operator}' is not an operator this engine implements.");
             }
         }
@@ -119,9 +119,9 @@ namespace BWICCompliance.Rules.Evaluation
             // with only a maximum lands here.
             if (bound == null)
             {
-                // Every policy except TreatAsNoConstraint keeps the open direction indeterminate,
+                // Every policy except NoConstraint keeps the open direction indeterminate,
                 // so a new policy value defaults to the cautious reading.
-                if (settings.UnboundedDirectionPolicy != UnboundedDirectionPolicy.TreatAsNoConstraint)
+                if (settings.UnboundedDirectionPolicy != UnboundedDirectionPolicy.NoConstraint)
                     return Indeterminate(criterion, model, system,
                         "The documentation states no limit in this direction. Whether that means 'no limit' " +
                         "or 'not recorded' is a judgement for a human.", specRowId);
@@ -225,7 +225,7 @@ namespace BWICCompliance.Rules.Evaluation
                         return Pass(criterion, model, system,
                             $"{model.Display} is a {candidate.ToLowerInvariant()}, which is within the " +
                             $"documented scope ({system.Display}).", specRowId);
-                    case Trilean.Unknown:
+                    case Trilean.Indeterminate:
                         // Neither equal nor incompatible: the model value is less specific than
                         // what the documentation covers.
                         wider = true;
@@ -233,7 +233,7 @@ namespace BWICCompliance.Rules.Evaluation
                 }
             }
 
-            // Any candidate that gives Unknown outweighs the others giving False, so the result is
+            // Any candidate that gives Indeterminate outweighs the others giving False, so the result is
             // indeterminate rather than a fail.
             if (wider)
                 return Indeterminate(criterion, model, system,
@@ -306,7 +306,7 @@ namespace BWICCompliance.Rules.Evaluation
         {
             if (model.Kind != CriterionValueKind.TriState)
                 return Indeterminate(criterion, model, system, "The model value is not a yes/no.", specRowId);
-            if (model.TriState == Trilean.Unknown)
+            if (model.TriState == Trilean.Indeterminate)
                 return Indeterminate(criterion, model, system,
                     "The model does not establish this either way.", specRowId);
 
@@ -316,7 +316,7 @@ namespace BWICCompliance.Rules.Evaluation
                 ? system.TriState
                 : ParseTriState(system.Text ?? system.Display);
 
-            if (documented == Trilean.Unknown)
+            if (documented == Trilean.Indeterminate)
                 return Indeterminate(criterion, model, system,
                     "The documentation does not state this either way.", specRowId);
 
@@ -380,7 +380,7 @@ namespace BWICCompliance.Rules.Evaluation
 
             if (model.Kind != CriterionValueKind.TriState)
                 return Indeterminate(criterion, model, system, "Whether the model has this could not be established.", specRowId);
-            if (model.TriState == Trilean.Unknown)
+            if (model.TriState == Trilean.Indeterminate)
                 return Indeterminate(criterion, model, system, "The model does not establish this either way.", specRowId);
 
             bool has = model.TriState == Trilean.True;
@@ -447,7 +447,7 @@ namespace BWICCompliance.Rules.Evaluation
             if (string.Equals(value, "yes", StringComparison.OrdinalIgnoreCase)) return Trilean.True;
             if (string.Equals(value, "false", StringComparison.OrdinalIgnoreCase)) return Trilean.False;
             if (string.Equals(value, "no", StringComparison.OrdinalIgnoreCase)) return Trilean.False;
-            return Trilean.Unknown;
+            return Trilean.Indeterminate;
         }
 
         private static IEnumerable<string> Split(string value)

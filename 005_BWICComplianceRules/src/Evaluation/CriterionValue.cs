@@ -14,7 +14,7 @@ namespace BWICCompliance.Rules.Evaluation
     {
         private CriterionValue(CriterionValueKind kind, string display, ParseConfidence confidence,
             double? number = null, string text = null, FireRating rating = null,
-            BoundedSpec range = default, Trilean triState = Trilean.Unknown)
+            BoundedSpec range = default, Trilean triState = Trilean.Indeterminate)
         {
             Kind = kind;
             Display = display;
@@ -84,8 +84,8 @@ namespace BWICCompliance.Rules.Evaluation
 
         public static CriterionValue Of(Trilean value) =>
             new CriterionValue(CriterionValueKind.TriState,
-                value == Trilean.Unknown ? "not established" : value.ToString().ToLowerInvariant(),
-                value == Trilean.Unknown ? ParseConfidence.NotFound : ParseConfidence.UserStated,
+                value == Trilean.Indeterminate ? "not established" : value.ToString().ToLowerInvariant(),
+                value == Trilean.Indeterminate ? ParseConfidence.NotFound : ParseConfidence.UserStated,
                 triState: value);
 
         public CriterionValue WithConfidence(ParseConfidence confidence) =>

@@ -85,7 +85,7 @@ namespace BWICCompliance.Rules.Evaluation {
                     // value, this path turns Unknown into a miss, so a criterion on it cannot be
                     // satisfied by an unknown presence.
                     var present = Presence(s.Service?.Insulation);
-                    return present == Trilean.Unknown ? CriterionValue.Missing("insulation not established") : CriterionValue.Of(present);
+                    return present == Trilean.Indeterminate ? CriterionValue.Missing("insulation not established") : CriterionValue.Of(present);
                 },
                 ["service.insulation.kind"] = s => s.Service?.Insulation != null
                     ? Named(s.Service.Insulation.Kind, unknown: s.Service.Insulation.Kind == InsulationKind.Unknown, s.Service.Insulation.Provenance.Confidence)
@@ -93,7 +93,7 @@ namespace BWICCompliance.Rules.Evaluation {
                 ["service.insulation.thickness"] = s => Measure(s.Service?.Insulation?.Thickness, "insulation thickness", s.Service?.Insulation?.Provenance),
                 ["service.insulation.continuity"] = s => s.Service?.Insulation == null
                     ? CriterionValue.Missing("insulation not established")
-                    : s.Service.Insulation.Continuity != InsulationContinuity.NotEstablished
+                    : s.Service.Insulation.Continuity != InsulationContinuity.Unknown
                         ? Named(s.Service.Insulation.Continuity)
                         : CriterionValue.Missing(WhyContinuityIsOpen(s)),
                 ["opening.width"] = s => Measure(s.Opening.Width, "opening width", s.Opening.DimensionProvenance),
@@ -122,7 +122,7 @@ namespace BWICCompliance.Rules.Evaluation {
                 },
                 ["opening.serviceWithinOpening"] = s => s.Penetration == null
                     ? CriterionValue.Missing("no penetration to test")
-                    : s.Penetration.WithinOpening == Trilean.Unknown && !string.IsNullOrWhiteSpace(s.Penetration.Diagnostic)
+                    : s.Penetration.WithinOpening == Trilean.Indeterminate && !string.IsNullOrWhiteSpace(s.Penetration.Diagnostic)
                         ? CriterionValue.Missing(s.Penetration.Diagnostic!)
                         : CriterionValue.Of(s.Penetration.WithinOpening),
                 ["opening.percentageFill"] = s => {
@@ -209,7 +209,7 @@ namespace BWICCompliance.Rules.Evaluation {
                         + (why.Count == 0 ? string.Empty : ": " + string.Join("; ", why)));
                 },
                 ["opening.geometryProven"] = s => s.Service == null || s.Penetration == null
-                    ? CriterionValue.Of(Trilean.Unknown)
+                    ? CriterionValue.Of(Trilean.Indeterminate)
                     : CriterionValue.Of(s.Penetration.PassesFullyThrough),
                 // The project's minimum evidence basis. Unset when the policy is not a project one, or the project set none.
                 ["policy.minimumEvidenceBasis"] = s => s.Policy.MinimumEvidenceBasis.HasValue
@@ -240,7 +240,7 @@ namespace BWICCompliance.Rules.Evaluation {
                         : Named(s.Host.MaterialFamily, unknown: s.Host.MaterialFamily == HostMaterialFamily.Unknown, whenUnknown: TheRecordIsSilent),
                 ["hostSpec.rigidity"] = s => s.Host == null
                     ? CriterionValue.Missing("system states no host")
-                    : Named(s.Host.Rigidity, unknown: s.Host.Rigidity == RigidityClass.Unknown, whenUnknown: TheRecordIsSilent),
+                    : Named(s.Host.Rigidity, unknown: s.Host.Rigidity == RigidityClass.Unstated, whenUnknown: TheRecordIsSilent),
                 ["hostSpec.thicknessMm"] = s => s.Host == null
                     ? CriterionValue.Missing("system states no host")
                     : CriterionValue.Of(s.Host.ThicknessMillimetres, "mm"),
@@ -278,7 +278,7 @@ namespace BWICCompliance.Rules.Evaluation {
                 ["serviceSpec.insulation.requirement"] = s => Insulation(s) == null
                     ? CriterionValue.Missing("system states nothing about insulation")
                     : Named(Insulation(s)!.Requirement,
-                        unknown: Insulation(s)!.Requirement == InsulationRequirement.Unknown,
+                        unknown: Insulation(s)!.Requirement == InsulationRequirement.Unstated,
                         whenUnknown: TheRecordIsSilent),
                 ["serviceSpec.insulation.kind"] = s => Insulation(s)?.Kind is { } kind
                     ? DocumentedWords.NeedsTheDocumentsOwnWords(kind) && !string.IsNullOrWhiteSpace(Insulation(s)!.KindDetail)
@@ -299,7 +299,7 @@ namespace BWICCompliance.Rules.Evaluation {
                 ["serviceSpec.insulation.continuity"] = s => Insulation(s) == null
                     ? CriterionValue.Missing("system states nothing about insulation")
                     : Named(Insulation(s)!.Continuity,
-                        unknown: Insulation(s)!.Continuity == InsulationContinuity.NotEstablished,
+                        unknown: Insulation(s)!.Continuity == InsulationContinuity.Unknown,
                         whenUnknown: TheRecordIsSilent),
 
                 ["openingSpec.shape"] = s => s.System.OpeningSpec.Shape == OpeningShape.Unknown
@@ -427,10 +427,10 @@ namespace BWICCompliance.Rules.Evaluation {
             if (string.IsNullOrWhiteSpace(text)) {
                 return CriterionValue.Missing("system states no rating");
             }
-            // A rating the parser leaves Unresolved is reported as missing with the text quoted,
+            // A rating the parser leaves Failed is reported as missing with the text quoted,
             // rather than passed on as a rating.
             var rating = FireRatingParser.Parse(text, null);
-            return rating.Confidence == ParseConfidence.Unresolved
+            return rating.Confidence == ParseConfidence.Failed
                 ? CriterionValue.Missing($"'{text}' could not be read as a rating")
                 : CriterionValue.Of(rating);
         }
@@ -439,7 +439,7 @@ namespace BWICCompliance.Rules.Evaluation {
             // A missing insulation record counts as not stating whole-length cover, and an
             // unresolved penetration as not having passed through.
             var written = s.Service?.Insulation?.CoversTheWholeService ?? false;
-            var passes = s.Penetration?.PassesFullyThrough ?? Trilean.Unknown;
+            var passes = s.Penetration?.PassesFullyThrough ?? Trilean.Indeterminate;
             // Neither fact holds: both reasons are given together. The two branches below each
             // name the one fact that does hold.
             if (!written && passes != Trilean.True) {
@@ -452,7 +452,7 @@ namespace BWICCompliance.Rules.Evaluation {
 
         private static Trilean Presence(InsulationSpec? insulation) {
             if (insulation is null) {
-                return Trilean.Unknown;       // nothing established
+                return Trilean.Indeterminate;       // nothing established
             }
             // An explicit None is an affirmative absence; only then is presence False.
             if (insulation.Kind == InsulationKind.None) {
@@ -464,7 +464,7 @@ namespace BWICCompliance.Rules.Evaluation {
             // With an Unknown kind, either a thickness or a material name is enough to call
             // insulation present; with neither, presence stays Unknown.
             return insulation.Thickness is null && string.IsNullOrWhiteSpace(insulation.MaterialName)
-                ? Trilean.Unknown
+                ? Trilean.Indeterminate
                 : Trilean.True;
         }
 

@@ -273,8 +273,8 @@ namespace BWICCompliance.Rules.Matching
             if (occupying.Count == 0)
             {
                 // An opening with no occupiers is matched against the systems declared for the
-                // None type plus the unclassified ones.
-                return Bucket(Core.Model.Values.ServiceType.None.ToString());
+                // Blank type plus the unclassified ones.
+                return Bucket(Core.Model.Values.ServiceType.Blank.ToString());
             }
 
             var keys = new HashSet<string>(StringComparer.Ordinal);

@@ -28,16 +28,16 @@ namespace BWICCompliance.Rules.Matching
             {
                 switch (assessment.Result.Status)
                 {
-                    case ComplianceStatus.Matched:
+                    case ComplianceStatus.Compliant:
                         Matched++;
                         break;
                     case ComplianceStatus.ReviewRequired:
                         ReviewRequired++;
                         break;
-                    case ComplianceStatus.OutsideScope:
+                    case ComplianceStatus.NonCompliant:
                         OutsideScope++;
                         break;
-                    case ComplianceStatus.NoTestedSystem:
+                    case ComplianceStatus.NoTestedSystemFound:
                         NoTestedSystem++;
                         break;
                     // Any status not named above, including one added later, is counted as

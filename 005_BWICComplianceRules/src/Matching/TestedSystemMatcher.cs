@@ -124,10 +124,10 @@ namespace BWICCompliance.Rules.Matching
 
         private static IReadOnlyList<HostSpec> OfMatchingKind(IReadOnlyList<HostSpec> specs, HostConstruction host)
         {
-            var kind = host?.Kind ?? HostKind.Unspecified;
+            var kind = host?.Kind ?? HostKind.Unknown;
             // An unknown kind filters nothing; a known kind that no row carries also falls back to
             // every row, so the result is never empty.
-            if (kind == HostKind.Unspecified) return specs;
+            if (kind == HostKind.Unknown) return specs;
 
             var matching = new List<HostSpec>();
             foreach (var spec in specs) if (spec.HostKind == kind) matching.Add(spec);
@@ -137,7 +137,7 @@ namespace BWICCompliance.Rules.Matching
         private static ServiceSpec ChooseService(PenetrationAssessmentContext context, Penetration penetration,
             TestedSystem system, Ruleset serviceOnly)
         {
-            // A null penetration (an empty opening) reaches the filters below as an Unspecified
+            // A null penetration (an empty opening) reaches the filters below as an Unknown
             // type and material, so every row stays in the running.
             if (system.ServiceSpecs.Count <= 1) return system.ServiceSpecs.Count == 1 ? system.ServiceSpecs[0] : null;
 
@@ -164,8 +164,8 @@ namespace BWICCompliance.Rules.Matching
         private static IReadOnlyList<ServiceSpec> OfMatchingType(IReadOnlyList<ServiceSpec> specs, Penetration penetration)
         {
             // The penetration's service type is the one it was declared or inferred as.
-            var type = penetration?.Service.Type ?? ServiceType.Unspecified;
-            if (type == ServiceType.Unspecified) return specs;
+            var type = penetration?.Service.Type ?? ServiceType.Unknown;
+            if (type == ServiceType.Unknown) return specs;
 
             var matching = new List<ServiceSpec>();
             foreach (var spec in specs) if (spec.ServiceType == type) matching.Add(spec);
@@ -179,15 +179,15 @@ namespace BWICCompliance.Rules.Matching
         /// </summary>
         private static IReadOnlyList<ServiceSpec> OfMatchingMaterial(IReadOnlyList<ServiceSpec> specs, Penetration penetration)
         {
-            var material = penetration?.Service.Material ?? ServiceMaterial.Unspecified;
+            var material = penetration?.Service.Material ?? ServiceMaterial.Unknown;
             // A single row is kept whatever its material, so filtering can never leave nothing to
             // choose.
-            if (material == ServiceMaterial.Unspecified || specs.Count <= 1) return specs;
+            if (material == ServiceMaterial.Unknown || specs.Count <= 1) return specs;
 
             var matching = new List<ServiceSpec>();
             foreach (var spec in specs)
             {
-                if (spec.Material == ServiceMaterial.Unspecified) matching.Add(spec);
+                if (spec.Material == ServiceMaterial.Unknown) matching.Add(spec);
                 else if (ConstructionTaxonomy.Covers(material, spec.Material) == Trilean.True) matching.Add(spec);
             }
             return matching.Count > 0 ? matching : (IReadOnlyList<ServiceSpec>)specs;

@@ -119,7 +119,7 @@ namespace BWICCompliance.Rules.Serialisation
             // rather than failing the project. An explicit value that is not one of the
             // enumeration's members still refuses, exactly as for the criteria themselves.
             var confidence = ReadEnum(settings, "minimumConfidenceForAutomaticMatch", ParseConfidence.Exact, source);
-            var unbounded = ReadEnum(settings, "unboundedDirectionPolicy", UnboundedDirectionPolicy.NotApplicable, source);
+            var unbounded = ReadEnum(settings, "unboundedDirectionPolicy", UnboundedDirectionPolicy.ReviewRequired, source);
             var multiService = ReadEnum(settings, "multiServiceOpeningPolicy", MultiServicePolicy.Diagnostic, source);
             var geometry = ReadEnum(settings, "unprovenGeometryPolicy", UnprovenGeometryPolicy.ReviewRequired, source);
 

@@ -171,7 +171,7 @@ public sealed class MaterialMapRow : INotifyPropertyChanged
             _material = value;
 
             // Choosing a material is the opposite of ruling the name out.
-            if (value != ServiceMaterial.NotStated)
+            if (value != ServiceMaterial.Unknown)
             {
                 _notTheServiceMaterial = false;
                 _clearWhatIsRecorded = false;
@@ -203,10 +203,10 @@ public sealed class MaterialMapRow : INotifyPropertyChanged
 
             _notTheServiceMaterial = value;
             // Ruling the name out drops any material and any pending clear. Turning it back off
-            // restores neither, so the material stays NotStated.
+            // restores neither, so the material stays Unknown.
             if (value)
             {
-                _material = ServiceMaterial.NotStated;
+                _material = ServiceMaterial.Unknown;
                 _clearWhatIsRecorded = false;
                 Raise(nameof(Material));
                 Raise(nameof(IsClearingWhatIsRecorded));
@@ -281,7 +281,7 @@ public sealed class MaterialMapRow : INotifyPropertyChanged
             // but the clear.
             if (value)
             {
-                _material = ServiceMaterial.NotStated;
+                _material = ServiceMaterial.Unknown;
                 _notTheServiceMaterial = false;
                 Raise(nameof(Material));
                 Raise(nameof(IsNotTheServiceMaterial));
@@ -295,8 +295,8 @@ public sealed class MaterialMapRow : INotifyPropertyChanged
 
     /// <summary>Whether this ticked row has the answer it needs, and so will be written.</summary>
     public bool IsReady => IsSelected && (IsHost
-        ? Construction != HostMaterialFamily.NotStated
-        : Material != ServiceMaterial.NotStated || IsNotTheServiceMaterial || IsClearingWhatIsRecorded);
+        ? Construction != HostMaterialFamily.Unknown
+        : Material != ServiceMaterial.Unknown || IsNotTheServiceMaterial || IsClearingWhatIsRecorded);
 
     public IReadOnlyList<EnumChoice> Constructions
     {
@@ -313,13 +313,13 @@ public sealed class MaterialMapRow : INotifyPropertyChanged
                 }
             }
 
-            // NotStated is always in the list, so a chosen construction can be taken back.
-            if (!offered.Contains(HostMaterialFamily.NotStated))
+            // Unknown is always in the list, so a chosen construction can be taken back.
+            if (!offered.Contains(HostMaterialFamily.Unknown))
             {
-                offered.Add(HostMaterialFamily.NotStated);
+                offered.Add(HostMaterialFamily.Unknown);
             }
 
-            return EnumChoice.Sorted(offered, HostMaterialFamily.NotStated);
+            return EnumChoice.Sorted(offered, HostMaterialFamily.Unknown);
         }
     }
 
@@ -337,12 +337,12 @@ public sealed class MaterialMapRow : INotifyPropertyChanged
                 }
             }
 
-            if (!offered.Contains(ServiceMaterial.NotStated))
+            if (!offered.Contains(ServiceMaterial.Unknown))
             {
-                offered.Add(ServiceMaterial.NotStated);
+                offered.Add(ServiceMaterial.Unknown);
             }
 
-            return EnumChoice.Sorted(offered, ServiceMaterial.NotStated);
+            return EnumChoice.Sorted(offered, ServiceMaterial.Unknown);
         }
     }
 
@@ -492,7 +492,7 @@ public sealed class MapMaterialsViewModel : INotifyPropertyChanged
                 && previous is not null && row.CanBeAnswered)
             {
                 // Material goes before the two flags, because setting either flag to true resets
-                // Material to NotStated. The earlier row kept the three choices exclusive, so no
+                // Material to Unknown. The earlier row kept the three choices exclusive, so no
                 // flag that is true here wipes a material being carried over.
                 row.Construction = previous.Construction;
                 row.Material = previous.Material;
@@ -689,10 +689,10 @@ public sealed class MapMaterialsViewModel : INotifyPropertyChanged
 
     /// <summary>Every construction, so the host-wide action can offer one this particular selection had not used.</summary>
     public IReadOnlyList<EnumChoice> AllConstructions
-        => EnumChoice.Sorted(Every<HostMaterialFamily>(), HostMaterialFamily.NotStated);
+        => EnumChoice.Sorted(Every<HostMaterialFamily>(), HostMaterialFamily.Unknown);
 
     public IReadOnlyList<EnumChoice> AllMaterials
-        => EnumChoice.Sorted(Every<ServiceMaterial>(), ServiceMaterial.NotStated);
+        => EnumChoice.Sorted(Every<ServiceMaterial>(), ServiceMaterial.Unknown);
 
     /// <summary>How many of the ticked names are hosts.</summary>
     public int TickedHosts => Count(row => row.IsHost);

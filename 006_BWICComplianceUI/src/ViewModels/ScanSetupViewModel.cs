@@ -94,7 +94,7 @@ namespace BWICCompliance.UI.ViewModels
             // with string.Equals, which treats two nulls as equal, so a saved purpose for the
             // active document is found again.
             ActiveDocument = new LinkScopeRow(null, "Active document", isLoaded: true, viewVisibilityNote: null);
-            Apply(ActiveDocument, saved, ScanPurpose.HostsAndServices);
+            Apply(ActiveDocument, saved, ScanPurpose.Both);
             // Subscribing after Apply keeps the initial toggles from calling Revalidate before the
             // links, service categories and openings exist.
             ActiveDocument.Changed += (_, _) => { Revalidate(); };
@@ -104,7 +104,7 @@ namespace BWICCompliance.UI.ViewModels
                 // The "(not loaded)" suffix becomes part of DisplayName and is saved with the
                 // source. Saved purposes are matched by Key, so the name does not affect matching.
                 LinkScopeRow row = new(link.Key, link.IsLoaded ? link.DisplayName : link.DisplayName + " (not loaded)", link.IsLoaded, link.ViewVisibilityNote);
-                Apply(row, saved, ScanPurpose.ServicesOnly);
+                Apply(row, saved, ScanPurpose.Services);
                 row.Changed += (_, _) => { Revalidate(); };
                 Links.Add(row);
             }
@@ -434,8 +434,8 @@ namespace BWICCompliance.UI.ViewModels
             // Each toggle is set only when the purpose carries that flag in full. ScanPurpose.None
             // leaves both off, so a source missing from a configured save is neither hosts nor
             // services.
-            row.AsHosts = (purpose & ScanPurpose.HostsOnly) == ScanPurpose.HostsOnly;
-            row.AsServices = (purpose & ScanPurpose.ServicesOnly) == ScanPurpose.ServicesOnly;
+            row.AsHosts = (purpose & ScanPurpose.Hosts) == ScanPurpose.Hosts;
+            row.AsServices = (purpose & ScanPurpose.Services) == ScanPurpose.Services;
         }
 
 

@@ -71,8 +71,8 @@ namespace BWICCompliance.UI.ViewModels
         private static string Describe(TrialStatus status) => status switch
         {
             TrialStatus.Active => "Active",
-            TrialStatus.Ended => "Ended — the 14 days are up",
-            TrialStatus.Exhausted => "Ended — every Scan Model run has been used",
+            TrialStatus.Expired => "Ended — the 14 days are up",
+            TrialStatus.CheckLimitReached => "Ended — every Scan Model run has been used",
             _ => "Active"
         };
 

@@ -27,7 +27,7 @@ namespace BWICCompliance.Core.Services
             return new Manufacturer(
                 "MFR-DEMO-001",
                 DemoLabel + " — Example Manufacturer",
-                null, null, active: true);
+                null, null, isApproved: true);
         }
 
         /// <summary>
@@ -42,10 +42,10 @@ namespace BWICCompliance.Core.Services
             {
                 new Product("PRD-DEMO-001", "MFR-DEMO-001",
                     DemoLabel + " — Example Collar", Placeholder,
-                    "Collar", null, active: true),
+                    "Collar", null, isExtracted: true),
                 new Product("PRD-DEMO-002", "MFR-DEMO-001",
                     DemoLabel + " — Example Sealant", Placeholder,
-                    "Sealant", null, active: true),
+                    "Sealant", null, isExtracted: true),
             };
         }
 
@@ -102,28 +102,28 @@ namespace BWICCompliance.Core.Services
             // system ids are.
             return new TestedSystem(
                 id,
-                manufacturerId: "MFR-DEMO-001",
-                name: DemoLabel + " — " + description,
+                manufacturerClientReference: "MFR-DEMO-001",
+                title: DemoLabel + " — " + description,
                 evidenceBasis: basis,                 // Tested / Classified / Certified
-                state: LifecycleState.Draft,          // never Approved: no evidence is authorised
+                lifecycleState: LifecycleState.Draft,          // never Approved: no evidence is authorised
                 version: 1,
-                fireRating: Placeholder,
-                acousticRating: Placeholder,
-                provenance: DataProvenance.Manual,
-                sourceReference: null,
-                productIds: new[] { "PRD-DEMO-001" },
-                hosts: hosts,
-                services: services,
-                opening: opening,
+                systemReference: Placeholder,
+                classification: Placeholder,
+                dataProvenance: DataProvenance.Manual,
+                verifiedBy: null,
+                productClientReferences: new[] { "PRD-DEMO-001" },
+                hostSpecs: hosts,
+                serviceSpecs: services,
+                openingSpec: opening,
                 installationRequirements: new[]
                 {
                     new InstallationRequirement(
                         "IR-" + id,
                         InstallationRequirementCategory.Other,
                         "PLACEHOLDER — refer to the manufacturer's documentation.",
-                        mandatory: true),
+                        isMandatory: true),
                 },
-                evidenceDocuments: new[]
+                evidence: new[]
                 {
                     new EvidenceDocument(
                         "EV-" + id,
@@ -141,11 +141,11 @@ namespace BWICCompliance.Core.Services
                         "Demo evidence placeholder. This is not a real report and cites nothing.",
                         true),
                 },
-                excludedProductIds: null,
+                verification: null,
                 scope: LibraryScope.Global,
-                effectiveFrom: null,
-                reviewBy: null,
-                requiresManualVerification: true,
+                validFrom: null,
+                validTo: null,
+                isMasterLock: true,
                 notes: "Demo record. Every technical value is a placeholder and nothing here is a statement about any real product.");
         }
 
@@ -159,7 +159,7 @@ namespace BWICCompliance.Core.Services
             return new HostSpec(
                 id, kind, family, rigidity,
                 thickness: BoundedSpec.Unbounded,
-                wallRating: Placeholder,
+                requiredFireRatingText: Placeholder,
                 notes: "Demo record. No thickness or rating asserted.");
         }
 

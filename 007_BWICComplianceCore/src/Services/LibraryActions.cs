@@ -164,7 +164,7 @@ namespace BWICCompliance.Core.Services
 
             // Warnings are collected but only errors block; Summarise lists only the error
             // messages.
-            IReadOnlyList<ValidationProblem> problems = TestedSystemValidator.Validate(system, includeWarnings: true);
+            IReadOnlyList<ValidationProblem> problems = TestedSystemValidator.Validate(system, strictForApproval: true);
             if (TestedSystemValidator.HasErrors(problems))
                 return ActionAvailability.Unavailable(LibraryAction.SubmitForReview, label,
                     "The record is not complete enough to review: " + Summarise(problems));

@@ -4,6 +4,8 @@ using System.Globalization;
 using System.Linq;
 
 using BWICCompliance.Core.Model.Library;
+using BWICCompliance.Core.Model.Modelling;
+using BWICCompliance.Core.Model.Values;
 
 namespace BWICCompliance.Core.Services
 {
@@ -222,7 +224,7 @@ namespace BWICCompliance.Core.Services
             // Unknown rigidity and unknown material are left out instead of printing "not stated",
             // so the short form shows only what the record actually asserts. Host kind is always
             // printed.
-            if (host.Rigidity != HostRigidity.Unknown) description.Append(Words(host.Rigidity)).Append(' ');
+            if (host.Rigidity != RigidityClass.Unstated) description.Append(Words(host.Rigidity)).Append(' ');
             description.Append(Words(host.HostKind));
             if (host.MaterialFamily != HostMaterialFamily.Unknown)
                 description.Append(", ").Append(Words(host.MaterialFamily));

@@ -596,11 +596,11 @@ namespace BWICCompliance.Core.Services
             // Only services established to be in the opening are measured, and a
             // service already answered by its run is left out.
             var occupying = new List<Penetration>();
-            foreach (Penetration penetration in penetrations)
+            foreach (Penetration candidate in penetrations)
             {
-                if (penetration.OccupiesOpening && !ServiceGrouping.AlreadyAnsweredByItsRun(penetrations, penetration))
+                if (candidate.OccupiesOpening && !ServiceGrouping.AlreadyAnsweredByItsRun(penetrations, candidate))
                 {
-                    occupying.Add(penetration);
+                    occupying.Add(candidate);
                 }
             }
 

@@ -400,12 +400,12 @@ namespace BWICCompliance.Core.Services
             {
                 var name = status.Source.DisplayName;
 
-                // Any availability other than Searched or ExcludedBySettings is reported as NOT
+                // Any availability other than Available or Excluded is reported as NOT
                 // READ together with its note. A new availability value therefore shows up as
                 // unread rather than as searched.
                 switch (status.Availability)
                 {
-                    case ModelSourceAvailability.Searched:
+                    case ModelSourceAvailability.Available:
                         // Per-source counts come from ModelScanResult, so these figures match the
                         // ones the rest of the report uses.
                         content.AppendLine($"  {name}" +
@@ -414,7 +414,7 @@ namespace BWICCompliance.Core.Services
                         if (!string.IsNullOrEmpty(status.RevisionNote))
                             content.AppendLine($"      {status.RevisionNote}");
                         break;
-                    case ModelSourceAvailability.ExcludedBySettings:
+                    case ModelSourceAvailability.Excluded:
                         content.AppendLine($"  {name}   [not searched — excluded in the settings]");
                         break;
                     default:

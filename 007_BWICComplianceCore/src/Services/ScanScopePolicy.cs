@@ -32,7 +32,7 @@ namespace BWICCompliance.Core.Services
             var warnings = new List<ScanScopeWarning>();
 
             // The check whose absence would look like a clean result.
-            if (scope.Coverage == ScanCoverage.ActiveModel && !offer.ActiveViewIsScannable)
+            if (scope.Coverage == ScanCoverage.ActiveView && !offer.ActiveViewIsScannable)
             {
                 warnings.Add(new ScanScopeWarning(
                     ScanScopeConcern.ViewNotScannable,
@@ -84,7 +84,7 @@ namespace BWICCompliance.Core.Services
                     continue;
                 }
 
-                if (scope.Coverage == ScanCoverage.ActiveModel && !link.IsVisibleInActiveView)
+                if (scope.Coverage == ScanCoverage.ActiveView && !link.IsVisibleInActiveView)
                 {
                     hiddenInView.Add(link.DisplayName);
                 }

@@ -15,6 +15,8 @@ namespace BWICCompliance.Core.Model.Assessment {
         /// <summary>The manufacturer, for data the product itself does not carry.</summary>
         Manufacturer,
         /// <summary>Whoever owns the library.</summary>
-        LibraryOwner
+        LibraryOwner,
+        /// <summary>The project team as a whole, where no one role is named.</summary>
+        ProjectTeam
     }
 }

@@ -14,6 +14,8 @@ namespace BWICCompliance.Core.Model.Licensing {
         FeatureNotIncluded,
         ProjectNotRegistered,
         NotConfirmed,
-        TrialExportLimitReached
+        TrialExportLimitReached,
+        /// <summary>The licence server answered and refused, for a reason this version does not name.</summary>
+        ServerRefusal
     }
 }

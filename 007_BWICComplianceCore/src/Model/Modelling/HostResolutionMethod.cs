@@ -23,6 +23,11 @@ namespace BWICCompliance.Core.Model.Modelling {
         /// <summary>Geometry explicitly decided that the line crosses no host. This is strictly better
         /// than <see cref="None"/>, because a failed attempt and a confirmed pass are different things.
         /// </summary>
-        PassesThrough
+        PassesThrough,
+        /// <summary>
+        /// The construction was read as itself, by its own bounding box, rather than found as the
+        /// host of an opening or a service.
+        /// </summary>
+        DirectBoundingBox
     }
 }
