@@ -79,7 +79,7 @@ public sealed class ExportReportCommand : BwicCommandBase
             return Result.Cancelled;
         }
 
-        bool condensed = kind == ExportReportKind.Condensed;
+        bool condensed = kind == ExportReportKind.Standard;
         IClock clock = services.GetRequiredService<IClock>();
         // The full schedule is built first so its ResultCount is what the licence is asked about.
         // It is not the opening count, because one opening with two services gives two rows.

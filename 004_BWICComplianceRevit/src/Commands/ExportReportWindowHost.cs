@@ -9,11 +9,11 @@ using BWICCompliance.UI.Views;
 
 namespace BWICCompliance.Revit.Commands
 {
-    /// <summary>Shows the unified report's single page: one sheet, the three document kinds, and the audiences it is written for.</summary>
+    /// <summary>Shows the unified report's single page: one sheet, the two document kinds, and the audiences it is written for.</summary>
     internal static class ExportReportWindowHost
     {
         /// <summary>
-        /// Asks which document to produce. <c>null</c> is a cancellation, not <see cref="ExportReportKind.DocumentSet"/>, because every other way of leaving
+        /// Asks which document to produce. <c>null</c> is a cancellation, not <see cref="ExportReportKind.Standard"/>, because every other way of leaving
         /// the window (Escape, the close box) also reports a non-true dialog result and must not be folded into a choice the sender made.
         /// </summary>
         public static ExportReportKind? Ask(IReadOnlyList<AssessedOpening> assessed, PackageMappingSettings packages, IntPtr ownerHandle)

@@ -61,13 +61,13 @@ namespace BWICCompliance.Revit.Commands
                 product: product,
                 licence: summary,
                 diagnostics: HelpPresenter.Diagnostics(services, licence),
-                onActivate: activate,
-                onRefresh: refresh,
-                onReleaseThisMachine: releaseThisMachine,
-                diagnosticText: DiagnosticReport.ToText(product, summary, HelpPresenter.FullDiagnostics(services, licence)),
-                onSeeDevices: seeDevices,
+                activate: activate,
+                refresh: refresh,
+                signOut: releaseThisMachine,
+                diagnosticReport: DiagnosticReport.ToText(product, summary, HelpPresenter.FullDiagnostics(services, licence)),
+                showDevices: seeDevices,
                 // Opens the telemetry consent dialog for review at the user's request.
-                onReviewTelemetry: () => TelemetryConsentWindow.Show(services.GetRequiredService<ITelemetryConsentStore>(), "BWIC Compliance", ownerHandle));
+                showUsageData: () => TelemetryConsentWindow.Show(services.GetRequiredService<ITelemetryConsentStore>(), "BWIC Compliance", ownerHandle));
 
             _window = new HelpWindow(viewModel);
             _window.SetOwnerWindow(ownerHandle);

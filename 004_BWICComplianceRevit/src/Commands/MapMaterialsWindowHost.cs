@@ -90,8 +90,8 @@ internal static class MapMaterialsWindowHost
             mappings,
             classification,
             new WpfDialogService(() => null),
-            materials: services.GetService<IMaterialSelectionStore>(),
-            onMappingsChanged: () =>
+            selections: services.GetService<IMaterialSelectionStore>(),
+            persist: () =>
             {
                 // Persists the edit.
                 store.SaveParameterMappings(projectKey, mappings);

@@ -97,7 +97,7 @@ internal static class MapPackageWindowHost
             services.GetRequiredService<IPackageParameterBinder>(),
             services.GetRequiredService<IElementSelector>(),
             services.GetRequiredService<IDialogService>(),
-            onMappingsChanged: () => store.SavePackageMappings(projectKey, settings));
+            persist: () => store.SavePackageMappings(projectKey, settings));
 
         var window = new MapPackageWindow();
         window.DataContext = viewModel;

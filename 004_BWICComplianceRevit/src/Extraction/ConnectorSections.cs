@@ -86,7 +86,7 @@ internal static class ConnectorSections
         // A zero maximum means no connector of that shape was seen, so that dimension is passed as
         // null.
         return ConnectorProfile.Decide(
-            diameter:    largestDiameter > 0 ? Length.FromRevitFeet(largestDiameter * 2) : null,
+            outerDiameter: largestDiameter > 0 ? Length.FromRevitFeet(largestDiameter * 2) : null,
             width:       largestWidth    > 0 ? Length.FromRevitFeet(largestWidth)         : null,
             height:      largestHeight   > 0 ? Length.FromRevitFeet(largestHeight)        : null);
     }

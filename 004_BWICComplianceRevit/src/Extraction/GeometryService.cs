@@ -249,6 +249,7 @@ internal sealed partial class GeometryService
         // The sealed count is reset with the rebuild tally, so RebuildSummary only covers bodies
         // read since this call.
         _rebuilt.Clear();
+        _refusals.Clear();
         _sealed = 0;
         _extractions = 0;
         _cacheHits = 0;

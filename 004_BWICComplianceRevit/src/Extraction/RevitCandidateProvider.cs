@@ -285,7 +285,7 @@ internal sealed class RevitCandidateProvider : ICandidateElementProvider
     private static Box3? ReadBoundingBox(DbElement element)
     {
         // Model space, in the element's own document, so nothing here is moved.
-        return GeometryTransforms.TryReadBoundingBox(element);
+        return GeometryTransforms.TryReadBoundingBox(element, null);
     }
 
     private static Point3? ReadLocation(DbElement element)

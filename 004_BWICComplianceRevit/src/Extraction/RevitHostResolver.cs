@@ -103,6 +103,8 @@ internal sealed class RevitHostResolver : IHostResolver
         }
 
         // --- Index the candidate constructions of everything being searched.
+        // The openings are generic models too, and an opening is never its own host.
+        var openingKeys = new HashSet<string>(openings.Select(o => o.Ref.Source.Key + "|" + o.Ref.UniqueId), StringComparer.Ordinal);
         var candidates = new List<IndexedHost>();
 
         foreach (ModelSourceRegistry.Entry entry in searched)
@@ -127,7 +129,7 @@ internal sealed class RevitHostResolver : IHostResolver
             {
                 // The entry's visibility rule is applied to each element as well as to the
                 // collector, so elements the scan cannot see are never attributed.
-                if (!entry.Visibility.IsVisible(element))
+                if (!entry.Visibility.IsVisible(element) || openingKeys.Contains(entry.Source.Key + "|" + element.UniqueId))
                 {
                     continue;
                 }

@@ -147,7 +147,7 @@ namespace BWICCompliance.UI.ViewModels
                 // rows, blanks are dropped the next time the list is written.
                 if (!string.IsNullOrWhiteSpace(category) && !shown.Contains(category))
                 {
-                    ServiceCategoryRow row = new(category, searched: true, isStandard: false);
+                    ServiceCategoryRow row = new(category, isSearched: true, isOnByDefault: false);
                     row.PropertyChanged += (_, _) => { Revalidate(); };
                     ServiceCategories.Add(row);
                 }
