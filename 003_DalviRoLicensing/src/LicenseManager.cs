@@ -86,14 +86,11 @@ namespace DalviRo.Licensing
 
         /// <summary>
         /// Asks the server to confirm the stored licence and adopts a new token it issues. With no
-        /// stored token there is nothing to confirm, and no request is made.
+        /// stored token the server is still asked, by device, for a licence it holds for this machine.
         /// </summary>
         public async Task<LicenseState> RefreshAsync(CancellationToken cancellationToken)
         {
             var token = StoredToken();
-            if (token == null)
-                return Inspect();
-
             var answer = await _server.PostAsync(Url("refresh"), new
             {
                 productId = _options.ProductId, deviceId = DeviceId, pluginVersion = _options.PluginVersion, token

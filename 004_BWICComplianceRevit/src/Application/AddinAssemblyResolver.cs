@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Runtime.Loader;
 using BWICCompliance.Core.Ports.Platform;
 
 namespace BWICCompliance.Revit.Application
@@ -28,6 +30,9 @@ namespace BWICCompliance.Revit.Application
         /// <summary>Assemblies already loaded from the folder, keyed by short name so one load serves every request.</summary>
         private static readonly Dictionary<string, Assembly> Loaded =
             new Dictionary<string, Assembly>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Native libraries already loaded from the folder, keyed by the name the imports give.</summary>
+        private static readonly Dictionary<string, IntPtr> Natives = new Dictionary<string, IntPtr>(StringComparer.Ordinal);
 
         /// <summary>Decisions recorded before the logger is linked.</summary>
         private static readonly List<string> Pending = new List<string>();
@@ -64,6 +69,10 @@ namespace BWICCompliance.Revit.Application
             // The handler is attached outside the lock because attaching can raise resolution
             // events that would need the lock.
             AppDomain.CurrentDomain.AssemblyResolve += Resolve;
+            // Never detached: a native library stays loaded for the process, and its imports can
+            // still bind after shutdown (SQLite closes its pooled connections at process exit).
+            AssemblyLoadContext.Default.ResolvingUnmanagedDll -= ResolveNative;
+            AssemblyLoadContext.Default.ResolvingUnmanagedDll += ResolveNative;
             // This line is buffered when no logger is linked yet and written later by ReportTo.
             Record("Assembly resolution for the add-in folder is in place: " + folder);
         }
@@ -105,6 +114,47 @@ namespace BWICCompliance.Revit.Application
             }
 
             AppDomain.CurrentDomain.AssemblyResolve -= Resolve;
+        }
+
+        /// <summary>Loads a native library that a package ships under the folder's runtimes/&lt;os&gt;-&lt;arch&gt;/native.</summary>
+        /// <param name="requesting">The assembly whose import failed.</param>
+        /// <param name="name">The library name as the import gives it.</param>
+        /// <returns>The library's handle, or zero so the runtime reports the failure as it normally would.</returns>
+        /// <remarks>The runtime looks there only for an application's own packages, never for an add-in's.</remarks>
+        private static IntPtr ResolveNative(Assembly requesting, string name)
+        {
+            string folder;
+            lock (Gate)
+            {
+                if (_folder == null)
+                {
+                    return IntPtr.Zero;
+                }
+                if (Natives.TryGetValue(name, out IntPtr loaded))
+                {
+                    return loaded;
+                }
+                folder = _folder;
+            }
+
+            string os = OperatingSystem.IsWindows() ? "win" : OperatingSystem.IsMacOS() ? "osx" : "linux";
+            string native = Path.Combine(folder, "runtimes",
+                os + "-" + RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant(), "native");
+            foreach (string file in new[] { name + ".dll", "lib" + name + ".so", "lib" + name + ".dylib" })
+            {
+                string path = Path.Combine(native, file);
+                if (File.Exists(path) && NativeLibrary.TryLoad(path, out IntPtr handle))
+                {
+                    lock (Gate)
+                    {
+                        Natives[name] = handle;
+                    }
+                    Record("Native library loaded from the add-in folder: " + path + ".");
+                    return handle;
+                }
+            }
+
+            return IntPtr.Zero;
         }
 
         /// <summary>Satisfies a request from the add-in folder while leaving the rest of the process to its own copies.</summary>

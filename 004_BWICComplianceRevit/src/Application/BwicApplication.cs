@@ -122,14 +122,18 @@ namespace BWICCompliance.Revit.Application
                 _logger?.Info("Shutting down.");
 
                 // Windows are closed before the provider is disposed, so no open window keeps
-                // using disposed services.
-                LibraryWindowHost.Close();
-                DashboardWindowHost.Close();
-                ScanWindowHost.Close();
-                HistoryWindowHost.Close();
-                ProjectSettingsWindowHost.Close();
-                HelpWindowHost.Close();
-                MapPackageWindowHost.Close();
+                // using disposed services. No window can be open while WPF is not loaded, and the
+                // hosts' window fields would load it.
+                if (AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework"))
+                {
+                    LibraryWindowHost.Close();
+                    DashboardWindowHost.Close();
+                    ScanWindowHost.Close();
+                    HistoryWindowHost.Close();
+                    ProjectSettingsWindowHost.Close();
+                    HelpWindowHost.Close();
+                    MapPackageWindowHost.Close();
+                }
 
                 // These two are disposed explicitly, ahead of the provider.
                 _services?.GetService<RevitExternalEventBridge>()?.Dispose();

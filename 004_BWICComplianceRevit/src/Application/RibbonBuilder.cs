@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows.Media.Imaging;
 
 using Autodesk.Revit.UI;
@@ -219,9 +220,16 @@ namespace BWICCompliance.Revit.Application
             var button = panel.AddItem(data) as PushButton;
             if (button != null)
             {
-                button.LargeImage = LoadIcon(iconName, 32);
-                button.Image = LoadIcon(iconName, 16);
+                SetIcons(button, iconName);
             }
+        }
+
+        // Not inlined: the icon types need WPF, which is resolved only when a button gets its icons.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void SetIcons(PushButton button, string iconName)
+        {
+            button.LargeImage = LoadIcon(iconName, 32);
+            button.Image = LoadIcon(iconName, 16);
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -68,8 +69,7 @@ public abstract class BwicCommandBase : IExternalCommand
             return Result.Cancelled;
 
         // The disclosure comes before the first thing the plug-in does, so telemetry is never recorded ahead of it.
-        TelemetryConsentWindow.ShowIfNeeded(services.GetRequiredService<ITelemetryConsentStore>(), "BWIC Compliance",
-            commandData.Application.MainWindowHandle);
+        ShowConsentIfNeeded(services, commandData);
 
         try
         {
@@ -108,6 +108,12 @@ public abstract class BwicCommandBase : IExternalCommand
             return Result.Cancelled;
         }
     }
+
+    // Not inlined: the consent window needs WPF, which is resolved only once a command gets past its checks.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void ShowConsentIfNeeded(IServiceProvider services, ExternalCommandData commandData) =>
+        TelemetryConsentWindow.ShowIfNeeded(services.GetRequiredService<ITelemetryConsentStore>(), "BWIC Compliance",
+            commandData.Application.MainWindowHandle);
 
     /// <summary>
     /// Checks the feature this command uses, if it has one. Without an entitlement service nothing is refused.

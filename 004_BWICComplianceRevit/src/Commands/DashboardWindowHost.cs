@@ -41,19 +41,9 @@ namespace BWICCompliance.Revit.Commands
                 return;
             }
 
-            var clock = services.GetRequiredService<IClock>();
-            var log = services.GetRequiredService<IAppLogger>();
             // The dialog owner is read lazily, because _window is still null while the view model
             // is built and is only set after it.
-            var dialogs = new WpfDialogService(() => _window);
-            // Licensing is optional, as it is for the report: absent, openings stay hidden and no enable row appears.
-            var entitlements = services.GetService<IEntitlementService>();
-            // The project id is captured once here, so the export allowance closure keeps checking
-            // against the project that was active when the dashboard opened.
-            var projectId = LicenceSubject.ReadSafely(services.GetService<IProjectIdentityStore>(), log.Warn).ProjectId;
-            var viewModel = new ComplianceDashboardViewModel(dialogs, clock, log, services.GetService<IElementSelector>(),
-                entitlements == null ? (Func<int, ExportAllowance>)null : rows => entitlements.AllowanceForExport(projectId, rows));
-            viewModel.Load(run.Assessed, run.Names, run.Context, _packages);
+            var viewModel = ViewModel(services, run, _packages, new WpfDialogService(() => _window));
 
             _window = new ComplianceDashboardWindow(viewModel);
             // Owned by the Revit main window, so the dashboard closes with Revit and appears beside the document.
@@ -62,6 +52,25 @@ namespace BWICCompliance.Revit.Commands
             // activating a closed one.
             _window.Closed += static (_, __) => _window = null;
             _window.Show();
+        }
+
+        /// <summary>
+        /// The dashboard's view model over <paramref name="run"/>, loaded: the clock, the export allowance for the registered project and the
+        /// element selector. Holds no window, so the dashboard's logic runs and is tested without one.
+        /// </summary>
+        internal static ComplianceDashboardViewModel ViewModel(IServiceProvider services, CachedRun run, PackageMappingSettings packages, IDialogService dialogs)
+        {
+            var clock = services.GetRequiredService<IClock>();
+            var log = services.GetRequiredService<IAppLogger>();
+            // Licensing is optional, as it is for the report: absent, openings stay hidden and no enable row appears.
+            var entitlements = services.GetService<IEntitlementService>();
+            // The project id is captured once here, so the export allowance closure keeps checking
+            // against the project that was active when the dashboard opened.
+            var projectId = LicenceSubject.ReadSafely(services.GetService<IProjectIdentityStore>(), log.Warn).ProjectId;
+            var viewModel = new ComplianceDashboardViewModel(dialogs, clock, log, services.GetService<IElementSelector>(),
+                entitlements == null ? (Func<int, ExportAllowance>)null : rows => entitlements.AllowanceForExport(projectId, rows));
+            viewModel.Load(run.Assessed, run.Names, run.Context, packages);
+            return viewModel;
         }
 
         /// <summary>
@@ -80,7 +89,7 @@ namespace BWICCompliance.Revit.Commands
         /// The responsibility coverage to show against each openings row, read from the project settings of the active document. <c>null</c> leaves the
         /// column blank, which it is for a project with nothing recorded.
         /// </summary>
-        private static PackageMappingSettings ReadPackages(IServiceProvider services)
+        internal static PackageMappingSettings ReadPackages(IServiceProvider services)
         {
             try
             {

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -131,14 +132,7 @@ public sealed class ExportReportCommand : BwicCommandBase
                 clock.UtcNow, packages, condensed);
         }
 
-        var dialogs = new WpfDialogService();
-        // The picker is async but awaited synchronously, because a Revit command must finish on
-        // the API thread.
-        string? path = dialogs.PickSaveFileAsync(
-                "Export the BWIC Compliance Schedule",
-                "Excel workbook (*.xlsx)|*.xlsx|CSV (*.csv)|*.csv",
-                SuggestedName(session))
-            .GetAwaiter().GetResult();
+        string? path = PickSavePath(session);
         if (string.IsNullOrWhiteSpace(path))
         {
             return Result.Cancelled;
@@ -207,6 +201,20 @@ public sealed class ExportReportCommand : BwicCommandBase
         }.Show();
 
         return Result.Succeeded;
+    }
+
+    // Not inlined: the save dialog needs WPF, which is resolved only once there is a schedule to save.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static string? PickSavePath(IRevitSession session)
+    {
+        var dialogs = new WpfDialogService();
+        // The picker is async but awaited synchronously, because a Revit command must finish on
+        // the API thread.
+        return dialogs.PickSaveFileAsync(
+                "Export the BWIC Compliance Schedule",
+                "Excel workbook (*.xlsx)|*.xlsx|CSV (*.csv)|*.csv",
+                SuggestedName(session))
+            .GetAwaiter().GetResult();
     }
 
     /// <summary>

@@ -30,6 +30,20 @@ namespace BWICCompliance.Revit.Commands
                 return;
             }
 
+            var viewModel = ViewModel(services, ownerHandle);
+            _window = new HelpWindow(viewModel);
+            _window.SetOwnerWindow(ownerHandle);
+            // Clearing the field on close lets the next Show build a new window.
+            _window.Closed += static (_, __) => _window = null;
+            _window.Show();
+        }
+
+        /// <summary>
+        /// The window's view model: the product card, the licence panel as it stands now, the diagnostics, and the licence actions where there is a
+        /// licence client to carry them out. Holds no window, so Help's logic runs and is tested without one.
+        /// </summary>
+        internal static HelpViewModel ViewModel(IServiceProvider services, IntPtr ownerHandle)
+        {
             // The cast yields null for any other licence service, which hides every licence action
             // and shows the development summary.
             var licence = services.GetService<ILicenseService>() as RaldaLiaLicenseService;
@@ -57,7 +71,7 @@ namespace BWICCompliance.Revit.Commands
 
             // The first summary uses the client's current state, since no state is passed in.
             var summary = HelpPresenter.Summarise(licence, trial: CurrentTrial());
-            var viewModel = new HelpViewModel(
+            return new HelpViewModel(
                 product: product,
                 licence: summary,
                 diagnostics: HelpPresenter.Diagnostics(services, licence),
@@ -68,12 +82,6 @@ namespace BWICCompliance.Revit.Commands
                 showDevices: seeDevices,
                 // Opens the telemetry consent dialog for review at the user's request.
                 showUsageData: () => TelemetryConsentWindow.Show(services.GetRequiredService<ITelemetryConsentStore>(), "BWIC Compliance", ownerHandle));
-
-            _window = new HelpWindow(viewModel);
-            _window.SetOwnerWindow(ownerHandle);
-            // Clearing the field on close lets the next Show build a new window.
-            _window.Closed += static (_, __) => _window = null;
-            _window.Show();
         }
 
         /// <summary>Closes the window if it is open. Called before an add-in reset, which withdraws what the window describes.</summary>
@@ -99,16 +107,20 @@ namespace BWICCompliance.Revit.Commands
                 return;
             }
 
-            var viewModel = new DeviceListViewModel(
-                productName,
-                loadDevices: async () => DeviceListPresenter.Snapshot(await licence.ListDevicesAsync().ConfigureAwait(true), licence.DeviceId),
-                releaseDevice: async deviceId => DeviceListPresenter.Outcome(await licence.ReleaseAsync(deviceId).ConfigureAwait(true)));
-
-            _devices = new DeviceListWindow(viewModel);
+            _devices = new DeviceListWindow(DevicesViewModel(licence, productName));
             _devices.SetOwnerWindow(ownerHandle);
             // Cleared on close so "See devices" opens a new list the next time.
             _devices.Closed += static (_, __) => _devices = null;
             _devices.Show();
+        }
+
+        /// <summary>The device list's view model: reading and releasing go to the licence client, shaped by <see cref="DeviceListPresenter"/>.</summary>
+        internal static DeviceListViewModel DevicesViewModel(RaldaLiaLicenseService licence, string productName)
+        {
+            return new DeviceListViewModel(
+                productName,
+                loadDevices: async () => DeviceListPresenter.Snapshot(await licence.ListDevicesAsync().ConfigureAwait(true), licence.DeviceId),
+                releaseDevice: async deviceId => DeviceListPresenter.Outcome(await licence.ReleaseAsync(deviceId).ConfigureAwait(true)));
         }
     }
 }

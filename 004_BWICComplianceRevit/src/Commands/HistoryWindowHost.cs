@@ -56,15 +56,7 @@ internal static class HistoryWindowHost
 
         // The dialog service reads the field lazily, so dialogs raised later are owned by this
         // window once it is assigned below.
-        var dialogs = new WpfDialogService(() => _window);
-
-        var viewModel = new AssessmentHistoryViewModel(
-            dialogs,
-            services.GetRequiredService<IAppLogger>(),
-            services.GetRequiredService<IRecordedAssessmentReader>(),
-            services.GetService<IElementSelector>());
-
-        viewModel.Load(records, folder);
+        var viewModel = ViewModel(services, records, folder, new WpfDialogService(() => _window));
 
         var window = new AssessmentHistoryWindow(viewModel);
         window.SetOwnerWindow(ownerHandle);
@@ -77,6 +69,23 @@ internal static class HistoryWindowHost
         _window = window;
 
         window.Show();
+    }
+
+    /// <summary>
+    /// The window's view model over <paramref name="records"/>, loaded: the record reader and, where
+    /// there is one, the element selector. Holds no window, so the history runs and is tested without one.
+    /// </summary>
+    internal static AssessmentHistoryViewModel ViewModel(
+        IServiceProvider services, IReadOnlyList<StoredAssessment> records, string folder, IDialogService dialogs)
+    {
+        var viewModel = new AssessmentHistoryViewModel(
+            dialogs,
+            services.GetRequiredService<IAppLogger>(),
+            services.GetRequiredService<IRecordedAssessmentReader>(),
+            services.GetService<IElementSelector>());
+
+        viewModel.Load(records, folder);
+        return viewModel;
     }
 
     /// <summary>Close the window from the Revit session's shutdown. <c>Close</c> is safe to call twice.</summary>

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BWICCompliance.Core.Configuration;
 using BWICCompliance.Core.Ports.Data;
 using BWICCompliance.Core.Ports.Platform;
@@ -39,23 +40,41 @@ internal static class MapPackageWindowHost
         // An open window is not refreshed with the latest scan; it is only brought forward.
         if (_window is not null)
         {
-            if (_window.WindowState == System.Windows.WindowState.Minimized)
-            {
-                _window.WindowState = System.Windows.WindowState.Normal;
-            }
-
-            _window.Activate();
+            BringForward();
 
             return null;
         }
 
+        var viewModel = ViewModel(services, projectKey, dialogs: null, out var problem);
+        if (viewModel is null)
+        {
+            return problem;
+        }
+
+        Open(viewModel, ownerHandle);
+
+        services.GetRequiredService<IAppLogger>().ForScope("Map Package").Info($"Opened with {viewModel.All.Count} opening(s) from the last scan.");
+
+        return null;
+    }
+
+    /// <summary>
+    /// The window's view model over the last scan's openings, with the packages the model already
+    /// holds taken up; null, with the reason in <paramref name="problem"/>, when there is nothing
+    /// to map. Holds no window, so the job's logic runs and is tested without one.
+    /// </summary>
+    /// <param name="dialogs">The window's dialogs; null takes the add-in's own.</param>
+    internal static MapPackageViewModel? ViewModel(IServiceProvider services, string projectKey, IDialogService? dialogs, out string? problem)
+    {
+        problem = null;
         var cache = services.GetRequiredService<ComplianceRunCache>();
 
         // A run with nothing assessed is treated the same as no run at all.
         if (!cache.TryGet(projectKey, out var run) || run.Assessed.Count == 0)
         {
-            return "Run Scan Model first. Map Package lists the BWIC openings that scan found, " +
-                   "so before one there is nothing to map.";
+            problem = "Run Scan Model first. Map Package lists the BWIC openings that scan found, " +
+                      "so before one there is nothing to map.";
+            return null;
         }
 
         var openings = OpeningsIn(run);
@@ -64,7 +83,8 @@ internal static class MapPackageWindowHost
         // UniqueId.
         if (openings.Count == 0)
         {
-            return "The last scan found no BWIC openings to map.";
+            problem = "The last scan found no BWIC openings to map.";
+            return null;
         }
 
         var store = services.GetRequiredService<IProjectSettingsStore>();
@@ -90,15 +110,32 @@ internal static class MapPackageWindowHost
             }
         }
 
-        var viewModel = new MapPackageViewModel(
+        return new MapPackageViewModel(
             openings,
             settings,
             writer,
             services.GetRequiredService<IPackageParameterBinder>(),
             services.GetRequiredService<IElementSelector>(),
-            services.GetRequiredService<IDialogService>(),
+            dialogs ?? services.GetRequiredService<IDialogService>(),
             persist: () => store.SavePackageMappings(projectKey, settings));
+    }
 
+    // Not inlined: these lines need WPF, which is resolved only when a window is already open.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void BringForward()
+    {
+        if (_window!.WindowState == System.Windows.WindowState.Minimized)
+        {
+            _window.WindowState = System.Windows.WindowState.Normal;
+        }
+
+        _window.Activate();
+    }
+
+    // Not inlined: the window needs WPF, which is resolved only once there is something to map.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void Open(MapPackageViewModel viewModel, nint ownerHandle)
+    {
         var window = new MapPackageWindow();
         window.DataContext = viewModel;
         window.SetOwnerWindow(ownerHandle);
@@ -107,10 +144,6 @@ internal static class MapPackageWindowHost
         window.Closed += (_, _) => _window = null;
         _window = window;
         window.Show();
-
-        logger.Info($"Opened with {openings.Count} opening(s) from the last scan.");
-
-        return null;
     }
 
     /// <summary>Closes the window for the Revit session's shutdown. Safe to call twice.</summary>

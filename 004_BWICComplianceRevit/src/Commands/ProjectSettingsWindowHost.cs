@@ -53,19 +53,7 @@ internal static partial class ProjectSettingsWindowHost
             return;
         }
 
-        var store = services.GetRequiredService<IProjectSettingsStore>();
-        var consent = services.GetService<ITelemetryConsentStore>();
-
-        var viewModel = new ProjectSettingsViewModel(
-            new WpfDialogService(() => _window),
-            logger,
-            candidate => Save(store, logger, projectKey, candidate),
-            identity is null
-                ? null
-                : () => RegisterAsync(identity, services, logger),
-            consent);
-
-        viewModel.Load(sections, settings, rulesetThreshold, Subject(identity, logger));
+        var viewModel = ViewModel(services, projectKey, sections, settings, rulesetThreshold, new WpfDialogService(() => _window));
 
         var window = new ProjectSettingsWindow(viewModel);
         window.SetOwnerWindow(ownerHandle);
@@ -74,6 +62,36 @@ internal static partial class ProjectSettingsWindowHost
         _window = window;
 
         window.Show();
+    }
+
+    /// <summary>
+    /// The window's view model, loaded: saving to the project's settings store, registering
+    /// through the identity store when there is one, and the usage-data answer to its store.
+    /// </summary>
+    internal static ProjectSettingsViewModel ViewModel(
+        IServiceProvider services,
+        string projectKey,
+        IReadOnlyList<ReportSection> sections,
+        AssessmentSettings settings,
+        string rulesetThreshold,
+        IDialogService dialogs)
+    {
+        var logger = services.GetRequiredService<IAppLogger>();
+        var identity = services.GetService<IProjectIdentityStore>();
+        var store = services.GetRequiredService<IProjectSettingsStore>();
+        var consent = services.GetService<ITelemetryConsentStore>();
+
+        var viewModel = new ProjectSettingsViewModel(
+            dialogs,
+            logger,
+            candidate => Save(store, logger, projectKey, candidate),
+            identity is null
+                ? null
+                : () => RegisterAsync(identity, services, logger),
+            consent);
+
+        viewModel.Load(sections, settings, rulesetThreshold, Subject(identity, logger));
+        return viewModel;
     }
 
     /// <summary>

@@ -47,9 +47,9 @@ public sealed class ShowProjectSettingsCommand : BwicCommandBase
         }
 
         var provider = services.GetService<IRulesetProvider>();
-        // This stays "High" only when the ruleset cannot be read; otherwise it is overwritten with
-        // the ruleset's own setting.
-        var debounceLabel = "High"; // what the engine applies when no ruleset is available to read it from
+        // This stays the engine's default only when the ruleset cannot be read; otherwise it is
+        // overwritten with the ruleset's own setting.
+        var debounceLabel = RulesetSettings.Default.MinimumConfidenceForAutomaticMatch.ToString(); // what the engine applies when a ruleset states none
         IReadOnlyList<ReportSection> sections;
         try
         {

@@ -22,7 +22,9 @@ namespace BWICCompliance.Rules.Matching
     /// <para>A covering system is a match only when it can be relied on without a person: a system
     /// that is not verified, approved and evidenced, geometry that was not proven
     /// (<see cref="RulesetSettings.UnprovenGeometryPolicy"/>), or a passing check read below
-    /// <see cref="RulesetSettings.MinimumConfidenceForAutomaticMatch"/> each send it for review.</para>
+    /// <see cref="RulesetSettings.MinimumConfidenceForAutomaticMatch"/> each send it for review,
+    /// unless the project's <see cref="AssessmentPolicy.AcceptedConfidence"/> accepts that
+    /// confidence: the match then stands and its reason names the values accepted.</para>
     /// <para>With no covering system, the nearest candidate's checks decide: a failed check puts the
     /// opening Outside Tested Scope, since every candidate ranked after it failed at least as much;
     /// otherwise what was left unanswered sends it for review. A failure that concerns only the
@@ -113,9 +115,16 @@ namespace BWICCompliance.Rules.Matching
             }
 
             // Only a pass rests on what was read; a check that did not apply compared nothing.
+            var accepted = new List<string>();
             foreach (var check in checks)
             {
                 if (check.Verdict != CheckVerdict.Pass || check.Confidence >= settings.MinimumConfidenceForAutomaticMatch) continue;
+                // False while the project accepts nothing below the ruleset (no accepted confidence).
+                if (check.Confidence >= context.Policy.AcceptedConfidence)
+                {
+                    accepted.Add(Label(check) + " (" + check.ModelValue + ", " + Words(check.Confidence) + ")");
+                    continue;
+                }
 
                 return new ComplianceResult(openingId, ComplianceStatus.ReviewRequired,
                     name + " covers this opening, but " + Label(check) + " (" + check.ModelValue + ") was read with "
@@ -127,7 +136,10 @@ namespace BWICCompliance.Rules.Matching
             var passed = new CheckTally(checks).Passed;
             return new ComplianceResult(openingId, ComplianceStatus.Compliant,
                 "Matches " + name + ": all " + passed.ToString(CultureInfo.InvariantCulture)
-                + (passed == 1 ? " check that applies passed." : " checks that apply passed."),
+                + (passed == 1 ? " check that applies passed." : " checks that apply passed.")
+                + (accepted.Count == 0 ? string.Empty
+                    : " This project accepts values read below the " + Words(settings.MinimumConfidenceForAutomaticMatch)
+                      + " confidence this ruleset needs: " + string.Join("; ", accepted.ToArray()) + "."),
                 null, checks);
         }
 

@@ -40,7 +40,8 @@ namespace BWICCompliance.Core.Configuration {
         /// <summary>
         /// The policy an assessment runs under once this project's settings are laid over
         /// <paramref name="basis"/> (no restriction when null): the project's approved list
-        /// stands where it restricts, and the stricter evidence minimum of the two applies.
+        /// stands where it restricts, the stricter evidence minimum of the two applies, and the
+        /// project's accepted confidence stands while <see cref="AcceptLowerConfidence"/> is on.
         /// </summary>
         public AssessmentPolicy ApplyTo(AssessmentPolicy basis) {
             basis = basis ?? AssessmentPolicy.Unconstrained;
@@ -60,7 +61,8 @@ namespace BWICCompliance.Core.Configuration {
                 minimum = MinimumEvidenceBasis;
             }
 
-            return new AssessmentPolicy(restrict, ids, minimum);
+            return new AssessmentPolicy(restrict, ids, minimum,
+                AcceptLowerConfidence ? AcceptedConfidence : basis.AcceptedConfidence);
         }
 
         /// <summary>What these settings accept, in a sentence or two.</summary>

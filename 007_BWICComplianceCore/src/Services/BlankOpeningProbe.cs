@@ -49,10 +49,21 @@ namespace BWICCompliance.Core.Services
                 return findings;
             }
 
+            // An opening is itself an element in a category the scan does not search, and it lies
+            // within its own box, so the openings are left out of what is noticed in them.
+            var openings = new HashSet<ElementRef>();
+            foreach (BwicOpening opening in blank)
+            {
+                if (opening?.Ref != null)
+                {
+                    openings.Add(opening.Ref);
+                }
+            }
+
             var elements = new List<NoticedElement>(noticed.Count);
             foreach (NoticedElement element in noticed)
             {
-                if (element != null)
+                if (element != null && !openings.Contains(element.Ref))
                 {
                     elements.Add(element);
                 }
