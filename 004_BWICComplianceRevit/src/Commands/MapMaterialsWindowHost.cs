@@ -54,8 +54,6 @@ internal static class MapMaterialsWindowHost
         // Loaded only after the scope is confirmed, so cancelling reads nothing more from the
         // store.
         var intersection = store.LoadIntersectionSettings(projectKey);
-        var mappings = store.LoadParameterMappings(projectKey);
-        var classification = store.LoadServiceClassification(projectKey);
 
         IReadOnlyList<MaterialObservation> observations;
 
@@ -83,22 +81,7 @@ internal static class MapMaterialsWindowHost
                 "Check that the models holding the walls and the services are ticked.");
         }
 
-        // The view model edits the same mappings and classification instances that the save
-        // callback writes, so each change saves the edited objects.
-        var viewModel = new MapMaterialsViewModel(
-            observations,
-            mappings,
-            classification,
-            new WpfDialogService(() => null),
-            selections: services.GetService<IMaterialSelectionStore>(),
-            persist: () =>
-            {
-                // Persists the edit.
-                store.SaveParameterMappings(projectKey, mappings);
-                // Both are saved on every change, even if only one was edited.
-                store.SaveServiceClassification(projectKey, classification);
-                logger.Info("Saved the project's material mappings.");
-            });
+        var viewModel = ViewModel(services, projectKey, observations, new WpfDialogService(() => null));
 
         var window = new MapMaterialsWindow();
         window.DataContext = viewModel;
@@ -117,6 +100,35 @@ internal static class MapMaterialsWindowHost
         }
 
         return viewModel.TotalAdded;
+    }
+
+    /// <summary>
+    /// The mapping window's view model over what the survey found, on the project's saved mappings
+    /// and classification; each change it records saves both.
+    /// </summary>
+    internal static MapMaterialsViewModel ViewModel(IServiceProvider services, string projectKey, IReadOnlyList<MaterialObservation> observations, IDialogService dialogs)
+    {
+        var logger = services.GetRequiredService<IAppLogger>().ForScope("MapMaterials");
+        var store = services.GetRequiredService<IProjectSettingsStore>();
+        var mappings = store.LoadParameterMappings(projectKey);
+        var classification = store.LoadServiceClassification(projectKey);
+
+        // The view model edits the same mappings and classification instances that the save
+        // callback writes, so each change saves the edited objects.
+        return new MapMaterialsViewModel(
+            observations,
+            mappings,
+            classification,
+            dialogs,
+            selections: services.GetService<IMaterialSelectionStore>(),
+            persist: () =>
+            {
+                // Persists the edit.
+                store.SaveParameterMappings(projectKey, mappings);
+                // Both are saved on every change, even if only one was edited.
+                store.SaveServiceClassification(projectKey, classification);
+                logger.Info("Saved the project's material mappings.");
+            });
     }
 
     private static async Task<Core.Configuration.ScanScopeSettings?> AskWhereToLookAsync(

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using BWICCompliance.Core.Configuration;
 using BWICCompliance.Core.Ports.Data;
 using BWICCompliance.Core.Ports.Platform;
@@ -40,7 +39,12 @@ internal static class MapPackageWindowHost
         // An open window is not refreshed with the latest scan; it is only brought forward.
         if (_window is not null)
         {
-            BringForward();
+            if (_window.WindowState == System.Windows.WindowState.Minimized)
+            {
+                _window.WindowState = System.Windows.WindowState.Normal;
+            }
+
+            _window.Activate();
 
             return null;
         }
@@ -51,7 +55,14 @@ internal static class MapPackageWindowHost
             return problem;
         }
 
-        Open(viewModel, ownerHandle);
+        var window = new MapPackageWindow();
+        window.DataContext = viewModel;
+        window.SetOwnerWindow(ownerHandle);
+
+        // Reset on close so the next Show builds a new window from the latest scan.
+        window.Closed += (_, _) => _window = null;
+        _window = window;
+        window.Show();
 
         services.GetRequiredService<IAppLogger>().ForScope("Map Package").Info($"Opened with {viewModel.All.Count} opening(s) from the last scan.");
 
@@ -118,32 +129,6 @@ internal static class MapPackageWindowHost
             services.GetRequiredService<IElementSelector>(),
             dialogs ?? services.GetRequiredService<IDialogService>(),
             persist: () => store.SavePackageMappings(projectKey, settings));
-    }
-
-    // Not inlined: these lines need WPF, which is resolved only when a window is already open.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void BringForward()
-    {
-        if (_window!.WindowState == System.Windows.WindowState.Minimized)
-        {
-            _window.WindowState = System.Windows.WindowState.Normal;
-        }
-
-        _window.Activate();
-    }
-
-    // Not inlined: the window needs WPF, which is resolved only once there is something to map.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void Open(MapPackageViewModel viewModel, nint ownerHandle)
-    {
-        var window = new MapPackageWindow();
-        window.DataContext = viewModel;
-        window.SetOwnerWindow(ownerHandle);
-
-        // Reset on close so the next Show builds a new window from the latest scan.
-        window.Closed += (_, _) => _window = null;
-        _window = window;
-        window.Show();
     }
 
     /// <summary>Closes the window for the Revit session's shutdown. Safe to call twice.</summary>

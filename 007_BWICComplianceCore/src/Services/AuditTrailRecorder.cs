@@ -202,10 +202,19 @@ namespace BWICCompliance.Core.Services
             string host = DescribeHost(configuration.Host);
             text.Append(host == null ? ", host not identified" : ", in " + host);
 
-            int services = configuration.OccupyingPenetrations.Count;
+            // Each service's size too, so a service changed for a larger one is a different configuration.
+            var sizes = new List<string>();
+            foreach (Penetration penetration in configuration.OccupyingPenetrations)
+            {
+                string size = penetration.Service?.DescribeSize();
+                sizes.Add(string.IsNullOrEmpty(size) ? "size not stated" : size);
+            }
+
+            int services = sizes.Count;
             text.Append(services == 0
                 ? ", carrying no service"
-                : services == 1 ? ", carrying 1 service" : ", carrying " + services.ToString(CultureInfo.InvariantCulture) + " services");
+                : (services == 1 ? ", carrying 1 service" : ", carrying " + services.ToString(CultureInfo.InvariantCulture) + " services")
+                    + " (" + string.Join("; ", sizes) + ")");
             return text.ToString();
         }
 

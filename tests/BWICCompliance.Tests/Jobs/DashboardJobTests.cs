@@ -66,7 +66,12 @@ public class DashboardJobTests
         dashboard.SelectedRow = new DashboardRow(chosen, run.Names, packages);
         var showing = dashboard.ShowInModelCommand.ExecuteAsync(null);
         Assert.False(showing.IsCompleted);
-        ExternalEvent.RunPending(addin.Ui);
+        // As Revit does while the window waits: the raised event runs when the host next goes idle.
+        for (int i = 0; i < 500 && !showing.IsCompleted; i++)
+        {
+            ExternalEvent.RunPending(addin.Ui);
+            Thread.Sleep(10);
+        }
         await showing;
         var ui = addin.Ui.ActiveUIDocument!;
         Assert.Equal(302, ui.Selection.GetElementIds().Single().Value);

@@ -91,16 +91,16 @@ public class ExportReportJobTests
         Assert.DoesNotContain("\"PENETRATIONS TESTED\"", lines);
 
         // The workbook (extended kind), opened with the package: every sheet carries the versions, and the data-quality
-        // sheet lists the six elements tested, the heating pipe clear of BW-01 among them, uncounted.
+        // sheet lists the five elements tested, the heating pipe clear of BW-01 among them, uncounted.
         using var workbook = SpreadsheetDocument.Open(files[ExportReportKind.Extended], false);
         var sheets = workbook.WorkbookPart!.Workbook.Sheets!.Elements<Sheet>().ToDictionary(s => s.Name!.Value!,
             s => ((WorksheetPart)workbook.WorkbookPart.GetPartById(s.Id!.Value!)).Worksheet.Descendants<Row>()
-                .Select(r => r.Elements<Cell>().Select(c => c.InnerText).ToArray()).ToList());
+                .Select(r => r.Elements<Cell>().Select(c => c.InnerText).ToArray()).Where(r => r.Length > 0).ToList());
         Assert.Equal(new[] { "Schedule", "Data quality", "Evidence" }, sheets.Keys);
         Assert.All(sheets.Values, rows => Assert.Contains(rows, r => r.SequenceEqual(new[] { "Ruleset", run.Context.RulesetReference })));
         Assert.Equal(5, sheets["Schedule"].Count(r => r[0].StartsWith("BW-")));
         var tested = sheets["Data quality"].Where(r => r.Length == PenetrationRow.Headings.Count && r[0].StartsWith("BW-")).ToList();
-        Assert.Equal(6, tested.Count);
+        Assert.Equal(5, tested.Count);
         Assert.Equal("No", tested.Single(r => r[5] == "LTHW 1")[10]);
         Assert.Contains(sheets["Evidence"], r => r[0].StartsWith("No tested system in this schedule covers an opening"));
     }

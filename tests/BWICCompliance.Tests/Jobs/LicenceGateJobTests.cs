@@ -76,7 +76,7 @@ public class LicenceGateJobTests
             // Scan Model's meter: the licence is asked first, so an unlicensed machine is refused before counting.
             var grant = await addin.Get<MeteredUsage>().ForScanAsync(null!);
             Assert.False(grant.IsGranted);
-            Assert.Equal(PermissionCause.NotLicensed, grant.Permission.Cause); Console.Error.WriteLine("GRANT " + grant.Permission.Cause + " | " + grant.Permission.Reason + " | " + grant.Permission.NextStep);
+            Assert.Equal(PermissionCause.NotLicensed, grant.Permission.Cause);
             var consumer = addin.Get<IUsageConsumer>();
             var refused = await consumer.ConsumeAsync(UsageKind.Check, 1, null!, "scan-refused");
             Assert.True(refused.IsReachable);
@@ -100,7 +100,7 @@ public class LicenceGateJobTests
             var unreachable = await consumer.ConsumeAsync(UsageKind.Check, 1, null!, "scan-unreachable");
             Assert.False(unreachable.IsReachable);
             Assert.Equal(PermissionCause.None, unreachable.Cause);
-            Assert.Contains("could not be reached", unreachable.Message); Console.Error.WriteLine("UNREACH " + unreachable.Message + " | REFUSED " + refused.Cause + " " + refused.Message + " | TRIAL " + trial.Code + " " + trial.Message + " | STATE " + licence.State.Status + " " + licence.State.Message); Console.Error.WriteLine(File.ReadAllText(addin.LogFile)); Console.Error.WriteLine(File.ReadAllText(Path.Combine(addin.Root, "config", "Syvonor", "telemetry-consent.txt")));
+            Assert.Contains("could not be reached", unreachable.Message);
         }
         finally
         {

@@ -1,5 +1,9 @@
 using Xunit;
 
+// The job tests share process-wide state (HOME/XDG, BWIC_LICENCE_SERVER and the stand-in's external-event queue),
+// so no two test collections run at the same time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BWICCompliance.Tests.Jobs;
 
 /// <summary>

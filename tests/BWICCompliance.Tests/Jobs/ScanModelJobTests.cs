@@ -1,0 +1,192 @@
+using System.Reflection;
+using Autodesk.Revit.UI;
+using BWICCompliance.Core.Configuration;
+using BWICCompliance.Core.Model.Assessment;
+using BWICCompliance.Core.Model.Library;
+using BWICCompliance.Core.Model.Modelling;
+using BWICCompliance.Core.Model.Values;
+using BWICCompliance.Core.Platform;
+using BWICCompliance.Core.Ports.Data;
+using BWICCompliance.Core.Ports.Platform;
+using BWICCompliance.Core.Ports.Revit;
+using BWICCompliance.Core.Services;
+using BWICCompliance.Revit.Commands;
+using BWICCompliance.UI.Services;
+using BWICCompliance.UI.ViewModels;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace BWICCompliance.Tests.Jobs;
+
+/// <summary>
+/// Scan Model, behind the licence gate, in ScanModelCommand's order, on Models/scan-job.json (four openings: two with a
+/// pipe through them, one with only a busbar the scan does not search, one empty).
+/// </summary>
+[Collection(AddinCollection.Name)]
+public class ScanModelJobTests
+{
+    private readonly ITestOutputHelper _output;
+
+    public ScanModelJobTests(ITestOutputHelper output) => _output = output;
+
+    [Fact]
+    [System.Diagnostics.CodeAnalysis.SuppressMessage("Usage", "xUnit1031", Justification = "The command blocks on Revit's thread; the inline scope holds only on this thread.")]
+    public void ScanFindsTheOpeningsAndTheCheckSortsThemAgainstTheCompanyLibrary()
+    {
+        using var addin = new AddinHarness();
+        addin.Open(AddinHarness.Model("scan-job.json"));
+        var collar = VerifyInCompanyLibrary(addin, SoilPipeCollar());
+        // As BwicCommandBase.Execute: the gate stays shut here, and ExecuteCore runs in an inline scope.
+        Assert.False(addin.Get<IEntitlementService>().MayRunScan(null).IsAllowed);
+        using var inline = addin.Inline();
+        string projectId = addin.Get<IRevitSession>().ActiveDocumentGuid!;
+        var store = addin.Get<IProjectSettingsStore>();
+        // As saved from Project Settings: a host construction read from the type's layers (medium confidence) is
+        // accepted where the ruleset asks for an exact value.
+        store.SaveAssessmentSettings(projectId, new AssessmentSettings { AcceptLowerConfidence = true, AcceptedConfidence = ParseConfidence.Medium });
+
+        // ScanSetupWindowHost.Ask: the offer, the view model on the remembered scope, the confirmed choice saved.
+        var offer = addin.Get<IScanScopeProvider>().OfferAsync(default).GetAwaiter().GetResult();
+        Assert.Equal(4, offer.Openings.Count);
+        Assert.Empty(offer.Links);
+        Assert.Contains(offer.Categories, c => c.CategoryName == "OST_GenericModel");
+        var intersection = store.LoadIntersectionSettings(projectId);
+        var setup = new ScanSetupViewModel(offer, store.LoadScanScope(projectId), intersection);
+        var settings = setup.ToSettings();
+        store.SaveScanScope(projectId, settings);
+        if (setup.ApplyServiceCategories(intersection)) store.SaveIntersectionSettings(projectId, intersection);
+        Assert.Equal(settings.OpeningCategories, store.LoadScanScope(projectId).OpeningCategories);
+
+        // ModelScanService.ScanAsync, cached raw.
+        var progress = new CollectingProgressReporter();
+        var result = addin.Get<ModelScanService>().ScanAsync(projectId, progress, settings).GetAwaiter().GetResult();
+        addin.Get<ScanResultCache>().Store(projectId, result);
+        foreach (var c in result.Configurations)
+        {
+            _output.WriteLine($"{c.Opening.OpeningMark}: host {c.Host?.Ref.Id} {c.Host?.TypeName} ({c.Host?.Kind}, {c.Host?.ResolvedBy}, {c.Host?.FireRating}); through: "
+                + string.Join(", ", c.Penetrations.Select(p => $"{p.Service.SystemName} {p.Outcome}"))
+                + $"; free edge {c.Proximity.FreeEdge?.Distance}, slab {c.Proximity.Slab?.Distance}, next opening {c.OpeningSeparation?.Distance}; {c.UnsearchedNote}");
+        }
+        var found = result.Configurations.ToDictionary(c => c.Opening.OpeningMark);
+        Assert.Equal(new[] { "BW-01", "BW-04", "BW-05", "BW-06" }, found.Keys.OrderBy(k => k));
+        Assert.Equal(HostKind.Floor, found["BW-05"].Host!.Kind);
+        Assert.All(found.Where(f => f.Key != "BW-05"), f => Assert.Equal(HostKind.Wall, f.Value.Host!.Kind));
+        // The heating pipe 38 mm clear of BW-01 is tested but does not occupy it.
+        Assert.Equal(new[] { "DCW 1" }, found["BW-01"].OccupyingPenetrations.Select(p => p.Service.SystemName));
+        Assert.Contains(found["BW-01"].Penetrations, p => p.Service.SystemName == "LTHW 1" && !p.OccupiesOpening);
+        Assert.Equal(925, found["BW-01"].Proximity.FreeEdge!.Distance!.Value.Millimetres, 1);
+        Assert.Equal(1475, found["BW-01"].Proximity.Slab!.Distance!.Value.Millimetres, 1);
+        // What the scan did not search is noticed where it runs through a blank opening, and the opening itself is not.
+        Assert.True(found["BW-04"].IsBlank && found["BW-06"].IsBlank);
+        Assert.Contains("1 element in categories it does not search overlaps it: Electrical Equipment (1) - Busbar Trunking", found["BW-04"].UnsearchedNote);
+        Assert.Null(found["BW-06"].UnsearchedNote);
+        Assert.True(addin.Get<ScanResultCache>().TryGet(projectId, out var cached, out _) && ReferenceEquals(result, cached));
+
+        // ComplianceCheckRunner.Run, then the run cached under the same id.
+        var check = ComplianceCheckRunner.Run(addin.Services, result, addin.Logger);
+        Assert.True(check.Succeeded, check.Message);
+        addin.Get<ComplianceRunCache>().Store(projectId, check.Run.Assessed, check.Run.Names, check.Run.Context, check.Run.StoredUtc);
+        Assert.True(addin.Get<ComplianceRunCache>().TryGet(projectId, out var run));
+        var assessed = run.Assessed.ToDictionary(a => a.Configuration.Opening.OpeningMark);
+        foreach (var (mark, a) in assessed.OrderBy(a => a.Key))
+        {
+            _output.WriteLine($"{mark}: {a.Result.Status} [{a.Result.ReasonCode}] {a.Result.Reason} | system: {a.Covering?.SystemReference ?? "-"}"
+                + $" | causes: {string.Join("; ", a.Advice.Causes.Select(c => c.Code))} | actions: {string.Join("; ", a.Advice.Actions.Select(x => x.Title))}");
+        }
+
+        // The soil stack through the slab matches the verified collar.
+        Assert.Equal(ComplianceStatus.Compliant, assessed["BW-05"].Result.Status);
+        Assert.Equal(collar.Id, assessed["BW-05"].Covering.Id);
+        // The copper pipe through the wall is a pipe the collar was weighed for, but outside its tested scope.
+        var copper = assessed["BW-01"];
+        Assert.Equal(ComplianceStatus.NonCompliant, copper.Result.Status);
+        Assert.Null(copper.Covering);
+        Assert.NotEmpty(copper.Advice.Causes);
+        Assert.NotEmpty(copper.Advice.Actions);
+        // The empty opening is weighed against blank-opening systems only, and the library has none.
+        Assert.Equal(ComplianceStatus.NoTestedSystemFound, assessed["BW-06"].Result.Status);
+        Assert.Null(assessed["BW-06"].Covering);
+
+        // ScanWindowHost.Show: the report on this scan, with the check's message.
+        var report = new ScanReportViewModel(new NoDialogs(), addin.Logger);
+        report.Load(result, progress.Warnings, check.Message, () => { });
+        _output.WriteLine(report.Instruction + " " + report.Headline + " " + report.ComplianceMessage);
+        Assert.Equal("4 openings, 2 services through them.", report.Instruction);
+        Assert.StartsWith("2 services found in 2 openings; 2 openings carry no service.", report.Headline);
+        Assert.Contains(report.Sections, s => s.Title == "Summary");
+        Assert.True(report.CanOpenDashboard);
+        Assert.Contains("1 verified system", report.ComplianceMessage);
+    }
+
+    [Fact]
+    public void WithNoDocumentOpenTheCommandSaysSoAndCancels()
+    {
+        using var addin = new AddinHarness();
+        // BwicCommandBase.Execute checks the licence first and then runs ExecuteCore in the inline scope; the
+        // command's own check is the first thing ExecuteCore does.
+        var executeCore = typeof(ScanModelCommand).GetMethod("ExecuteCore", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var dialogs = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(dialogs);
+        object? result;
+        try
+        {
+            using var inline = addin.Inline();
+            result = executeCore.Invoke(new ScanModelCommand(), new object[] { addin.CommandData, addin.Services, addin.Logger });
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        Assert.Equal(Result.Cancelled, result);
+        Assert.Contains("No document is open.", dialogs.ToString());
+    }
+
+    /// <summary>A tested collar for uPVC pipes through concrete floors, as a user enters it in the company library.</summary>
+    private static TestedSystem SoilPipeCollar() => new(
+        "TS-ACME-PC110", "MFR-ACME", "Collar for plastic pipes in concrete floors", EvidenceBasis.Tested,
+        LifecycleState.Draft, 1, "ACME-PC-110", "EI 120-U/U", DataProvenance.Manual, null!, new[] { "P-PC110" },
+        new[] { new HostSpec("H1", HostKind.Floor, HostMaterialFamily.Concrete, RigidityClass.Rigid, BoundedSpec.Create(150, 300), "EI 120", null!) },
+        new[] { new ServiceSpec("S1", ServiceType.Pipe, ServiceMaterial.UPvc, ServiceFormFactor.Circular, BoundedSpec.Create(32, 160),
+            BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.Unbounded, 1,
+            new[] { new InsulationSpecRule("I1", InsulationRequirement.NotPermitted, null, BoundedSpec.Unbounded, InsulationContinuity.Unknown, null!) }, "PVC-U", null!, BoundedSpec.Unbounded) },
+        new OpeningSpec(OpeningShape.Circular, BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.Create(50, 250),
+            BoundedSpec.Create(0, 60), null, null!),
+        Array.Empty<InstallationRequirement>(),
+        new[] { new EvidenceDocument("E1", "Fire resistance test report PC-110", EvidenceDocumentType.TestReport, "TR-2024-110", "A",
+            null, "Test House", null!, null!, null, null!, null!, null!, false) },
+        null!, LibraryScope.Company, null, null, false, null!);
+
+    /// <summary>As the Tested Details Library does it: save the draft, submit it, approve it (blocking, as commands do on Revit's thread).</summary>
+    private static TestedSystem VerifyInCompanyLibrary(AddinHarness addin, TestedSystem draft)
+    {
+        var repository = addin.Get<ITestedSystemRepository>();
+        repository.SaveManufacturerAsync(new Manufacturer("MFR-ACME", "Acme Seals", "GB", null!, false), LibraryScope.Company).GetAwaiter().GetResult();
+        repository.SaveProductAsync(new Product("P-PC110", "MFR-ACME", "Pipe collar", "PC-110", "Collar", null!, false), LibraryScope.Company).GetAwaiter().GetResult();
+        repository.SaveDraftAsync(draft).GetAwaiter().GetResult();
+        Assert.True(LibraryActions.Evaluate(LibraryAction.SubmitForReview, draft).IsAvailable);
+        var pending = Moved(draft, LifecycleState.PendingReview, null);
+        repository.ApplyTransitionAsync(pending).GetAwaiter().GetResult();
+        Assert.True(LibraryActions.Evaluate(LibraryAction.Approve, pending).IsAvailable);
+        var approval = new VerificationRecord("V1", addin.Get<IUserContext>().Identity, VerificationDecision.Approved,
+            addin.Get<IClock>().UtcNow, TestedSystemHash.Compute(pending), null!);
+        repository.ApplyTransitionAsync(Moved(pending, LifecycleState.Verified, approval)).GetAwaiter().GetResult();
+        return repository.GetByIdAsync(draft.Id).GetAwaiter().GetResult()!;
+    }
+
+    private static TestedSystem Moved(TestedSystem s, LifecycleState state, VerificationRecord? verification) => new(
+        s.Id, s.ManufacturerId, s.Title, s.EvidenceBasis, state, s.Revision, s.SystemReference, s.Classification,
+        s.DataProvenance, s.VerifiedBy, s.ProductIds, s.HostSpecs, s.ServiceSpecs, s.OpeningSpec, s.InstallationRequirements,
+        s.Evidence, verification!, s.Scope, s.ValidFrom, s.ValidTo, s.IsMasterLock, s.Notes, s.SupersedesId);
+
+    /// <summary>The report's dialogs are only for copying to the clipboard; nothing here answers them.</summary>
+    private sealed class NoDialogs : IDialogService
+    {
+        public Task ShowInfoAsync(string title, string message) => Task.CompletedTask;
+        public Task ShowWarningAsync(string title, string message) => Task.CompletedTask;
+        public Task<bool> ConfirmAsync(string title, string message, string acceptText, string cancelText) => Task.FromResult(false);
+        public Task<string?> PickSaveFileAsync(string title, string filter, string defaultFileName) => Task.FromResult<string?>(null);
+        public Task<string?> PickOpenFileAsync(string title, string filter) => Task.FromResult<string?>(null);
+    }
+}
