@@ -186,7 +186,7 @@ public class ExportTests : IDisposable
         var ruleset = new JsonRulesetProvider(Path.Combine(AppContext.BaseDirectory, "rulesets"), new SilentLogger()).Get("bwic-default");
         var advice = AdviceCatalogue.FromDirectory(Path.Combine(AppContext.BaseDirectory, "advice"), out _);
         var run = new ComplianceAssessmentRun(new ComplianceRuleEngine(), new RouteToComplianceEngine(advice), new SilentLogger())
-            .Run(openings, new[] { CopperPipeSystem() }, ruleset, versions: Stamp);
+            .Run(openings, new[] { RulesEngineTests.CopperPipeSystem() }, ruleset, versions: Stamp);
         return (ComplianceDashboardSource.Project(run), ComplianceDashboardSource.ContextOf(run));
     }
 
@@ -211,32 +211,6 @@ public class ExportTests : IDisposable
         var gap = Length.FromMillimetres((100 - pipeMm) / 2);
         return new OpeningConfiguration(opening, host, new[] { through }, gap, gap, null,
             ValueProvenance.MeasuredFromGeometry("annular gap"), null, null, null, null, null, null, null, null);
-    }
-
-    /// <summary>A verified, approved system: copper pipes of 15 to 54 mm in masonry walls, EI 120, citing one test report.</summary>
-    private static TestedSystem CopperPipeSystem()
-    {
-        TestedSystem Build(VerificationRecord? verification) => new(
-            "SYS-1", "MFR-1", "Sealant for copper pipes", EvidenceBasis.Tested, LifecycleState.Verified, 1,
-            "TR-001", "EI 120", DataProvenance.Manual, "Reviewer", null,
-            new[] { new HostSpec("H1", HostKind.Wall, HostMaterialFamily.Masonry, RigidityClass.Rigid, BoundedSpec.Create(100, null), "EI 120", null) },
-            new[]
-            {
-                new ServiceSpec("S1", ServiceType.Pipe, ServiceMaterial.Copper, ServiceFormFactor.Circular,
-                    BoundedSpec.Create(15, 54), BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.Unbounded, 1,
-                    new[] { new InsulationSpecRule("I1", InsulationRequirement.Permitted, InsulationKind.MineralWool, BoundedSpec.Unbounded,
-                        InsulationContinuity.ContinuousThroughOpening, null) },
-                    null, null, BoundedSpec.Unbounded),
-            },
-            new OpeningSpec(OpeningShape.Circular, BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.UpTo(150),
-                BoundedSpec.Create(0, 40), null, null),
-            null,
-            new[] { new EvidenceDocument("D1", "Test report", EvidenceDocumentType.TestReport, "TR-001", "A", null, "Test house",
-                null, null, null, null, null, null, false) },
-            verification, LibraryScope.Global, null, null, false, null);
-
-        var hash = TestedSystemHash.Compute(Build(null));
-        return Build(new VerificationRecord("V1", "reviewer", VerificationDecision.Approved, DateTimeOffset.UnixEpoch, hash, null));
     }
 
     private sealed class SilentLogger : IAppLogger

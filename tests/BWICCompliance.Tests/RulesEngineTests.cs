@@ -161,8 +161,8 @@ public class RulesEngineTests : IDisposable
             ValueProvenance.MeasuredFromGeometry("annular gap"), null, null, null, null, null, null, null, null);
     }
 
-    /// <summary>A verified, approved system: copper pipes of 15 to 54 mm in masonry walls, EI 120.</summary>
-    private static TestedSystem CopperPipeSystem()
+    /// <summary>A verified, approved system: copper pipes of 15 to 54 mm in masonry walls, EI 120, citing one test report (also ExportTests' library).</summary>
+    internal static TestedSystem CopperPipeSystem()
     {
         TestedSystem Build(VerificationRecord? verification) => new(
             "SYS-1", "MFR-1", "Sealant for copper pipes", EvidenceBasis.Tested, LifecycleState.Verified, 1,

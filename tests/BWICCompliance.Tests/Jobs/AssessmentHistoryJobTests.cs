@@ -51,7 +51,7 @@ public class AssessmentHistoryJobTests
             "\"end\": [1000, 1000, 1200], \"diameter\": 50, \"outerDiameter\": 54", "\"end\": [1000, 1000, 1200], \"diameter\": 67, \"outerDiameter\": 76"));
         addin.Ui.CloseActiveDocument();
         addin.Open(model);
-        AddCopperPipeWrap(addin.Get<ITestedSystemRepository>());
+        addin.SeedCopperPipeWrap();
         while (clock.UtcNow.ToUnixTimeSeconds() == second) Thread.Sleep(50);
         Assert.NotNull(addin.Scan().Run);
         Record(addin);
@@ -105,56 +105,6 @@ public class AssessmentHistoryJobTests
     /// <summary>RecordAssessmentCommand's body, as BwicCommandBase runs it once its checks have passed.</summary>
     private static void Record(AddinHarness addin)
     {
-        var console = Console.Out;
-        Console.SetOut(TextWriter.Null);
-        try
-        {
-            using var inline = addin.Inline();
-            var body = typeof(RecordAssessmentCommand).GetMethod("ExecuteCore", BindingFlags.Instance | BindingFlags.NonPublic)!;
-            Assert.Equal(Result.Succeeded, body.Invoke(new RecordAssessmentCommand(), new object[] { addin.CommandData, addin.Services, addin.Logger }));
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-    }
-
-    /// <summary>A verified wrap for insulated copper pipes up to 54 mm through EI 60 blockwork walls, in the company library.</summary>
-    private static void AddCopperPipeWrap(ITestedSystemRepository repository)
-    {
-        TestedSystem Build(LifecycleState state, VerificationRecord? verification) => new(
-            "SYS-WR-54", "MFR-1", "Wrap for insulated copper pipes in blockwork walls", EvidenceBasis.Tested, state, 1,
-            "WR-54", "EI 60", DataProvenance.Manual, "Reviewer", null,
-            new[] { new HostSpec("H1", HostKind.Wall, HostMaterialFamily.Masonry, RigidityClass.Rigid, BoundedSpec.Create(100, null), "EI 60", null) },
-            new[]
-            {
-                new ServiceSpec("S1", ServiceType.Pipe, ServiceMaterial.Copper, ServiceFormFactor.Circular,
-                    BoundedSpec.Create(15, 54), BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.Unbounded, 1,
-                    new[] { new InsulationSpecRule("I1", InsulationRequirement.Permitted, InsulationKind.Phenolic, BoundedSpec.Unbounded,
-                        InsulationContinuity.ContinuousThroughOpening, null) },
-                    null, null, BoundedSpec.Unbounded),
-            },
-            new OpeningSpec(OpeningShape.Circular, BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.UpTo(150),
-                BoundedSpec.Create(0, 60), null, null),
-            null,
-            new[] { new EvidenceDocument("D1", "Test report", EvidenceDocumentType.TestReport, "TR-054", "A", null, "Test house",
-                null, null, null, null, null, null, false) },
-            verification, LibraryScope.Company, null, null, false, null);
-
-        repository.SaveManufacturerAsync(new Manufacturer("MFR-1", "Acme Seals", "GB", null!, true), LibraryScope.Company).GetAwaiter().GetResult();
-        var draft = Build(LifecycleState.Draft, null);
-        repository.SaveDraftAsync(draft).GetAwaiter().GetResult();
-        repository.ApplyTransitionAsync(Build(LifecycleState.Verified, new VerificationRecord(
-            "V1", "reviewer", VerificationDecision.Approved, DateTimeOffset.UnixEpoch, TestedSystemHash.Compute(draft), null))).GetAwaiter().GetResult();
-    }
-
-    /// <summary>The history asks the user nothing on this path.</summary>
-    private sealed class NoDialogs : IDialogService
-    {
-        public Task ShowInfoAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowWarningAsync(string title, string message) => Task.CompletedTask;
-        public Task<bool> ConfirmAsync(string title, string message, string acceptText, string cancelText) => Task.FromResult(false);
-        public Task<string?> PickSaveFileAsync(string title, string filter, string defaultFileName) => Task.FromResult<string?>(null);
-        public Task<string?> PickOpenFileAsync(string title, string filter) => Task.FromResult<string?>(null);
+        Assert.Equal(Result.Succeeded, addin.Execute<RecordAssessmentCommand>().Result);
     }
 }

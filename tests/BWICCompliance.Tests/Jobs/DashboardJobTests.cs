@@ -1,4 +1,3 @@
-using System.Reflection;
 using Autodesk.Revit.UI;
 using BWICCompliance.Core.Model.Assessment;
 using BWICCompliance.Core.Ports.Revit;
@@ -30,13 +29,13 @@ public class DashboardJobTests
         string projectId = addin.Get<IRevitSession>().ActiveDocumentGuid!;
 
         // The harmless mistake: nothing assessed yet is a dialog and Cancelled, and no window.
-        var (result, shown) = Execute(addin);
+        var (result, shown) = addin.Execute<ShowDashboardCommand>();
         Assert.Equal(Result.Cancelled, result);
         Assert.Contains("Nothing has been assessed yet.", shown);
 
         // After a scan the command goes on to the window, which is where WPF (absent here) is first touched.
         Assert.True(addin.Scan().Succeeded);
-        var window = Assert.Throws<FileNotFoundException>(() => Execute(addin));
+        var window = Assert.Throws<FileNotFoundException>(() => addin.Execute<ShowDashboardCommand>());
         Assert.Contains("PresentationFramework", window.Message);
 
         // DashboardWindowHost.Show: the view model over the cached run.
@@ -89,37 +88,5 @@ public class DashboardJobTests
         Assert.Null(dashboard.LevelFilter);
         Assert.Equal(new[] { "EI 60 4" }, dashboard.ByFireRating.Select(r => r.Label + " " + r.Total));
         Assert.StartsWith("4 openings not listed.", dashboard.EnableText);
-    }
-
-    /// <summary>ShowDashboardCommand's body as BwicCommandBase.Execute runs it past the gate, with what its dialogs printed.</summary>
-    private static (Result Result, string Shown) Execute(AddinHarness addin)
-    {
-        var console = Console.Out;
-        var shown = new StringWriter();
-        Console.SetOut(shown);
-        try
-        {
-            using var inline = addin.Inline();
-            var body = typeof(ShowDashboardCommand).GetMethod("ExecuteCore", BindingFlags.Instance | BindingFlags.NonPublic)!;
-            return ((Result)body.Invoke(new ShowDashboardCommand(), new object[] { addin.CommandData, addin.Services, addin.Logger })!, shown.ToString());
-        }
-        catch (TargetInvocationException ex) when (ex.InnerException is not null)
-        {
-            throw ex.InnerException;
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-    }
-
-    /// <summary>The dashboard asks the user nothing on this path.</summary>
-    private sealed class NoDialogs : IDialogService
-    {
-        public Task ShowInfoAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowWarningAsync(string title, string message) => Task.CompletedTask;
-        public Task<bool> ConfirmAsync(string title, string message, string acceptText, string cancelText) => Task.FromResult(false);
-        public Task<string?> PickSaveFileAsync(string title, string filter, string defaultFileName) => Task.FromResult<string?>(null);
-        public Task<string?> PickOpenFileAsync(string title, string filter) => Task.FromResult<string?>(null);
     }
 }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using Autodesk.Revit.UI;
 using BWICCompliance.Core.Model.Licensing;
@@ -37,11 +36,11 @@ public class ExportReportJobTests
 
         // Nothing assessed yet: a dialog and Cancelled. After a scan the command goes on to its options window, where
         // WPF (absent here) is first touched.
-        var (result, shown) = Execute(addin);
+        var (result, shown) = addin.Execute<ExportReportCommand>();
         Assert.Equal(Result.Cancelled, result);
         Assert.Contains("Nothing has been assessed yet.", shown);
         Assert.True(addin.Scan().Succeeded);
-        Assert.Contains("PresentationFramework", Assert.Throws<FileNotFoundException>(() => Execute(addin)).Message);
+        Assert.Contains("PresentationFramework", Assert.Throws<FileNotFoundException>(() => addin.Execute<ExportReportCommand>()).Message);
 
         // Behind the window: the cached run and the project's package mappings (BW-01 given to Plumbing, as Map
         // Package saves it).
@@ -103,27 +102,5 @@ public class ExportReportJobTests
         Assert.Equal(5, tested.Count);
         Assert.Equal("No", tested.Single(r => r[5] == "LTHW 1")[10]);
         Assert.Contains(sheets["Evidence"], r => r[0].StartsWith("No tested system in this schedule covers an opening"));
-    }
-
-    /// <summary>ExportReportCommand's body as BwicCommandBase.Execute runs it past the gate, with what its dialogs printed.</summary>
-    private static (Result Result, string Shown) Execute(AddinHarness addin)
-    {
-        var console = Console.Out;
-        var shown = new StringWriter();
-        Console.SetOut(shown);
-        try
-        {
-            using var inline = addin.Inline();
-            var body = typeof(ExportReportCommand).GetMethod("ExecuteCore", BindingFlags.Instance | BindingFlags.NonPublic)!;
-            return ((Result)body.Invoke(new ExportReportCommand(), new object[] { addin.CommandData, addin.Services, addin.Logger })!, shown.ToString());
-        }
-        catch (TargetInvocationException ex) when (ex.InnerException is not null)
-        {
-            throw ex.InnerException;
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
     }
 }

@@ -37,7 +37,7 @@ public class ProjectSettingsJobTests
         using var addin = new AddinHarness();
         addin.Open(AddinHarness.Model("small.json"));
         Assert.False(((RaldaLiaLicenseService)addin.Get<ILicenseService>()).State.IsLicensed);
-        Seed(addin.Get<ITestedSystemRepository>());
+        addin.SeedCopperPipeWrap();
         string projectId = addin.Get<IRevitSession>().ActiveDocumentGuid!;
 
         // Before: BW-01's copper pipe and blockwork were read by interpretation, so the match goes to a person.
@@ -104,35 +104,6 @@ public class ProjectSettingsJobTests
         var result = attempt.Run!.Assessed.Single(a => a.Configuration.Opening.OpeningMark == "BW-01").Result;
         _output.WriteLine($"BW-01: {result.Status} {result.ReasonCode} {result.Reason}\n{attempt.Message}");
         return new Assessed(result.Status, result.ReasonCode, result.Reason, attempt.Message);
-    }
-
-    /// <summary>A verified system in the company library covering BW-01: an insulated 54 mm copper pipe in an EI 60 blockwork wall.</summary>
-    private static void Seed(ITestedSystemRepository repository)
-    {
-        TestedSystem Build(LifecycleState state, VerificationRecord? verification) => new(
-            "SYS-WR-54", "MFR-1", "Wrap for insulated copper pipes in blockwork walls", EvidenceBasis.Tested, state, 1,
-            "WR-54", "EI 60", DataProvenance.Manual, "Reviewer", null,
-            new[] { new HostSpec("H1", HostKind.Wall, HostMaterialFamily.Masonry, RigidityClass.Rigid, BoundedSpec.Create(100, null), "EI 60", null) },
-            new[]
-            {
-                new ServiceSpec("S1", ServiceType.Pipe, ServiceMaterial.Copper, ServiceFormFactor.Circular,
-                    BoundedSpec.Create(15, 54), BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.Unbounded, 1,
-                    new[] { new InsulationSpecRule("I1", InsulationRequirement.Permitted, InsulationKind.Phenolic, BoundedSpec.Unbounded,
-                        InsulationContinuity.ContinuousThroughOpening, null) },
-                    null, null, BoundedSpec.Unbounded),
-            },
-            new OpeningSpec(OpeningShape.Circular, BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.UpTo(150),
-                BoundedSpec.Create(0, 60), null, null),
-            null,
-            new[] { new EvidenceDocument("D1", "Test report", EvidenceDocumentType.TestReport, "TR-054", "A", null, "Test house",
-                null, null, null, null, null, null, false) },
-            verification, LibraryScope.Company, null, null, false, null);
-
-        repository.SaveManufacturerAsync(new Manufacturer("MFR-1", "Acme Seals", "GB", null!, true), LibraryScope.Company).GetAwaiter().GetResult();
-        var draft = Build(LifecycleState.Draft, null);
-        repository.SaveDraftAsync(draft).GetAwaiter().GetResult();
-        repository.ApplyTransitionAsync(Build(LifecycleState.Verified, new VerificationRecord(
-            "V1", "reviewer", VerificationDecision.Approved, DateTimeOffset.UnixEpoch, TestedSystemHash.Compute(draft), null))).GetAwaiter().GetResult();
     }
 
     /// <summary>The person answers "Register" and is told nothing else.</summary>

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Autodesk.Revit.UI;
 using BWICCompliance.Core.Platform;
 using BWICCompliance.Core.Ports.Data;
@@ -34,17 +33,17 @@ public class RecordAssessmentJobTests
         string records = Path.Combine(project, FileAuditTrailStore.FolderName, "small");
 
         // Nothing assessed yet: the command says so and writes nothing.
-        var (result, shown) = Execute(addin);
+        var (result, shown) = addin.Execute<RecordAssessmentCommand>();
         Assert.Equal(Result.Cancelled, result);
         Assert.Contains("Nothing has been assessed yet.", shown);
         Assert.False(Directory.Exists(Path.Combine(project, FileAuditTrailStore.FolderName)));
 
         Assert.NotNull(addin.Scan().Run);
-        (result, shown) = Execute(addin);
+        (result, shown) = addin.Execute<RecordAssessmentCommand>();
         Assert.Equal(Result.Succeeded, result);
         string first = Assert.Single(Directory.GetFiles(records));
         string firstText = File.ReadAllText(first);
-        (result, shown) = Execute(addin);
+        (result, shown) = addin.Execute<RecordAssessmentCommand>();
         Assert.Equal(Result.Succeeded, result);
         Assert.Contains("Recorded 5 openings as BWIC-", shown);
         _output.WriteLine(shown + firstText);
@@ -66,24 +65,6 @@ public class RecordAssessmentJobTests
             Assert.Equal(("NoTestedSystemFound", "NO_SYSTEM_FOR_SERVICE_TYPE", "REI 90", "Level 2"),
                 (slab.Status, slab.ReasonCode, slab.FireRating, slab.Level));
             Assert.Contains("[id 402]", slab.Services);
-        }
-    }
-
-    /// <summary>The command's body, as BwicCommandBase runs it once its checks have passed, and the dialogs it shows.</summary>
-    private static (Result Result, string Shown) Execute(AddinHarness addin)
-    {
-        var console = Console.Out;
-        var shown = new StringWriter();
-        Console.SetOut(shown);
-        try
-        {
-            using var inline = addin.Inline();
-            var body = typeof(RecordAssessmentCommand).GetMethod("ExecuteCore", BindingFlags.Instance | BindingFlags.NonPublic)!;
-            return ((Result)body.Invoke(new RecordAssessmentCommand(), new object[] { addin.CommandData, addin.Services, addin.Logger })!, shown.ToString());
-        }
-        finally
-        {
-            Console.SetOut(console);
         }
     }
 }

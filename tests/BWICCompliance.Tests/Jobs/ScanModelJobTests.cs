@@ -1,4 +1,3 @@
-using System.Reflection;
 using Autodesk.Revit.UI;
 using BWICCompliance.Core.Configuration;
 using BWICCompliance.Core.Model.Assessment;
@@ -35,7 +34,7 @@ public class ScanModelJobTests
     {
         using var addin = new AddinHarness();
         addin.Open(AddinHarness.Model("scan-job.json"));
-        var collar = VerifyInCompanyLibrary(addin, SoilPipeCollar());
+        var collar = addin.SeedCollar();
         // As BwicCommandBase.Execute: the gate stays shut here, and ExecuteCore runs in an inline scope.
         Assert.False(addin.Get<IEntitlementService>().MayRunScan(null).IsAllowed);
         using var inline = addin.Inline();
@@ -124,69 +123,9 @@ public class ScanModelJobTests
         using var addin = new AddinHarness();
         // BwicCommandBase.Execute checks the licence first and then runs ExecuteCore in the inline scope; the
         // command's own check is the first thing ExecuteCore does.
-        var executeCore = typeof(ScanModelCommand).GetMethod("ExecuteCore", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        var dialogs = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(dialogs);
-        object? result;
-        try
-        {
-            using var inline = addin.Inline();
-            result = executeCore.Invoke(new ScanModelCommand(), new object[] { addin.CommandData, addin.Services, addin.Logger });
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
+        var (result, dialogs) = addin.Execute<ScanModelCommand>();
 
         Assert.Equal(Result.Cancelled, result);
-        Assert.Contains("No document is open.", dialogs.ToString());
-    }
-
-    /// <summary>A tested collar for uPVC pipes through concrete floors, as a user enters it in the company library.</summary>
-    private static TestedSystem SoilPipeCollar() => new(
-        "TS-ACME-PC110", "MFR-ACME", "Collar for plastic pipes in concrete floors", EvidenceBasis.Tested,
-        LifecycleState.Draft, 1, "ACME-PC-110", "EI 120-U/U", DataProvenance.Manual, null!, new[] { "P-PC110" },
-        new[] { new HostSpec("H1", HostKind.Floor, HostMaterialFamily.Concrete, RigidityClass.Rigid, BoundedSpec.Create(150, 300), "EI 120", null!) },
-        new[] { new ServiceSpec("S1", ServiceType.Pipe, ServiceMaterial.UPvc, ServiceFormFactor.Circular, BoundedSpec.Create(32, 160),
-            BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.Unbounded, 1,
-            new[] { new InsulationSpecRule("I1", InsulationRequirement.NotPermitted, null, BoundedSpec.Unbounded, InsulationContinuity.Unknown, null!) }, "PVC-U", null!, BoundedSpec.Unbounded) },
-        new OpeningSpec(OpeningShape.Circular, BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.Create(50, 250),
-            BoundedSpec.Create(0, 60), null, null!),
-        Array.Empty<InstallationRequirement>(),
-        new[] { new EvidenceDocument("E1", "Fire resistance test report PC-110", EvidenceDocumentType.TestReport, "TR-2024-110", "A",
-            null, "Test House", null!, null!, null, null!, null!, null!, false) },
-        null!, LibraryScope.Company, null, null, false, null!);
-
-    /// <summary>As the Tested Details Library does it: save the draft, submit it, approve it (blocking, as commands do on Revit's thread).</summary>
-    private static TestedSystem VerifyInCompanyLibrary(AddinHarness addin, TestedSystem draft)
-    {
-        var repository = addin.Get<ITestedSystemRepository>();
-        repository.SaveManufacturerAsync(new Manufacturer("MFR-ACME", "Acme Seals", "GB", null!, false), LibraryScope.Company).GetAwaiter().GetResult();
-        repository.SaveProductAsync(new Product("P-PC110", "MFR-ACME", "Pipe collar", "PC-110", "Collar", null!, false), LibraryScope.Company).GetAwaiter().GetResult();
-        repository.SaveDraftAsync(draft).GetAwaiter().GetResult();
-        Assert.True(LibraryActions.Evaluate(LibraryAction.SubmitForReview, draft).IsAvailable);
-        var pending = Moved(draft, LifecycleState.PendingReview, null);
-        repository.ApplyTransitionAsync(pending).GetAwaiter().GetResult();
-        Assert.True(LibraryActions.Evaluate(LibraryAction.Approve, pending).IsAvailable);
-        var approval = new VerificationRecord("V1", addin.Get<IUserContext>().Identity, VerificationDecision.Approved,
-            addin.Get<IClock>().UtcNow, TestedSystemHash.Compute(pending), null!);
-        repository.ApplyTransitionAsync(Moved(pending, LifecycleState.Verified, approval)).GetAwaiter().GetResult();
-        return repository.GetByIdAsync(draft.Id).GetAwaiter().GetResult()!;
-    }
-
-    private static TestedSystem Moved(TestedSystem s, LifecycleState state, VerificationRecord? verification) => new(
-        s.Id, s.ManufacturerId, s.Title, s.EvidenceBasis, state, s.Revision, s.SystemReference, s.Classification,
-        s.DataProvenance, s.VerifiedBy, s.ProductIds, s.HostSpecs, s.ServiceSpecs, s.OpeningSpec, s.InstallationRequirements,
-        s.Evidence, verification!, s.Scope, s.ValidFrom, s.ValidTo, s.IsMasterLock, s.Notes, s.SupersedesId);
-
-    /// <summary>The report's dialogs are only for copying to the clipboard; nothing here answers them.</summary>
-    private sealed class NoDialogs : IDialogService
-    {
-        public Task ShowInfoAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowWarningAsync(string title, string message) => Task.CompletedTask;
-        public Task<bool> ConfirmAsync(string title, string message, string acceptText, string cancelText) => Task.FromResult(false);
-        public Task<string?> PickSaveFileAsync(string title, string filter, string defaultFileName) => Task.FromResult<string?>(null);
-        public Task<string?> PickOpenFileAsync(string title, string filter) => Task.FromResult<string?>(null);
+        Assert.Contains("No document is open.", dialogs);
     }
 }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -37,12 +36,12 @@ public class WriteToModelJobTests
         using var addin = new AddinHarness();
         var document = addin.Open(AddinHarness.Model("write-back.json"));
         string projectId = addin.Get<IRevitSession>().ActiveDocumentGuid!;
-        SeedCollar(addin.Get<ITestedSystemRepository>());
+        addin.SeedCollar();
         Assert.True(addin.Scan().Succeeded);
         var store = addin.Get<IProjectSettingsStore>();
 
         // Writing is off: the command offers its two ways (the stand-in's dialog answers as if closed).
-        var (result, shown) = Execute(addin);
+        var (result, shown) = addin.Execute<WriteResultsCommand>();
         _output.WriteLine(shown);
         Assert.Equal(Result.Cancelled, result);
         Assert.Contains("Writing results into the model is switched off.", shown);
@@ -64,7 +63,7 @@ public class WriteToModelJobTests
         Assert.True(settings.Enabled);
 
         // Writing on: the stand-in licence refuses the allowance, so the command writes nothing.
-        (result, shown) = Execute(addin);
+        (result, shown) = addin.Execute<WriteResultsCommand>();
         _output.WriteLine(shown);
         Assert.Equal(Result.Cancelled, result);
         Assert.Contains("Writing results is not available on the current licence.", shown);
@@ -118,47 +117,5 @@ public class WriteToModelJobTests
             report = addin.Get<IParameterWriter>().WriteAsync(plan.Writes, settings).GetAwaiter().GetResult();
         }
         Assert.Equal((0, 4 * 14), (report.ValuesWritten, report.ValuesSkipped));
-    }
-
-    /// <summary>A verified collar in the company library for the uPVC soil stack through the slab (BW-05).</summary>
-    private static void SeedCollar(ITestedSystemRepository repository)
-    {
-        TestedSystem Build(LifecycleState state, VerificationRecord? verification) => new(
-            "TS-ACME-PC110", "MFR-ACME", "Collar for plastic pipes in concrete floors", EvidenceBasis.Tested, state, 1,
-            "ACME-PC-110", "EI 120-U/U", DataProvenance.Manual, null!, new[] { "P-PC110" },
-            new[] { new HostSpec("H1", HostKind.Floor, HostMaterialFamily.Concrete, RigidityClass.Rigid, BoundedSpec.Create(150, 300), "EI 120", null!) },
-            new[] { new ServiceSpec("S1", ServiceType.Pipe, ServiceMaterial.UPvc, ServiceFormFactor.Circular, BoundedSpec.Create(32, 160),
-                BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.Unbounded, 1,
-                new[] { new InsulationSpecRule("I1", InsulationRequirement.NotPermitted, null, BoundedSpec.Unbounded, InsulationContinuity.Unknown, null!) }, "PVC-U", null!, BoundedSpec.Unbounded) },
-            new OpeningSpec(OpeningShape.Circular, BoundedSpec.Unbounded, BoundedSpec.Unbounded, BoundedSpec.Create(50, 250), BoundedSpec.Create(0, 60), null, null!),
-            Array.Empty<InstallationRequirement>(),
-            new[] { new EvidenceDocument("E1", "Fire resistance test report PC-110", EvidenceDocumentType.TestReport, "TR-2024-110", "A",
-                null, "Test House", null!, null!, null, null!, null!, null!, false) },
-            verification!, LibraryScope.Company, null, null, false, null!);
-
-        repository.SaveManufacturerAsync(new Manufacturer("MFR-ACME", "Acme Seals", "GB", null!, false), LibraryScope.Company).GetAwaiter().GetResult();
-        repository.SaveProductAsync(new Product("P-PC110", "MFR-ACME", "Pipe collar", "PC-110", "Collar", null!, false), LibraryScope.Company).GetAwaiter().GetResult();
-        var draft = Build(LifecycleState.Draft, null);
-        repository.SaveDraftAsync(draft).GetAwaiter().GetResult();
-        repository.ApplyTransitionAsync(Build(LifecycleState.Verified, new VerificationRecord(
-            "V1", "reviewer", VerificationDecision.Approved, DateTimeOffset.UnixEpoch, TestedSystemHash.Compute(draft), null!))).GetAwaiter().GetResult();
-    }
-
-    /// <summary>WriteResultsCommand's body as BwicCommandBase.Execute runs it past the gate, with what its dialogs printed.</summary>
-    private static (Result Result, string Shown) Execute(AddinHarness addin)
-    {
-        var console = Console.Out;
-        var shown = new StringWriter();
-        Console.SetOut(shown);
-        try
-        {
-            using var inline = addin.Inline();
-            var body = typeof(WriteResultsCommand).GetMethod("ExecuteCore", BindingFlags.Instance | BindingFlags.NonPublic)!;
-            return ((Result)body.Invoke(new WriteResultsCommand(), new object[] { addin.CommandData, addin.Services, addin.Logger })!, shown.ToString());
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
     }
 }
