@@ -99,6 +99,27 @@ internal sealed class AddinHarness : IDisposable
     /// </summary>
     public IDisposable Inline() => Get<RevitExternalEventBridge>().EnterInlineScope(Ui);
 
+    /// <summary>
+    /// As Revit does while a window awaits work raised outside a command: runs the external events until it is done,
+    /// staying on Revit's thread (the one the add-in started on) as the window's dispatcher would.
+    /// </summary>
+    public void Pump(Task task)
+    {
+        for (int i = 0; i < 500 && !task.IsCompleted; i++)
+        {
+            ExternalEvent.RunPending(Ui);
+            if (!task.IsCompleted) Thread.Sleep(10);
+        }
+        task.WaitAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
+    }
+
+    /// <inheritdoc cref="Pump(Task)"/>
+    public T Pump<T>(Task<T> task)
+    {
+        Pump((Task)task);
+        return task.Result;
+    }
+
     /// <summary>As Revit does when a command runs: the command data for this session.</summary>
     public ExternalCommandData CommandData => new(Ui);
 

@@ -79,8 +79,7 @@ public class AssessmentHistoryJobTests
         history.SelectedOpening = history.Openings.Single(o => o.OpeningId == history.Changes[0].OpeningId);
         _output.WriteLine(history.RecordDetail + "\nBW-01 now: " + history.SelectedOpening.Opening.ModelConfiguration + ": " + history.SelectedOpening.Reason);
         var showing = history.ShowInModelCommand.ExecuteAsync(null);
-        ExternalEvent.RunPending(addin.Ui);
-        await showing;
+        addin.Pump(showing);
         Assert.Equal(301, addin.Ui.ActiveUIDocument!.Selection.GetElementIds().Single().Value);
         Assert.Equal("Showing the opening in the model.", history.StatusMessage);
     }

@@ -65,13 +65,7 @@ public class DashboardJobTests
         dashboard.SelectedRow = new DashboardRow(chosen, run.Names, packages);
         var showing = dashboard.ShowInModelCommand.ExecuteAsync(null);
         Assert.False(showing.IsCompleted);
-        // As Revit does while the window waits: the raised event runs when the host next goes idle.
-        for (int i = 0; i < 500 && !showing.IsCompleted; i++)
-        {
-            ExternalEvent.RunPending(addin.Ui);
-            Thread.Sleep(10);
-        }
-        await showing;
+        addin.Pump(showing);
         var ui = addin.Ui.ActiveUIDocument!;
         Assert.Equal(302, ui.Selection.GetElementIds().Single().Value);
         var corners = ui.GetOpenUIViews().Single().GetZoomCorners();

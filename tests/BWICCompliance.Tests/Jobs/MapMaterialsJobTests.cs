@@ -39,9 +39,9 @@ public class MapMaterialsJobTests
         Assert.Equal((HostMaterialFamily.Unknown, ServiceMaterial.Unknown), before);
 
         // The setup window on the sources alone, then the survey of what it chose.
-        var offer = Pump(addin, addin.Get<IScanScopeProvider>().SourcesOnlyAsync());
+        var offer = addin.Pump(addin.Get<IScanScopeProvider>().SourcesOnlyAsync());
         var scope = new MapMaterialsSetupViewModel(offer, store.LoadScanScope(projectId)).ToSettings();
-        var observations = Pump(addin, addin.Get<IMaterialSurveyProvider>().SurveyAsync(scope, store.LoadIntersectionSettings(projectId)));
+        var observations = addin.Pump(addin.Get<IMaterialSurveyProvider>().SurveyAsync(scope, store.LoadIntersectionSettings(projectId)));
 
         var dialogs = new Dialogs(Path.Combine(addin.Root, "material-selection.json"));
         var map = MapMaterialsWindowHost.ViewModel(addin.Services, projectId, observations, dialogs);
@@ -96,19 +96,6 @@ public class MapMaterialsJobTests
 
     private static MaterialMapRow Row(MapMaterialsViewModel map, string name) => map.All.Single(r => r.MaterialName == name);
 
-    /// <summary>
-    /// As Revit does while a window awaits work raised outside a command: runs the external events until it is done,
-    /// staying on Revit's thread (the one the add-in started on) as the window's dispatcher would.
-    /// </summary>
-    private static T Pump<T>(AddinHarness addin, Task<T> task)
-    {
-        for (int i = 0; i < 500 && !task.IsCompleted; i++)
-        {
-            ExternalEvent.RunPending(addin.Ui);
-            if (!task.IsCompleted) Thread.Sleep(10);
-        }
-        return task.WaitAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
-    }
 
     private sealed class Dialogs : IDialogService
     {

@@ -65,7 +65,7 @@ public class MapPackageJobTests
             .PackageFor(document.GetElement(new ElementId(302)).UniqueId));
 
         // Write to File, from the window: through the ExternalEvent, the parameter is created, then the packages written.
-        Pump(addin, map.WriteToFileAsync());
+        addin.Pump(map.WriteToFileAsync());
         foreach (var line in dialogs.Shown) _output.WriteLine(line);
         Assert.Equal(new[]
         {
@@ -114,19 +114,6 @@ public class MapPackageJobTests
         map.Search = string.Empty;
     }
 
-    /// <summary>
-    /// As Revit does while a modeless window awaits its work: runs the raised external events on this (Revit's) thread
-    /// until the work is done, so this thread stays the one the add-in runs inline on.
-    /// </summary>
-    private static void Pump(AddinHarness addin, Task task)
-    {
-        for (int i = 0; i < 500 && !task.IsCompleted; i++)
-        {
-            ExternalEvent.RunPending(addin.Ui);
-            Thread.Sleep(10);
-        }
-        task.GetAwaiter().GetResult();
-    }
 
     /// <summary>A user who says yes to every question; what each dialog said is kept.</summary>
     private sealed class YesDialogs : IDialogService
