@@ -92,10 +92,12 @@ internal sealed class RevitHostResolver : IHostResolver
         // with that implementation, and it fails early if no document is open.
         _ = ((Interop.RevitContext)context).Document ?? throw new InvalidOperationException("No document is open.");
 
-        // The set the scan resolved. Throwing rather than searching the active document: silently
-        // widening the set would attribute wrong hosts, which is worse than attributing none.
+        // The set the scan resolved. An empty Known means the sources were never resolved: throwing
+        // rather than searching the active document, since silently widening the set would attribute
+        // wrong hosts, which is worse than attributing none. An empty Searched list after resolution
+        // is allowed and simply yields no candidates.
         IReadOnlyList<ModelSourceRegistry.Entry> searched = _registry.Searched;
-        if (searched.Count == 0)
+        if (_registry.Known.Count == 0)
         {
             throw new InvalidOperationException(
                 "The documents to search were not resolved before resolving hosts. This is a programming error: " +

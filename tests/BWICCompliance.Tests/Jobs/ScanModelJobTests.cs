@@ -118,6 +118,22 @@ public class ScanModelJobTests
     }
 
     [Fact]
+    public void AScanOfTheActiveDocumentReadForNeitherHostsNorServicesCompletesAndReportsItsOpenings()
+    {
+        using var addin = new AddinHarness();
+        addin.Open(AddinHarness.Model("scan-job.json"));
+
+        // The setup window with HOSTS and SERVICES unticked against the open document: it warns, and the scan goes on.
+        var check = addin.Scan(setup => setup.ActiveDocument.AsHosts = setup.ActiveDocument.AsServices = false);
+
+        string projectId = addin.Get<IRevitSession>().ActiveDocumentGuid!;
+        Assert.True(addin.Get<ScanResultCache>().TryGet(projectId, out var result, out _));
+        Assert.Equal(new[] { "BW-01", "BW-04", "BW-05", "BW-06" }, result.Configurations.Select(c => c.Opening.OpeningMark).OrderBy(m => m));
+        Assert.All(result.Configurations, c => Assert.Empty(c.Penetrations));
+        Assert.True(check.Succeeded, check.Message);
+    }
+
+    [Fact]
     public void WithNoDocumentOpenTheCommandSaysSoAndCancels()
     {
         using var addin = new AddinHarness();
