@@ -99,6 +99,14 @@ namespace BWICCompliance.Rules.Advice
         /// <summary>Any other failure, keeping the panel's mapping total.</summary>
         public const string OtherCriterionFailed = "OTHER_CRITERION_FAILED";
 
+        // ---- Not a failure: a match that stands on the project's acceptance ----
+
+        /// <summary>
+        /// A covering system matches only because the project accepts values read below the
+        /// ruleset's confidence. A match has no advice, so this code is not in <see cref="All"/>.
+        /// </summary>
+        public const string MatchesTestedSystemLoweredConfidence = "MATCHES_TESTED_SYSTEM_LOWERED_CONFIDENCE";
+
         /// <summary>Every cause the engine can emit.</summary>
         public static IReadOnlyList<string> All { get; } = new[]
         {

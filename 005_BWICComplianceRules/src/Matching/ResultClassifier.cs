@@ -24,7 +24,8 @@ namespace BWICCompliance.Rules.Matching
     /// (<see cref="RulesetSettings.UnprovenGeometryPolicy"/>), or a passing check read below
     /// <see cref="RulesetSettings.MinimumConfidenceForAutomaticMatch"/> each send it for review,
     /// unless the project's <see cref="AssessmentPolicy.AcceptedConfidence"/> accepts that
-    /// confidence: the match then stands and its reason names the values accepted.</para>
+    /// confidence: the match then stands, its reason names the values accepted and its code is
+    /// <see cref="FailureCauses.MatchesTestedSystemLoweredConfidence"/>.</para>
     /// <para>With no covering system, the nearest candidate's checks decide: a failed check puts the
     /// opening Outside Tested Scope, since every candidate ranked after it failed at least as much;
     /// otherwise what was left unanswered sends it for review. A failure that concerns only the
@@ -140,7 +141,7 @@ namespace BWICCompliance.Rules.Matching
                 + (accepted.Count == 0 ? string.Empty
                     : " This project accepts values read below the " + Words(settings.MinimumConfidenceForAutomaticMatch)
                       + " confidence this ruleset needs: " + string.Join("; ", accepted.ToArray()) + "."),
-                null, checks);
+                accepted.Count == 0 ? null : FailureCauses.MatchesTestedSystemLoweredConfidence, checks);
         }
 
         /// <summary>No covering system: the nearest candidate's checks say why.</summary>

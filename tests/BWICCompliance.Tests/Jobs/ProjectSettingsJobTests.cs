@@ -87,7 +87,7 @@ public class ProjectSettingsJobTests
 
         // After: the next assessment accepts the medium-confidence readings and says so.
         Assessed after = Assess(addin, projectId);
-        Assert.Equal((ComplianceStatus.Compliant, (string?)null), (after.Status, after.Code));
+        Assert.Equal((ComplianceStatus.Compliant, "MATCHES_TESTED_SYSTEM_LOWERED_CONFIDENCE"), (after.Status, after.Code));
         Assert.Contains("This project accepts values read below the exact confidence", after.Reason);
         Assert.Contains("accepting values read at Medium confidence", after.Message);
     }
