@@ -402,6 +402,9 @@ public sealed partial class AddTestedDetailViewModel : ViewModelBase
             productIds.Add(product.Id);
         }
 
+        // A revision or a duplicate is a new system, and the library keys its child rows by their own
+        // ids across every system: only an edit keeps the stored ids.
+        bool keepIds = Mode == AuthoringMode.Edit;
         var hosts = new List<HostSpec>();
         HostSpec? firstHost = source?.HostSpecs.FirstOrDefault();
         double? thinnest = Millimetres(MinimumThickness, "thinnest host", typing);
@@ -410,7 +413,7 @@ public sealed partial class AddTestedDetailViewModel : ViewModelBase
             || thinnest.HasValue || thickest.HasValue || !string.IsNullOrWhiteSpace(FireRating))
         {
             hosts.Add(new HostSpec(
-                firstHost?.Id ?? id + "-host-1",
+                (keepIds ? firstHost?.Id : null) ?? id + "-host-1",
                 HostKind,
                 HostMaterial,
                 firstHost?.Rigidity ?? RigidityClass.Unstated,
@@ -421,14 +424,16 @@ public sealed partial class AddTestedDetailViewModel : ViewModelBase
         }
         if (source is not null)
         {
-            hosts.AddRange(source.HostSpecs.Skip(1));
+            hosts.AddRange(source.HostSpecs.Skip(1).Select((h, index) => keepIds ? h : new HostSpec(
+                id + "-host-" + (index + 2).ToString(CultureInfo.InvariantCulture), h.HostKind, h.MaterialFamily,
+                h.Rigidity, h.ThicknessMillimetres, h.RequiredFireRatingText, h.Notes, h.MaterialFamilyDetail)));
         }
 
         var services = new List<ServiceSpec>();
         for (int index = 0; index < Services.Count; index++)
         {
             ServiceSpec service = Services[index].ToSpec(
-                id + "-service-" + (index + 1).ToString(CultureInfo.InvariantCulture), out string? problem);
+                id + "-service-" + (index + 1).ToString(CultureInfo.InvariantCulture), keepIds, out string? problem);
             if (problem is not null)
             {
                 typing.Add("Service " + (index + 1).ToString(CultureInfo.InvariantCulture) + ": " + problem);
@@ -480,7 +485,9 @@ public sealed partial class AddTestedDetailViewModel : ViewModelBase
             hosts,
             services,
             source?.OpeningSpec,
-            source?.InstallationRequirements,
+            source?.InstallationRequirements?.Select((r, index) => keepIds ? r : new InstallationRequirement(
+                id + "-installation-" + (index + 1).ToString(CultureInfo.InvariantCulture), r.Category, r.Requirement,
+                r.IsMandatory, r.Notes)).ToList(),
             evidence,
             verification: null,
             scope,

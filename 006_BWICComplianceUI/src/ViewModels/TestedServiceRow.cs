@@ -71,9 +71,10 @@ public sealed partial class TestedServiceRow : ObservableObject
     /// The service as the record states it. The size is the outside diameter of a round service and
     /// the width of any other; the dimension not shown is kept as the stored service had it.
     /// </summary>
-    /// <param name="id">The id the service gets when it is new.</param>
+    /// <param name="id">The id the service gets when it is new, or when the stored ids are not kept.</param>
+    /// <param name="keepIds">Whether a stored service keeps its id and its insulation rules' ids (an edit).</param>
     /// <param name="problem">Why the size could not be read, or null.</param>
-    public ServiceSpec ToSpec(string id, out string? problem)
+    public ServiceSpec ToSpec(string id, bool keepIds, out string? problem)
     {
         problem = null;
         double? minimum = Parse(MinimumSize, "smallest size", ref problem);
@@ -83,7 +84,7 @@ public sealed partial class TestedServiceRow : ObservableObject
 
         ServiceSpec? original = _original;
         return new ServiceSpec(
-            original?.Id ?? id,
+            (keepIds ? original?.Id : null) ?? id,
             ServiceType,
             Material,
             FormFactor,
@@ -92,7 +93,9 @@ public sealed partial class TestedServiceRow : ObservableObject
             original?.HeightMillimetres ?? BoundedSpec.Unbounded,
             original?.WallThicknessMillimetres ?? BoundedSpec.Unbounded,
             original?.MaxServicesPerOpening,
-            original?.Insulation,
+            keepIds ? original?.Insulation : original?.Insulation?.Select((rule, index) => new InsulationSpecRule(
+                id + "-insulation-" + (index + 1).ToString(CultureInfo.InvariantCulture), rule.Requirement, rule.Kind,
+                rule.ThicknessMillimetres, rule.Continuity, rule.Notes, rule.KindDetail)).ToList(),
             string.IsNullOrWhiteSpace(MaterialDetail) ? null : MaterialDetail.Trim(),
             original?.Notes,
             original?.ServiceSeparationMillimetres ?? BoundedSpec.Unbounded);

@@ -33,17 +33,8 @@ public class LibraryJobTests
         // The button's gate stays shut here: everything below runs behind it.
         Assert.False(addin.Get<IEntitlementService>().MayUseFeature("testedDetails").IsAllowed);
 
-        // As LibraryWindowHost.Show: the repository opens library\global.db and company.db.
         var repository = addin.Get<ITestedSystemRepository>();
-        var dialogs = new Dialogs(addin.Root);
-        var authoring = new Authoring(repository, addin.Get<IUserContext>(), dialogs, addin.Get<IClock>(), addin.Get<IAppLogger>());
-        var library = new TestedDetailsLibraryViewModel(
-            repository, addin.Get<IUserContext>(), dialogs, addin.Get<IClock>(), addin.Get<IAppLogger>(),
-            authoringLauncher: authoring,
-            mappingsLauncher: new NoMappings(),
-            libraryPackReader: addin.Get<ILibraryDataPackReader>(),
-            libraryPackWriter: addin.Get<ILibraryDataPackWriter>());
-        await library.LoadAsync();
+        var (library, authoring, dialogs) = await OpenLibraryAsync(addin);
         int demo = library.Rows.Count;
         _output.WriteLine($"Opened: {library.ViewSummary} ({demo} rows, all demo: {library.Rows.All(r => r.IsDemoData)})");
 
@@ -154,6 +145,48 @@ public class LibraryJobTests
             library.Rows.Where(r => r.SystemReference == "ACME-PC-110").Select(r => r.System.LifecycleState).OrderBy(s => s));
         Write("After import", library);
         Assert.Empty(dialogs.Warnings);
+    }
+
+    [Fact]
+    public async Task CreateRevisionAndDuplicateOfAVerifiedRecordSaveNewDraftsBesideIt()
+    {
+        using var addin = new AddinHarness();
+        TestedSystem verified = addin.SeedCopperPipeWrap();
+        var (library, authoring, _) = await OpenLibraryAsync(addin);
+
+        // The editor opens on a copy; Save Draft as it stands.
+        Select(library, "WR-54");
+        Run(library, LibraryAction.CreateRevision);
+        _output.WriteLine("Create Revision: " + library.StatusMessage);
+        var drafts = library.Rows.Where(r => r.SystemReference == "WR-54").Select(r => r.System).ToList();
+        Assert.Equal(new[] { LifecycleState.Draft, LifecycleState.Verified }, drafts.Select(s => s.LifecycleState).OrderBy(s => s));
+        TestedSystem revision = drafts.Single(s => s.LifecycleState == LifecycleState.Draft);
+        Assert.Equal(verified.Id, revision.SupersedesId);
+        Assert.Equal(verified.HostSpecs.Select(h => (h.HostKind, h.MaterialFamily, h.RequiredFireRatingText)),
+            revision.HostSpecs.Select(h => (h.HostKind, h.MaterialFamily, h.RequiredFireRatingText)));
+        Assert.Equal(verified.ServiceSpecs.Select(s => (s.ServiceType, s.Material, s.Insulation.Count)),
+            revision.ServiceSpecs.Select(s => (s.ServiceType, s.Material, s.Insulation.Count)));
+
+        Select(library, "WR-54");
+        Run(library, LibraryAction.Duplicate);
+        Assert.Equal(3, library.Rows.Count(r => r.SystemReference == "WR-54"));
+        Assert.Equal(2, authoring.Saved);
+    }
+
+    /// <summary>As LibraryWindowHost.Show: the repository opens library\global.db and company.db.</summary>
+    private static async Task<(TestedDetailsLibraryViewModel, Authoring, Dialogs)> OpenLibraryAsync(AddinHarness addin)
+    {
+        var repository = addin.Get<ITestedSystemRepository>();
+        var dialogs = new Dialogs(addin.Root);
+        var authoring = new Authoring(repository, addin.Get<IUserContext>(), dialogs, addin.Get<IClock>(), addin.Get<IAppLogger>());
+        var library = new TestedDetailsLibraryViewModel(
+            repository, addin.Get<IUserContext>(), dialogs, addin.Get<IClock>(), addin.Get<IAppLogger>(),
+            authoringLauncher: authoring,
+            mappingsLauncher: new NoMappings(),
+            libraryPackReader: addin.Get<ILibraryDataPackReader>(),
+            libraryPackWriter: addin.Get<ILibraryDataPackWriter>());
+        await library.LoadAsync();
+        return (library, authoring, dialogs);
     }
 
     private static LibraryRow Select(TestedDetailsLibraryViewModel library, string reference)
