@@ -450,7 +450,7 @@ public sealed partial class AddTestedDetailViewModel : ViewModelBase
             bool isWeb = location.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
                 || location.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
             evidence.Add(new EvidenceDocument(
-                firstDocument?.Id ?? id + "-evidence-1",
+                (keepIds ? firstDocument?.Id : null) ?? id + "-evidence-1",
                 DocumentName.Trim(),
                 DocumentType,
                 Blank(DocumentReference),

@@ -154,7 +154,8 @@ public class LibraryJobTests
         TestedSystem verified = addin.SeedCopperPipeWrap();
         var (library, authoring, _) = await OpenLibraryAsync(addin);
 
-        // The editor opens on a copy; Save Draft as it stands.
+        // The editor opens on a copy; Save Draft with a newer report.
+        authoring.Fill = form => form.DocumentReference = "TR-054-B";
         Select(library, "WR-54");
         Run(library, LibraryAction.CreateRevision);
         _output.WriteLine("Create Revision: " + library.StatusMessage);
@@ -166,6 +167,7 @@ public class LibraryJobTests
             revision.HostSpecs.Select(h => (h.HostKind, h.MaterialFamily, h.RequiredFireRatingText)));
         Assert.Equal(verified.ServiceSpecs.Select(s => (s.ServiceType, s.Material, s.Insulation.Count)),
             revision.ServiceSpecs.Select(s => (s.ServiceType, s.Material, s.Insulation.Count)));
+        Assert.Equal(("TR-054", "TR-054-B"), (drafts.Single(s => s.Id == verified.Id).Evidence[0].DocumentReference, revision.Evidence[0].DocumentReference));
 
         Select(library, "WR-54");
         Run(library, LibraryAction.Duplicate);
