@@ -721,11 +721,29 @@ public sealed partial class TestedDetailsLibraryViewModel : ViewModelBase
     private static TestedSystem Copy(
         TestedSystem system, string id, LifecycleState state, VerificationRecord? verification, LibraryScope scope)
     {
+        // The library keys child rows by their own ids across every system, so a record given a new id (an import
+        // beside an earlier one) gives its children ids made from it in the pack reader's pattern: "<id>-H1", "<id>-S1-I1".
+        bool renamed = id != system.Id;
+        string Child(string prefix, int index) => prefix + (index + 1).ToString(CultureInfo.InvariantCulture);
         return new TestedSystem(
             id, system.ManufacturerId, system.Title, system.EvidenceBasis, state, system.Revision,
             system.SystemReference, system.Classification, system.DataProvenance, system.VerifiedBy,
-            system.ProductIds, system.HostSpecs, system.ServiceSpecs, system.OpeningSpec,
-            system.InstallationRequirements, system.Evidence, verification!, scope,
+            system.ProductIds,
+            !renamed ? system.HostSpecs : system.HostSpecs.Select((h, i) => new HostSpec(Child(id + "-H", i), h.HostKind,
+                h.MaterialFamily, h.Rigidity, h.ThicknessMillimetres, h.RequiredFireRatingText, h.Notes, h.MaterialFamilyDetail)).ToList(),
+            !renamed ? system.ServiceSpecs : system.ServiceSpecs.Select((s, i) => new ServiceSpec(Child(id + "-S", i), s.ServiceType,
+                s.Material, s.FormFactor, s.OuterDiameterMillimetres, s.WidthMillimetres, s.HeightMillimetres,
+                s.WallThicknessMillimetres, s.MaxServicesPerOpening,
+                s.Insulation.Select((r, j) => new InsulationSpecRule(Child(Child(id + "-S", i) + "-I", j), r.Requirement, r.Kind,
+                    r.ThicknessMillimetres, r.Continuity, r.Notes, r.KindDetail)).ToList(),
+                s.MaterialDetail, s.Notes, s.ServiceSeparationMillimetres)).ToList(),
+            system.OpeningSpec,
+            !renamed ? system.InstallationRequirements : system.InstallationRequirements.Select((r, i) => new InstallationRequirement(
+                Child(id + "-R", i), r.Category, r.Requirement, r.IsMandatory, r.Notes)).ToList(),
+            !renamed ? system.Evidence : system.Evidence.Select((e, i) => new EvidenceDocument(Child(id + "-E", i), e.DocumentName,
+                e.DocumentType, e.DocumentReference, e.Revision, e.IssueDate, e.IssuingBody, e.SourceUrl, e.Checksum, e.PageNumber,
+                e.DrawingReference, e.LocalFilePath, e.Notes, e.IsDemoData)).ToList(),
+            verification!, scope,
             system.ValidFrom, system.ValidTo, system.IsMasterLock, system.Notes, system.SupersedesId);
     }
 

@@ -143,6 +143,10 @@ public class LibraryJobTests
         Assert.Equal(
             new[] { LifecycleState.Draft, LifecycleState.Verified },
             library.Rows.Where(r => r.SystemReference == "ACME-PC-110").Select(r => r.System.LifecycleState).OrderBy(s => s));
+        // The same pack again, as an updated pack with the same entries: a second draft beside the first.
+        Run(library, LibraryAction.Import);
+        _output.WriteLine("Import again: " + library.StatusMessage);
+        Assert.Equal(2, library.Rows.Count(r => r.SystemReference == "ACME-PC-110" && r.System.LifecycleState == LifecycleState.Draft));
         Write("After import", library);
         Assert.Empty(dialogs.Warnings);
     }
