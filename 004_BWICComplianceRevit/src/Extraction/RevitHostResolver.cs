@@ -310,8 +310,8 @@ internal sealed class RevitHostResolver : IHostResolver
     private HostConstruction? ResolveFromRevitHost(HostConstructionFactory factory, BwicOpening opening)
     {
         // An opening from a source the registry does not know has no document in which to look up
-        // its Revit host.
-        if (!_registry.TryGet(opening.Ref.Source, out ModelSourceRegistry.Entry entry))
+        // its Revit host; one from a source not read for hosts takes none from it, as the index does.
+        if (!_registry.TryGet(opening.Ref.Source, out ModelSourceRegistry.Entry entry) || !entry.ReadsHosts)
         {
             return null;
         }

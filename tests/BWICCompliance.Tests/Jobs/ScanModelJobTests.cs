@@ -130,6 +130,7 @@ public class ScanModelJobTests
         Assert.True(addin.Get<ScanResultCache>().TryGet(projectId, out var result, out _));
         Assert.Equal(new[] { "BW-01", "BW-04", "BW-05", "BW-06" }, result.Configurations.Select(c => c.Opening.OpeningMark).OrderBy(m => m));
         Assert.All(result.Configurations, c => Assert.Empty(c.Penetrations));
+        Assert.All(result.Configurations, c => Assert.Null(c.Host));
         Assert.True(check.Succeeded, check.Message);
     }
 
