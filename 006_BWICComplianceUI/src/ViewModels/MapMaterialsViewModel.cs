@@ -503,6 +503,17 @@ public sealed class MapMaterialsViewModel : INotifyPropertyChanged
                 row.IsSelected = previous.IsSelected;
             }
 
+            // A tick or an answer given in the grid changes the window's counts.
+            row.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(MaterialMapRow.IsReady))
+                {
+                    Raise(nameof(ReadyCount));
+                    Raise(nameof(UnansweredCount));
+                    Raise(nameof(TickedHosts));
+                    Raise(nameof(TickedServices));
+                }
+            };
             All.Add(row);
         }
 

@@ -38,11 +38,7 @@ public class MapMaterialsJobTests
         _output.WriteLine($"Before: BW-01 host {before.Host}, service {before.Service}");
         Assert.Equal((HostMaterialFamily.Unknown, ServiceMaterial.Unknown), before);
 
-        // The setup window on the sources alone, then the survey of what it chose.
-        var offer = addin.Pump(addin.Get<IScanScopeProvider>().SourcesOnlyAsync());
-        var scope = new MapMaterialsSetupViewModel(offer, store.LoadScanScope(projectId)).ToSettings();
-        var observations = addin.Pump(addin.Get<IMaterialSurveyProvider>().SurveyAsync(scope, store.LoadIntersectionSettings(projectId)));
-
+        var observations = Survey(addin, projectId);
         var dialogs = new Dialogs(Path.Combine(addin.Root, "material-selection.json"));
         var map = MapMaterialsWindowHost.ViewModel(addin.Services, projectId, observations, dialogs);
         _output.WriteLine(map.Summary);
@@ -81,6 +77,32 @@ public class MapMaterialsJobTests
         (HostMaterialFamily Host, ServiceMaterial Service) after = Read(addin, projectId);
         _output.WriteLine($"After: BW-01 host {after.Host}, service {after.Service}");
         Assert.Equal((HostMaterialFamily.DenseConcreteBlockwork, ServiceMaterial.Copper), after);
+    }
+
+    [Fact]
+    public void TickingARowInTheGridAnnouncesTheWindowsCountsWithTheirNewValues()
+    {
+        using var addin = new AddinHarness();
+        addin.Open(AddinHarness.Model("materials.json"));
+        string projectId = addin.Get<IRevitSession>().ActiveDocumentGuid!;
+        var map = MapMaterialsWindowHost.ViewModel(addin.Services, projectId, Survey(addin, projectId), new Dialogs(addin.Root));
+        var announced = new Dictionary<string, object?>();
+        map.PropertyChanged += (_, e) => announced[e.PropertyName!] = typeof(MapMaterialsViewModel).GetProperty(e.PropertyName!)!.GetValue(map);
+
+        // The grid's check box sets IsSelected on an unanswered host.
+        Row(map, "WT-04 Core").IsSelected = true;
+
+        Assert.Equal(new Dictionary<string, object?> { ["ReadyCount"] = 0, ["UnansweredCount"] = 1, ["TickedHosts"] = 1, ["TickedServices"] = 0 },
+            announced);
+    }
+
+    /// <summary>The setup window on the sources alone, then the survey of what it chose, as MapMaterialsWindowHost reads it.</summary>
+    private static IReadOnlyList<MaterialObservation> Survey(AddinHarness addin, string projectId)
+    {
+        var store = addin.Get<IProjectSettingsStore>();
+        var offer = addin.Pump(addin.Get<IScanScopeProvider>().SourcesOnlyAsync());
+        var scope = new MapMaterialsSetupViewModel(offer, store.LoadScanScope(projectId)).ToSettings();
+        return addin.Pump(addin.Get<IMaterialSurveyProvider>().SurveyAsync(scope, store.LoadIntersectionSettings(projectId)));
     }
 
     /// <summary>Scans and reads BW-01's host construction and the material of the service through it.</summary>
