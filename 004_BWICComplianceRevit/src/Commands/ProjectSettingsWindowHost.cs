@@ -21,6 +21,9 @@ internal static partial class ProjectSettingsWindowHost
 {
     private static ProjectSettingsWindow? _window;
 
+    // The project the window's Save writes to: the one it was made for, or last pointed at.
+    private static string _projectKey = string.Empty;
+
     public static void Show(
         IServiceProvider services,
         string projectKey,
@@ -40,7 +43,8 @@ internal static partial class ProjectSettingsWindowHost
 
         if (_window is not null)
         {
-            // Reloading points the open window at the project that is now active.
+            // Reloading points the open window, and its Save, at the project that is now active.
+            _projectKey = projectKey;
             _window.ViewModel.Load(sections, settings, rulesetThreshold, Subject(identity, logger));
 
             if (_window.WindowState == System.Windows.WindowState.Minimized)
@@ -80,11 +84,12 @@ internal static partial class ProjectSettingsWindowHost
         var identity = services.GetService<IProjectIdentityStore>();
         var store = services.GetRequiredService<IProjectSettingsStore>();
         var consent = services.GetService<ITelemetryConsentStore>();
+        _projectKey = projectKey;
 
         var viewModel = new ProjectSettingsViewModel(
             dialogs,
             logger,
-            candidate => Save(store, logger, projectKey, candidate),
+            candidate => Save(store, logger, _projectKey, candidate),
             identity is null
                 ? null
                 : () => RegisterAsync(identity, services, logger),
