@@ -424,9 +424,8 @@ public sealed partial class AddTestedDetailViewModel : ViewModelBase
         }
         if (source is not null)
         {
-            hosts.AddRange(source.HostSpecs.Skip(1).Select((h, index) => keepIds ? h : new HostSpec(
-                id + "-host-" + (index + 2).ToString(CultureInfo.InvariantCulture), h.HostKind, h.MaterialFamily,
-                h.Rigidity, h.ThicknessMillimetres, h.RequiredFireRatingText, h.Notes, h.MaterialFamilyDetail)));
+            hosts.AddRange(source.HostSpecs.Skip(1).Select((h, index) => keepIds ? h
+                : h.WithId(id + "-host-" + (index + 2).ToString(CultureInfo.InvariantCulture))));
         }
 
         var services = new List<ServiceSpec>();
@@ -485,9 +484,8 @@ public sealed partial class AddTestedDetailViewModel : ViewModelBase
             hosts,
             services,
             source?.OpeningSpec,
-            source?.InstallationRequirements?.Select((r, index) => keepIds ? r : new InstallationRequirement(
-                id + "-installation-" + (index + 1).ToString(CultureInfo.InvariantCulture), r.Category, r.Requirement,
-                r.IsMandatory, r.Notes)).ToList(),
+            source?.InstallationRequirements?.Select((r, index) => keepIds ? r
+                : r.WithId(id + "-installation-" + (index + 1).ToString(CultureInfo.InvariantCulture))).ToList(),
             evidence,
             verification: null,
             scope,

@@ -93,9 +93,8 @@ public sealed partial class TestedServiceRow : ObservableObject
             original?.HeightMillimetres ?? BoundedSpec.Unbounded,
             original?.WallThicknessMillimetres ?? BoundedSpec.Unbounded,
             original?.MaxServicesPerOpening,
-            keepIds ? original?.Insulation : original?.Insulation?.Select((rule, index) => new InsulationSpecRule(
-                id + "-insulation-" + (index + 1).ToString(CultureInfo.InvariantCulture), rule.Requirement, rule.Kind,
-                rule.ThicknessMillimetres, rule.Continuity, rule.Notes, rule.KindDetail)).ToList(),
+            keepIds ? original?.Insulation : original?.Insulation?.Select((rule, index) =>
+                rule.WithId(id + "-insulation-" + (index + 1).ToString(CultureInfo.InvariantCulture))).ToList(),
             string.IsNullOrWhiteSpace(MaterialDetail) ? null : MaterialDetail.Trim(),
             original?.Notes,
             original?.ServiceSeparationMillimetres ?? BoundedSpec.Unbounded);

@@ -51,5 +51,9 @@ namespace BWICCompliance.Core.Model.Library {
 
         /// <summary>Anything the document adds about the host, or null.</summary>
         public string Notes { get; }
+
+        /// <summary>The same host under another id, for a record saved beside the one it was copied from.</summary>
+        public HostSpec WithId(string id) => new HostSpec(
+            id, HostKind, MaterialFamily, Rigidity, ThicknessMillimetres, RequiredFireRatingText, Notes, MaterialFamilyDetail);
     }
 }

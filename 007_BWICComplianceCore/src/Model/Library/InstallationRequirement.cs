@@ -33,5 +33,8 @@ namespace BWICCompliance.Core.Model.Library {
 
         /// <summary>Anything the document adds, or null.</summary>
         public string Notes { get; }
+
+        /// <summary>The same requirement under another id, for a record saved beside the one it was copied from.</summary>
+        public InstallationRequirement WithId(string id) => new InstallationRequirement(id, Category, Requirement, IsMandatory, Notes);
     }
 }

@@ -46,5 +46,9 @@ namespace BWICCompliance.Core.Model.Library {
 
         /// <summary>Anything the document adds, or null.</summary>
         public string Notes { get; }
+
+        /// <summary>The same rule under another id, for a record saved beside the one it was copied from.</summary>
+        public InsulationSpecRule WithId(string id) => new InsulationSpecRule(
+            id, Requirement, Kind, ThicknessMillimetres, Continuity, Notes, KindDetail);
     }
 }
