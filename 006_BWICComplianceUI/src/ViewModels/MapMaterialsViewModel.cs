@@ -508,10 +508,7 @@ public sealed class MapMaterialsViewModel : INotifyPropertyChanged
             {
                 if (e.PropertyName == nameof(MaterialMapRow.IsReady))
                 {
-                    Raise(nameof(ReadyCount));
-                    Raise(nameof(UnansweredCount));
-                    Raise(nameof(TickedHosts));
-                    Raise(nameof(TickedServices));
+                    RaiseCounts();
                 }
             };
             All.Add(row);
@@ -521,10 +518,7 @@ public sealed class MapMaterialsViewModel : INotifyPropertyChanged
         // the filter then hides.
         Reselect(keep);
         Refresh();
-        Raise(nameof(ReadyCount));
-        Raise(nameof(UnansweredCount));
-        Raise(nameof(TickedHosts));
-        Raise(nameof(TickedServices));
+        RaiseCounts();
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -963,10 +957,7 @@ public sealed class MapMaterialsViewModel : INotifyPropertyChanged
             }
         }
 
-        Raise(nameof(ReadyCount));
-        Raise(nameof(UnansweredCount));
-        Raise(nameof(TickedHosts));
-        Raise(nameof(TickedServices));
+        RaiseCounts();
         return match;
     }
 
@@ -1107,6 +1098,15 @@ public sealed class MapMaterialsViewModel : INotifyPropertyChanged
     /// </summary>
     private static string Count(int howMany, string noun)
         => howMany.ToString(CultureInfo.InvariantCulture) + " " + noun + (howMany == 1 ? "" : "s");
+
+    /// <summary>Announces the four counts the window shows, after the ticks or answers have changed.</summary>
+    private void RaiseCounts()
+    {
+        Raise(nameof(ReadyCount));
+        Raise(nameof(UnansweredCount));
+        Raise(nameof(TickedHosts));
+        Raise(nameof(TickedServices));
+    }
 
     private void Raise([CallerMemberName] string? name = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
