@@ -118,7 +118,7 @@ internal sealed partial class GeometryService
             var common = BooleanOperationsUtils.ExecuteBooleanOperation(a, b, BooleanOperationsType.Intersect);
             // The intersection is converted from cubic feet to cubic millimetres. Touching solids
             // can give 0 here rather than null.
-            return common.Volume * CubicMillimetresPerCubicFoot;
+            return common is null ? 0d : common.Volume * CubicMillimetresPerCubicFoot;
         }
         catch (ApplicationException exception)
         {
@@ -147,7 +147,7 @@ internal sealed partial class GeometryService
             var left = BooleanOperationsUtils.ExecuteBooleanOperation(a, b, BooleanOperationsType.Difference);
             // A return of 0 means b covers all of a. A return equal to a's volume means they do
             // not meet.
-            return left.Volume * CubicMillimetresPerCubicFoot;
+            return left is null ? 0d : left.Volume * CubicMillimetresPerCubicFoot;
         }
         catch (ApplicationException exception)
         {
@@ -260,8 +260,9 @@ internal sealed partial class GeometryService
     private Solid? ExtractSolid(Element element, out string survey, out IReadOnlyList<Solid> shells)
     {
         var search = new SolidSearch();
-        // The same search is passed to both passes, so its counts, notes and shells build up
-        // across Medium and Fine. Largest can also return a body found in an earlier pass.
+        // The same search is passed to both passes, so its counts and notes build up across
+        // Medium and Fine; shells drawn again at Fine replace the Medium ones. Largest can also
+        // return a body found in an earlier pass.
         var body = ExtractSolid(element, _options, search);
         if (body is not null)
         {
@@ -270,7 +271,12 @@ internal sealed partial class GeometryService
             return body;
         }
 
+        var mediumShells = search.Shells.Count;
         body = ExtractSolid(element, _fineOptions, search);
+        if (search.Shells.Count > mediumShells)
+        {
+            search.DropShells(mediumShells);
+        }
         if (body is not null)
         {
             survey = string.Empty;
@@ -485,6 +491,13 @@ internal sealed partial class GeometryService
             {
                 _notes.Add(note!);
             }
+        }
+
+        /// <summary>Drops the first <paramref name="count"/> shells, those kept from an earlier pass.</summary>
+        public void DropShells(int count)
+        {
+            _shells.RemoveRange(0, count);
+            Volumeless -= count;
         }
 
         public void Offer(Solid? solid, Transform? pending)
