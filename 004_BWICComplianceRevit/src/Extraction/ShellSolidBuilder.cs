@@ -38,8 +38,8 @@ internal static class ShellSolidBuilder
         {
             var builder = new TessellatedShapeBuilder
             {
-                Target = TessellatedShapeBuilderTarget.AnyGeometry,
-                Fallback = TessellatedShapeBuilderFallback.Mesh
+                Target = TessellatedShapeBuilderTarget.Solid,
+                Fallback = TessellatedShapeBuilderFallback.Abort
             };
 
             // One connected face set holds every shell's triangles, so faces from separate shells
@@ -59,7 +59,7 @@ internal static class ShellSolidBuilder
             builder.Build();
             var result = builder.GetBuildResult();
 
-            // With a mesh fallback, a surface that cannot close may come back with no usable
+            // With the abort fallback, a surface that cannot close comes back with no usable
             // objects; that case is reported as a gap.
             if (result is null || !result.AreObjectsAvailable)
             {

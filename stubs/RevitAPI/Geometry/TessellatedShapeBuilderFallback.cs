@@ -6,4 +6,7 @@ public enum TessellatedShapeBuilderFallback
 {
     /// <summary>A mesh of the faces.</summary>
     Mesh = 0,
+
+    /// <summary>Nothing: the build gives back no objects.</summary>
+    Abort = 1,
 }

@@ -6,4 +6,7 @@ public enum TessellatedShapeBuilderTarget
 {
     /// <summary>A solid where the faces close, otherwise what the fallback allows.</summary>
     AnyGeometry = 0,
+
+    /// <summary>Only a solid; where the faces do not close, what the fallback allows.</summary>
+    Solid = 1,
 }
