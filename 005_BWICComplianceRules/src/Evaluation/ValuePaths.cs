@@ -286,7 +286,7 @@ namespace BWICCompliance.Rules.Evaluation {
                             DocumentedWords.Scope(kind, Insulation(s)!.KindDetail),
                             DocumentedWords.Describe(kind, Insulation(s)!.KindDetail),
                             ParseConfidence.Verified)
-                        : Named(kind)
+                        : Named(kind, unknown: kind == InsulationKind.Unknown, whenUnknown: TheRecordIsSilent)
                     : string.IsNullOrWhiteSpace(Insulation(s)?.KindDetail)
                         ? CriterionValue.Missing("system names no insulation kind")
                         : CriterionValue.Enumeration(
