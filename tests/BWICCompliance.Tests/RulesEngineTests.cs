@@ -64,13 +64,17 @@ public class RulesEngineTests : IDisposable
     }
 
     [Fact]
-    public void A_derived_ruleset_that_loosens_its_parent_is_refused_and_one_that_tightens_it_loads()
+    public void A_derived_ruleset_that_loosens_its_parent_is_refused_with_its_own_child_and_one_that_tightens_it_loads()
     {
         var folder = Folder();
         File.Copy(ShippedRuleset, Path.Combine(folder, "bwic-default.json"));
         // Both sort ahead of their parent, so the refusal cannot come from the order files are read in.
         File.WriteAllText(Path.Combine(folder, "a-looser.json"), Derived("looser", toleranceMm: 5));
         File.WriteAllText(Path.Combine(folder, "a-stricter.json"), Derived("stricter", toleranceMm: 0.2));
+        // This one sorts ahead of the looser ruleset it extends, and goes with it.
+        var child = JsonNode.Parse(Derived("child", toleranceMm: 5))!;
+        child["extends"] = "looser@1.0.0";
+        File.WriteAllText(Path.Combine(folder, "0-child.json"), child.ToJsonString());
 
         var provider = new JsonRulesetProvider(folder, new SilentLogger());
 
@@ -79,6 +83,8 @@ public class RulesEngineTests : IDisposable
         Assert.Contains("loosens", looser.Problem);
         Assert.Throws<InvalidOperationException>(() => provider.Get("looser"));
         Assert.Equal("stricter", provider.Get("stricter").RulesetId);
+        Assert.False(provider.List().Single(d => d.Source == "0-child.json").IsValid);
+        Assert.Throws<InvalidOperationException>(() => provider.Get("child"));
     }
 
     [Fact]

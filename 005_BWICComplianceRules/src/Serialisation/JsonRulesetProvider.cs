@@ -80,7 +80,7 @@ namespace BWICCompliance.Rules.Serialisation
                     _logger.Error(malformed.Message);
                     continue;
                 }
-                catch (IOException read)
+                catch (Exception read) when (read is IOException || read is UnauthorizedAccessException)
                 {
                     Record(file, null, read.Message);
                     _logger.Error("'" + file + "' could not be read.", read);
@@ -101,18 +101,32 @@ namespace BWICCompliance.Rules.Serialisation
                 _rulesets[Key(ruleset.RulesetId, ruleset.Version)] = new Loaded(ruleset, file);
             }
 
+            // Refusing one ruleset can leave another without its parent, so repeat until nothing changes.
+            var refused = new Dictionary<string, string>(StringComparer.Ordinal);
+            for (var changed = true; changed;)
+            {
+                changed = false;
+                foreach (var (file, ruleset) in loaded)
+                {
+                    if (refused.ContainsKey(file))
+                    {
+                        continue;
+                    }
+
+                    var scoping = CheckInheritance(ruleset);
+                    if (scoping != null)
+                    {
+                        _rulesets.Remove(Key(ruleset.RulesetId, ruleset.Version));
+                        refused[file] = scoping;
+                        changed = true;
+                        _logger.Error("'" + Path.GetFileName(file) + "' was refused: " + scoping);
+                    }
+                }
+            }
+
             foreach (var (file, ruleset) in loaded)
             {
-                var scoping = CheckInheritance(ruleset);
-                if (scoping != null)
-                {
-                    _rulesets.Remove(Key(ruleset.RulesetId, ruleset.Version));
-                    Record(file, ruleset, scoping);
-                    _logger.Error("'" + Path.GetFileName(file) + "' was refused: " + scoping);
-                    continue;
-                }
-
-                Record(file, ruleset, null);
+                Record(file, ruleset, refused.TryGetValue(file, out var problem) ? problem : null);
             }
 
             _logger.Info($"{_rulesets.Count} ruleset(s) loaded from '{directory}'.");
