@@ -80,6 +80,14 @@ public class UiViewModelTests
         Assert.Equal(string.Empty, settings.PackageFor("q-1"));
         Assert.Equal(1, saves);
         Assert.Equal(2, viewModel.All.Count(row => row.IsMapped));
+
+        // A save that fails is what the status goes on saying.
+        var unsaved = new MapPackageViewModel(Scanned(), PackageMappingSettings.CreateDefault(),
+            persist: () => throw new InvalidOperationException("The disk is full."));
+        unsaved.SelectAll();
+        unsaved.PackageName = "Electrical";
+        unsaved.Assign();
+        Assert.Equal("The mappings could not be saved: The disk is full.", unsaved.StatusText);
     }
 
     [Fact]

@@ -38,6 +38,7 @@ public sealed class MapPackageViewModel : INotifyPropertyChanged
   private string _packageName = string.Empty;
   private string _statusText = string.Empty;
   private bool _busy;
+  private bool _saveFailed;
 
   public MapPackageViewModel(IReadOnlyList<ScannedOpening> scanned, PackageMappingSettings settings,
     IPackageWriter? writer = null, IPackageParameterBinder? binder = null,
@@ -243,6 +244,10 @@ public sealed class MapPackageViewModel : INotifyPropertyChanged
     // for the rows to show the new package.
     Save();
     Rebuild();
+    if (_saveFailed)
+    {
+      return;
+    }
     StatusText = $"{(assigned == 1 ? "1 opening" : assigned + " openings")} assigned to {package}. Nothing in the model has changed yet.";
   }
 
@@ -268,6 +273,10 @@ public sealed class MapPackageViewModel : INotifyPropertyChanged
 
     Save();
     Rebuild();
+    if (_saveFailed)
+    {
+      return;
+    }
     StatusText = $"{(removed == 1 ? "1 opening is" : removed + " openings are")} no longer mapped. Any value already written into the model is left where it is.";
   }
 
@@ -538,12 +547,14 @@ public sealed class MapPackageViewModel : INotifyPropertyChanged
   /// memory and the status says so.</summary>
   private void Save()
   {
+    _saveFailed = false;
     try
     {
       _persist?.Invoke();
     }
     catch (Exception error) when (error is InvalidOperationException or ArgumentException)
     {
+      _saveFailed = true;
       StatusText = $"The mappings could not be saved: {error.Message}";
     }
   }
