@@ -84,6 +84,17 @@ public class SettingsTests
         }
 
         [Fact]
+        public void The_default_rules_read_a_material_from_its_own_word_not_from_inside_another()
+        {
+            var classifier = new ServiceClassifier(ServiceClassificationSettings.CreateDefault());
+            var pipe = new MepCandidate(new ElementRef("uid-pipe", 1), "OST_PipeCurves", "Pipes", "Pipe Types", "Standard",
+                default, ServiceType.Pipe, ServiceFormFactor.Circular, Length.FromMillimetres(54), null, null,
+                null, new[] { "Steel frame" }, null, null, null, null, null, null);
+
+            Assert.Equal(ServiceMaterial.Steel, classifier.Classify(pipe).Material);
+        }
+
+        [Fact]
         public void A_fresh_project_writes_nothing_back_and_accepts_nothing_below_the_ruleset()
         {
             ParameterWriteSettings writing = ParameterWriteSettings.CreateDefault();

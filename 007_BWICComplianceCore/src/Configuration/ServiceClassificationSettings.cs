@@ -138,7 +138,7 @@ namespace BWICCompliance.Core.Configuration {
             rules.Add(Material("mat-castiron",  "Cast iron",              ServiceMaterial.CastIron,           "cast iron",             ParseConfidence.High,   Contains("CAST IRON"), Word("SML"), Contains("GHISA"), Contains("DUCTILE IRON")));
             // Brass is tested before copper because a brass name may also mention copper.
             rules.Add(Material("mat-brass",     "Brass",                  ServiceMaterial.Brass,              "brass",                 ParseConfidence.High,   Contains("BRASS"), Contains("OTTONE"), Contains("MESSING"), Contains("LAITON"), Contains("LATON")));
-            rules.Add(Material("mat-copper",    "Copper",                 ServiceMaterial.Copper,             "copper",                ParseConfidence.High,   Contains("COPPER"), Contains("RAME"), Contains("KUPFER")));
+            rules.Add(Material("mat-copper",    "Copper",                 ServiceMaterial.Copper,             "copper",                ParseConfidence.High,   Contains("COPPER"), Word("RAME"), Contains("KUPFER")));
             // Medium confidence and whole words because "LEAD" is also an ordinary English word,
             // as in lead time.
             rules.Add(Material("mat-lead",      "Lead",                   ServiceMaterial.Lead,               "lead",                  ParseConfidence.Medium, Word("LEAD"), Word("PIOMBO"), Word("BLEI"), Word("PLOMB")));
