@@ -315,6 +315,7 @@ public class ScanServicesTests
                 Candidate(2, "BWIC Opening", "Rectangular", new() { ["BWIC ID"] = "w-01", ["Width"] = "300", ["Height"] = "300" }),
                 Candidate(3, "Generic Hole", "BWIC 150", new(), boxed: false),
                 Candidate(4, "Door Leaf", "Plain", new()),
+                Candidate(5, "BWIC Opening", "Rectangular", new() { ["BWIC ID"] = " ", ["Width"] = "300", ["Height"] = "300" }),
             };
             var service = new BwicDetectionService(
                 DispatchProxy.Create<ICandidateElementProvider, Model>(),
@@ -323,13 +324,13 @@ public class ScanServicesTests
 
             BwicDetectionResult result = await service.DetectAsync("project", null);
 
-            Assert.Equal(4, result.CandidatesConsidered);
-            Assert.Equal(new[] { "W-01", "w-01", "3" }, result.Openings.Select(o => o.OpeningMark));
-            Assert.Equal(new[] { 2, 1, 0 }, result.RuleSummaries.Select(r => r.OpeningsFound));
+            Assert.Equal(5, result.CandidatesConsidered);
+            Assert.Equal(new[] { "W-01", "w-01", "3", "5" }, result.Openings.Select(o => o.OpeningMark));
+            Assert.Equal(new[] { 3, 1, 0 }, result.RuleSummaries.Select(r => r.OpeningsFound));
             Assert.Equal(1, result.RejectionsByReason["no-rule-matched"]);
-            // The third has no BWIC ID, so its element id stands in, and neither a size nor a box
-            // to read one from.
-            Assert.Equal(1, result.MarkedByElementId);
+            // The third has no BWIC ID and the fifth a blank one, so their element ids stand in; the
+            // third has neither a size nor a box to read one from.
+            Assert.Equal(2, result.MarkedByElementId);
             Assert.Equal(1, result.WithoutUsableDimensions);
             Assert.Equal(new[] { "W-01" }, result.DuplicateMarks);
             Assert.True(result.HasDataQualityWarnings);

@@ -81,10 +81,10 @@ namespace BWICCompliance.Core.Services
                     return candidate.Ref.Id.ToString(CultureInfo.InvariantCulture);
                 }
 
-                if (candidate.TryGetParameter(parameterName, out string value))
+                if (candidate.TryGetParameter(parameterName, out string value) && !string.IsNullOrWhiteSpace(value))
                 {
-                    // A parameter that exists but holds only whitespace yields an empty mark here
-                    // rather than falling through to the element id.
+                    // A parameter that exists but holds only whitespace is skipped here,
+                    // falling through to the next parameter or the element id.
                     return value.Trim();
                 }
             }
