@@ -5,8 +5,8 @@ using BWICCompliance.Core.Model.Library;
 namespace BWICCompliance.Core.Services
 {
     /// <summary>
-    /// The order in which recommendable candidates are offered: the most authoritative first, then the
-    /// latest edition of a document, then by breadth within each rank.
+    /// The order in which recommendable candidates are offered: the most authoritative first, then by
+    /// breadth within each rank, then the latest edition of a document.
     /// </summary>
     /// <remarks>
     /// <para>
@@ -33,9 +33,9 @@ namespace BWICCompliance.Core.Services
         /// </summary>
         /// <remarks>
         /// <para>
-        /// The evidence basis decides first. Between two editions of the same document, the later
-        /// revision comes first whatever their breadth. Otherwise the system with the smaller
-        /// <see cref="Breadth"/> comes first, and a tie falls back to the ordinal order of the ids.
+        /// The evidence basis decides first. Then the system with the smaller <see cref="Breadth"/>
+        /// comes first. A tie groups systems by reference and manufacturer, puts the later revision of
+        /// one document first, and falls back to the ordinal order of the ids.
         /// A null system comes after any other.
         /// </para>
         /// </remarks>
@@ -67,22 +67,34 @@ namespace BWICCompliance.Core.Services
                 return first.EvidenceBasis.CompareTo(second.EvidenceBasis);
             }
 
-            // Only the revision of one document is ordered here. Two different documents of the
-            // same basis fall through to breadth even when their revisions differ.
-            if (SameDocument(first, second) && first.Revision != second.Revision)
-            {
-                // The operands are reversed so that the higher revision sorts first.
-                return second.Revision.CompareTo(first.Revision);
-            }
-
-            // Breadth only separates systems that share a basis and are not two editions of one
-            // document.
+            // Breadth separates systems that share a basis.
             var breadth = Breadth(first).CompareTo(Breadth(second));
             if (breadth != 0)
             {
                 // The result is reduced to -1 or 1 so callers see the same contract as the other
                 // branches, whatever CompareTo returned.
                 return breadth < 0 ? -1 : 1;
+            }
+
+            // Equal-breadth systems are grouped by reference and manufacturer, so editions of one
+            // document sit together.
+            var reference = string.Compare(first.SystemReference, second.SystemReference, StringComparison.OrdinalIgnoreCase);
+            if (reference != 0)
+            {
+                return reference < 0 ? -1 : 1;
+            }
+
+            var manufacturer = string.Compare(first.ManufacturerId, second.ManufacturerId, StringComparison.OrdinalIgnoreCase);
+            if (manufacturer != 0)
+            {
+                return manufacturer < 0 ? -1 : 1;
+            }
+
+            // Only the revision of one document is ordered here.
+            if (SameDocument(first, second) && first.Revision != second.Revision)
+            {
+                // The operands are reversed so that the higher revision sorts first.
+                return second.Revision.CompareTo(first.Revision);
             }
 
             // Ordinal comparison of the ids gives a culture-independent final tie-break, so
