@@ -31,10 +31,22 @@ namespace BWICCompliance.Core.Services
             // First pass: collect every distinct reading for each criterion, so the second pass
             // knows whether systems disagree before it emits anything.
             var discriminated = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+            var firstSubject = new Dictionary<string, string>(StringComparer.Ordinal);
+            var shared = new HashSet<string>(StringComparer.Ordinal);
             for (var i = 0; i < checks.Count; i++)
             {
                 HashSet<string> readings;
                 var check = checks[i];
+                var key = check.CriterionId + "\u0001" + Reading(check);
+                string subject;
+                if (!firstSubject.TryGetValue(key, out subject))
+                {
+                    firstSubject[key] = check.Subject;
+                }
+                else if (!string.Equals(subject, check.Subject, StringComparison.Ordinal))
+                {
+                    shared.Add(key);
+                }
                 if (!discriminated.TryGetValue(check.CriterionId, out readings))
                 {
                     readings = new HashSet<string>(StringComparer.Ordinal);
@@ -48,13 +60,15 @@ namespace BWICCompliance.Core.Services
             for (var i = 0; i < checks.Count; i++)
             {
                 var check = checks[i];
-                if (!taken.Add(check.CriterionId + "\u0001" + Reading(check)))
+                var key = check.CriterionId + "\u0001" + Reading(check);
+                if (!taken.Add(key))
                 {
                     continue;
                 }
 
-                // Two readings under one criterion is enough for the subject to stop being the whole story.
-                var systemsDiffer = discriminated[check.CriterionId].Count > 1;
+                // Two readings under one criterion is enough for the subject to stop being the whole story,
+                // unless this reading also came from another subject.
+                var systemsDiffer = discriminated[check.CriterionId].Count > 1 && !shared.Contains(key);
                 // A check whose subject is already blank is kept as it is instead of being copied.
                 collapsed.Add(systemsDiffer || string.IsNullOrWhiteSpace(check.Subject)
                     ? check
