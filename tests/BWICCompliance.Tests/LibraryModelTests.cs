@@ -1,6 +1,7 @@
 using BWICCompliance.Core.Model.Library;
 using BWICCompliance.Core.Model.Modelling;
 using BWICCompliance.Core.Model.Values;
+using BWICCompliance.Core.Services;
 using Xunit;
 
 namespace BWICCompliance.Tests;
@@ -85,7 +86,7 @@ public class LibraryModelTests
     }
 
     [Fact]
-    public void Missing_evidence_hosts_or_services_warn_on_a_draft_and_refuse_a_review()
+    public void Missing_evidence_hosts_or_services_warn_on_a_draft_and_refuse_a_review_or_a_direct_approval()
     {
         var gaps = System(hosts: Array.Empty<HostSpec>(), services: Array.Empty<ServiceSpec>(),
             evidence: Array.Empty<EvidenceDocument>());
@@ -96,6 +97,10 @@ public class LibraryModelTests
         Assert.Equal(3, draft.Count(p => !p.IsError));
         Assert.False(TestedSystemValidator.HasErrors(draft));
         Assert.Equal(3, review.Count(p => p.IsError));
+
+        // A draft that cites its evidence but states no host or service is not approved past the review either.
+        Assert.False(LibraryActions.Evaluate(LibraryAction.Approve, System(hosts: Array.Empty<HostSpec>(), services: Array.Empty<ServiceSpec>())).IsAvailable);
+        Assert.True(LibraryActions.Evaluate(LibraryAction.Approve, System()).IsAvailable);
     }
 
     // ---- TestedSystemLifecycle: the moves, and only Verified is matchable ----
