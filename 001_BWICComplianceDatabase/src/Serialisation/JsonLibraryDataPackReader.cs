@@ -138,7 +138,7 @@ namespace BWICCompliance.Database.Serialisation
             // The system's id prefixes every child id. With id "X", the second host is "X-H2" and
             // the first insulation rule of the third service is "X-S3-I1". Ids are positional, so
             // reordering entries in the pack renumbers them.
-            string clientReference = Text(entry, "id", source);
+            string systemId = Text(entry, "id", source);
 
             var hostSpecs = new List<HostSpec>();
             int host = 0;
@@ -147,7 +147,7 @@ namespace BWICCompliance.Database.Serialisation
                 // The counter is increased before use, so numbering starts at 1, not 0.
                 host++;
                 hostSpecs.Add(new HostSpec(
-                    id: clientReference + "-H" + host.ToString(CultureInfo.InvariantCulture),
+                    id: systemId + "-H" + host.ToString(CultureInfo.InvariantCulture),
                     hostKind: Enum(Optional(extractedHost, "hostKind") ?? nameof(HostKind.Unknown),
                         HostKind.Unknown, source, "hostKind"),
                     materialFamily: Enum(
@@ -166,7 +166,7 @@ namespace BWICCompliance.Database.Serialisation
             foreach (JsonElement extractedService in Array(entry, "serviceSpecs"))
             {
                 service++;
-                string serviceId = clientReference + "-S" + service.ToString(CultureInfo.InvariantCulture);
+                string serviceId = systemId + "-S" + service.ToString(CultureInfo.InvariantCulture);
 
                 var insulationRules = new List<InsulationSpecRule>();
                 int rule = 0;
@@ -240,7 +240,7 @@ namespace BWICCompliance.Database.Serialisation
             {
                 requirement++;
                 installationRequirements.Add(new InstallationRequirement(
-                    id: clientReference + "-R" + requirement.ToString(CultureInfo.InvariantCulture),
+                    id: systemId + "-R" + requirement.ToString(CultureInfo.InvariantCulture),
                     category: Enum(Optional(extractedRequirement, "category") ?? nameof(InstallationRequirementCategory.Other),
                         InstallationRequirementCategory.Other, source, "category"),
                     requirement: Text(extractedRequirement, "requirement", source),
@@ -263,11 +263,11 @@ namespace BWICCompliance.Database.Serialisation
                     // name still carries what a reviewer can look it up by.
                     problems.Add(ValidationProblem.Warning(
                         "evidence",
-                        $"'{clientReference}' cites a document with no reference number, so a reviewer cannot find what it points at."));
+                        $"'{systemId}' cites a document with no reference number, so a reviewer cannot find what it points at."));
                 }
 
                 evidence.Add(new EvidenceDocument(
-                    id: clientReference + "-E" + evidenceIndex.ToString(CultureInfo.InvariantCulture),
+                    id: systemId + "-E" + evidenceIndex.ToString(CultureInfo.InvariantCulture),
                     documentName: Text(extractedEvidence, "documentName", source),
                     documentType: Enum(Optional(extractedEvidence, "documentType") ?? nameof(EvidenceDocumentType.Other),
                         EvidenceDocumentType.Other, source, "documentType"),
@@ -292,15 +292,15 @@ namespace BWICCompliance.Database.Serialisation
                 // and refusing the pack is the only way the product can be honest about what
                 // its own library is made of.
                 throw new InvalidOperationException(
-                    $"The data pack '{source}' has a record '{clientReference}' citing no evidence. A tested system " +
+                    $"The data pack '{source}' has a record '{systemId}' citing no evidence. A tested system " +
                     "without a document is a set of numbers somebody typed, and importing one would put exactly that into the library.");
             }
 
             // Imported systems always start as DRAFT, version 1, with no verifier and no
             // verification, whatever the pack contains.
             var tested = new TestedSystem(
-                clientReference: clientReference,
-                manufacturerClientReference: Text(entry, "manufacturerId", source),
+                id: systemId,
+                manufacturerId: Text(entry, "manufacturerId", source),
                 title: Text(entry, "title", source),
                 evidenceBasis: Enum(Optional(entry, "evidenceBasis") ?? nameof(EvidenceBasis.Tested),
                     EvidenceBasis.Tested, source, "evidenceBasis"),
@@ -310,7 +310,7 @@ namespace BWICCompliance.Database.Serialisation
                 classification: Optional(entry, "classification"),
                 dataProvenance: packProvenance,
                 verifiedBy: null,
-                productClientReferences: Strings(entry, "productIds"),
+                productIds: Strings(entry, "productIds"),
                 hostSpecs: hostSpecs,
                 serviceSpecs: serviceSpecs,
                 openingSpec: opening,

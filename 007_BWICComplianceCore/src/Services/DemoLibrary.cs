@@ -102,7 +102,7 @@ namespace BWICCompliance.Core.Services
             // system ids are.
             return new TestedSystem(
                 id,
-                manufacturerClientReference: "MFR-DEMO-001",
+                manufacturerId: "MFR-DEMO-001",
                 title: DemoLabel + " — " + description,
                 evidenceBasis: basis,                 // Tested / Classified / Certified
                 lifecycleState: LifecycleState.Draft,          // never Approved: no evidence is authorised
@@ -111,7 +111,7 @@ namespace BWICCompliance.Core.Services
                 classification: Placeholder,
                 dataProvenance: DataProvenance.Manual,
                 verifiedBy: null,
-                productClientReferences: new[] { "PRD-DEMO-001" },
+                productIds: new[] { "PRD-DEMO-001" },
                 hostSpecs: hosts,
                 serviceSpecs: services,
                 openingSpec: opening,

@@ -509,8 +509,8 @@ namespace BWICCompliance.Core.Services
                     }
 
                     // A missing key leaves the count at zero, so the first sighting stores 1.
-                    counts.TryGetValue(ruleId, out int so);
-                    counts[ruleId] = so + 1;
+                    counts.TryGetValue(ruleId, out int soFar);
+                    counts[ruleId] = soFar + 1;
                 }
             }
 
@@ -554,7 +554,7 @@ namespace BWICCompliance.Core.Services
             // This never returns null, even though the return type allows it. Each of the three
             // figures is resolved on its own.
             return new Proximity(
-                Figure(measured.ToFreeEdge, measured.HasNoWallNearby, measured.FreeEdgeNote),
+                Figure(measured.ToFreeEdge, measured.HasNoFreeEdge, measured.FreeEdgeNote),
                 Figure(measured.ToDoorOrWindow, measured.HasNoDoorOrWindow, measured.DoorNote),
                 Figure(measured.ToSlab, measured.HasNoSlab, measured.SlabNote));
         }

@@ -18,8 +18,8 @@ namespace BWICCompliance.Core.Model.Library {
     /// </para>
     /// </remarks>
     public sealed class TestedSystem {
-        /// <param name="clientReference">The record's id, unique within the library.</param>
-        /// <param name="manufacturerClientReference">The id of the manufacturer whose system this is.</param>
+        /// <param name="id">The record's id, unique within the library.</param>
+        /// <param name="manufacturerId">The id of the manufacturer whose system this is.</param>
         /// <param name="title">The title a person reads.</param>
         /// <param name="evidenceBasis">How the evidence behind it was produced.</param>
         /// <param name="lifecycleState">Where it stands in review.</param>
@@ -28,7 +28,7 @@ namespace BWICCompliance.Core.Model.Library {
         /// <param name="classification">The classification the document states for it.</param>
         /// <param name="dataProvenance">How its values arrived.</param>
         /// <param name="verifiedBy">Who verified it, as shown to a reader, or null.</param>
-        /// <param name="productClientReferences">The ids of the products it is built from.</param>
+        /// <param name="productIds">The ids of the products it is built from.</param>
         /// <param name="hostSpecs">The host constructions it was tested in.</param>
         /// <param name="serviceSpecs">The services it was tested with.</param>
         /// <param name="openingSpec">The opening it was tested in; null is read as <see cref="OpeningSpec.Unstated"/>.</param>
@@ -42,17 +42,17 @@ namespace BWICCompliance.Core.Model.Library {
         /// <param name="notes">Anything else the record says.</param>
         /// <param name="supersedesId">The id of the record this one is a revision of, or null.</param>
         public TestedSystem(
-            string clientReference, string manufacturerClientReference, string title,
+            string id, string manufacturerId, string title,
             EvidenceBasis evidenceBasis, LifecycleState lifecycleState, int version,
             string systemReference, string classification, DataProvenance dataProvenance, string verifiedBy,
-            IReadOnlyList<string> productClientReferences, IReadOnlyList<HostSpec> hostSpecs,
+            IReadOnlyList<string> productIds, IReadOnlyList<HostSpec> hostSpecs,
             IReadOnlyList<ServiceSpec> serviceSpecs, OpeningSpec openingSpec,
             IReadOnlyList<InstallationRequirement> installationRequirements,
             IReadOnlyList<EvidenceDocument> evidence, VerificationRecord verification, LibraryScope scope,
             DateTimeOffset? validFrom, DateTimeOffset? validTo, bool isMasterLock, string notes,
             string supersedesId = null) {
-            Id = clientReference;
-            ManufacturerId = manufacturerClientReference;
+            Id = id;
+            ManufacturerId = manufacturerId;
             Title = title;
             EvidenceBasis = evidenceBasis;
             LifecycleState = lifecycleState;
@@ -63,7 +63,7 @@ namespace BWICCompliance.Core.Model.Library {
             VerifiedBy = verifiedBy;
             // Every list is copied, so a caller that keeps building its own list cannot change the
             // record, or its content hash, afterwards. A null list is read as empty.
-            ProductIds = Copy(productClientReferences);
+            ProductIds = Copy(productIds);
             HostSpecs = Copy(hostSpecs);
             ServiceSpecs = Copy(serviceSpecs);
             OpeningSpec = openingSpec ?? OpeningSpec.Unstated;

@@ -11,7 +11,7 @@ namespace BWICCompliance.Core.Ports.Revit
     {
         public ProximityMeasurement(
             Length? toFreeEdge,
-            bool hasNoWallNearby,
+            bool hasNoFreeEdge,
             string? freeEdgeNote,
             Length? toDoorOrWindow,
             bool hasNoDoorOrWindow,
@@ -21,7 +21,7 @@ namespace BWICCompliance.Core.Ports.Revit
             string? slabNote)
         {
             ToFreeEdge = toFreeEdge;
-            HasNoWallNearby = hasNoWallNearby;
+            HasNoFreeEdge = hasNoFreeEdge;
             FreeEdgeNote = freeEdgeNote;
             ToDoorOrWindow = toDoorOrWindow;
             HasNoDoorOrWindow = hasNoDoorOrWindow;
@@ -35,7 +35,7 @@ namespace BWICCompliance.Core.Ports.Revit
         public Length? ToFreeEdge { get; }
 
         /// <summary>True when a completed search found no wall edge within range.</summary>
-        public bool HasNoWallNearby { get; }
+        public bool HasNoFreeEdge { get; }
 
         /// <summary>How the free-edge distance was found, or why it was not.</summary>
         public string? FreeEdgeNote { get; }
