@@ -115,14 +115,14 @@ namespace BWICCompliance.Core.Services
 
             // Failing that, a parameter whose name holds one of the diameter fragments.
             if (!haveDiameter
-                && candidate.TryGetParameterContaining(_settings.DiameterNameFragments, out string suffixValue, out string suffixSource, out _)
-                && TryParseMillimetres(suffixValue, out diameterMm)
+                && candidate.TryGetParameterContaining(_settings.DiameterNameFragments, out string fragmentValue, out string fragmentSource, out _)
+                && TryParseMillimetres(fragmentValue, out diameterMm)
                 && diameterMm > 0)
             {
                 haveDiameter = true;
                 // The source of the parameter that matched by name fragment replaces the one from
                 // the exact-name search.
-                diameterSource = suffixSource;
+                diameterSource = fragmentSource;
             }
 
             bool haveWidth = candidate.TryGetFirstParameter(_settings.WidthParameters, out string widthValue, out string widthSource, out _)

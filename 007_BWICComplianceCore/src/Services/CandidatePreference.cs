@@ -11,7 +11,7 @@ namespace BWICCompliance.Core.Services
     /// <remarks>
     /// <para>
     /// The authority order is categorical: a system's evidence basis decides before anything else
-    /// (REQ-111; <see cref="TestedEvidenceBasis"/>). Nothing here lets breadth outweigh that: among systems of one
+    /// (REQ-111; <see cref="EvidenceBasis"/>). Nothing here lets breadth outweigh that: among systems of one
     /// rank it decides, and only among systems of one rank.
     /// </para>
     /// <para>

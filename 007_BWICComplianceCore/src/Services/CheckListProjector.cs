@@ -30,7 +30,7 @@ namespace BWICCompliance.Core.Services
 
             // First pass: collect every distinct reading for each criterion, so the second pass
             // knows whether systems disagree before it emits anything.
-            var discriminated = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+            var readingsByCriterion = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
             var firstSubject = new Dictionary<string, string>(StringComparer.Ordinal);
             var shared = new HashSet<string>(StringComparer.Ordinal);
             for (var i = 0; i < checks.Count; i++)
@@ -47,10 +47,10 @@ namespace BWICCompliance.Core.Services
                 {
                     shared.Add(key);
                 }
-                if (!discriminated.TryGetValue(check.CriterionId, out readings))
+                if (!readingsByCriterion.TryGetValue(check.CriterionId, out readings))
                 {
                     readings = new HashSet<string>(StringComparer.Ordinal);
-                    discriminated[check.CriterionId] = readings;
+                    readingsByCriterion[check.CriterionId] = readings;
                 }
                 readings.Add(Reading(check));
             }
@@ -68,7 +68,7 @@ namespace BWICCompliance.Core.Services
 
                 // Two readings under one criterion is enough for the subject to stop being the whole story,
                 // unless this reading also came from another subject.
-                var systemsDiffer = discriminated[check.CriterionId].Count > 1 && !shared.Contains(key);
+                var systemsDiffer = readingsByCriterion[check.CriterionId].Count > 1 && !shared.Contains(key);
                 // A check whose subject is already blank is kept as it is instead of being copied.
                 collapsed.Add(systemsDiffer || string.IsNullOrWhiteSpace(check.Subject)
                     ? check

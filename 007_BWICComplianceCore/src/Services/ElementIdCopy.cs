@@ -136,11 +136,10 @@ namespace BWICCompliance.Core.Services
 
                 if (BeyondTheCap > 0)
                 {
-                    // The 200 in this sentence is fixed text and does not read the cap from
-                    // anywhere, so it has to move together with the register's own limit.
+                    // The cap in this sentence is the register's own limit, MaterialFinding.ElementCap.
                     builder.Append(' ').Append(BeyondTheCap.ToString(CultureInfo.InvariantCulture))
                         .Append(" further element(s) carry this name and were not recorded: the list stops at ")
-                        .Append(200.ToString(CultureInfo.InvariantCulture)).Append('.');
+                        .Append(MaterialFinding.ElementCap.ToString(CultureInfo.InvariantCulture)).Append('.');
                 }
 
                 return builder.ToString();

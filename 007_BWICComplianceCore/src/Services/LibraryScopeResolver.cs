@@ -100,8 +100,8 @@ namespace BWICCompliance.Core.Services
 
             if (forMatching)
             {
-                var availability = system.DescribeUnavailability();
-                if (availability != null) return availability;
+                var unavailability = system.DescribeUnavailability();
+                if (unavailability != null) return unavailability;
 
                 // A higher EvidenceBasis value means weaker evidence, so any basis ordered after
                 // the accepted minimum is rejected.

@@ -46,10 +46,8 @@ namespace BWICCompliance.Core.Services
             // against what the model established. The evidence string joins every layer name and
             // the type name, so a rule keyword can match in either.
             var read = ClassifyFromModel(layers, typeName);
-            var family = read.Family;
-            var provenance = read.Provenance;
 
-            return ApplyProjectRules(family, provenance, projectRules, kind, Evidence(layers, typeName));
+            return ApplyProjectRules(read.Family, read.Provenance, projectRules, kind, Evidence(layers, typeName));
         }
 
         /// <summary>
@@ -94,7 +92,7 @@ namespace BWICCompliance.Core.Services
                 var ruleWords = LibraryRowProjector.Words(rule.Construction).ToLowerInvariant();
                 // The note says whether the rule filled a blank (the model read Unknown) or
                 // narrowed a family the model had already read.
-                var pass = "This project records '" + rule.Contains + "' as " + ruleWords
+                var note = "This project records '" + rule.Contains + "' as " + ruleWords
                     + (read == HostMaterialFamily.Unknown
                         ? ". The model's own words established nothing."
                         : ". The model's own words established " + LibraryRowProjector.Words(read).ToLowerInvariant()
@@ -103,7 +101,7 @@ namespace BWICCompliance.Core.Services
                 // never empty. Rule-made readings are always Medium confidence.
                 return (rule.Construction, ValueProvenance.FromProjectSetting(
                     "host construction rule '" + (string.IsNullOrWhiteSpace(rule.Id) ? rule.Contains : rule.Id) + "'",
-                    pass, ParseConfidence.Medium));
+                    note, ParseConfidence.Medium));
             }
             // No rule both matched and covered the reading, so the model's reading stands.
             return (read, provenance);

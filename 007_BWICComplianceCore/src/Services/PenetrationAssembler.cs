@@ -221,8 +221,8 @@ namespace BWICCompliance.Core.Services
                 // Extents are widened by insulation before the distance is taken, so the
                 // separation is measured between insulated surfaces. One unknown thickness
                 // withholds the whole figure, because that service could be the closest pair.
-                Envelope penumbra = Outside(penetrations[i].Service);
-                if (!penumbra.IsEstablished)
+                Envelope envelope = Outside(penetrations[i].Service);
+                if (!envelope.IsEstablished)
                 {
                     // An insulated service whose thickness the model does not
                     // state has no surface this can be measured to, so its
@@ -232,7 +232,7 @@ namespace BWICCompliance.Core.Services
                         " is insulated and the model does not state the thickness, so how far apart the " +
                         "services are could not be established.");
                 }
-                extents.Add(Grow(extent.Value, penumbra.AddedPerSide));
+                extents.Add(Grow(extent.Value, envelope.AddedPerSide));
             }
 
             // Whether an opening needs a separation to be stated is decided by
@@ -287,8 +287,8 @@ namespace BWICCompliance.Core.Services
                 return null;
             }
 
-            Envelope penumbra = Outside(penetrations[index].Service);
-            if (!penumbra.IsEstablished)
+            Envelope envelope = Outside(penetrations[index].Service);
+            if (!envelope.IsEstablished)
             {
                 // The reading was taken over the bare service and an unstated
                 // thickness makes it unknown how much of it the wrapping is, so the
@@ -298,7 +298,7 @@ namespace BWICCompliance.Core.Services
             }
             // A zero thickness returns the reading unchanged and keeps its original provenance
             // note.
-            if (penumbra.AddedPerSide <= 0d)
+            if (envelope.AddedPerSide <= 0d)
             {
                 return clear;
             }
@@ -307,13 +307,13 @@ namespace BWICCompliance.Core.Services
             // 25 mm of insulation becomes 15 mm. The result can go negative when the wrapping is
             // thicker than the measured gap, and it is not clamped.
             return new ClearanceProfile(
-                Length.FromMillimetres(clear.Left.Millimetres - penumbra.AddedPerSide),
-                Length.FromMillimetres(clear.Right.Millimetres - penumbra.AddedPerSide),
-                Length.FromMillimetres(clear.Bottom.Millimetres - penumbra.AddedPerSide),
-                Length.FromMillimetres(clear.Top.Millimetres - penumbra.AddedPerSide),
+                Length.FromMillimetres(clear.Left.Millimetres - envelope.AddedPerSide),
+                Length.FromMillimetres(clear.Right.Millimetres - envelope.AddedPerSide),
+                Length.FromMillimetres(clear.Bottom.Millimetres - envelope.AddedPerSide),
+                Length.FromMillimetres(clear.Top.Millimetres - envelope.AddedPerSide),
                 ValueProvenance.MeasuredFromGeometry(
                     "minimum clearance",
-                    clear.Provenance.Note + " " + penumbra.Premise));
+                    clear.Provenance.Note + " " + envelope.Premise));
         }
 
         /// <summary>
@@ -427,7 +427,7 @@ namespace BWICCompliance.Core.Services
             int index = occupying[0];
             string who = ServiceNaming.Describe(penetrations[index]);
             PenetratingService service = penetrations[index].Service;
-            Envelope penumbra = Outside(service);
+            Envelope envelope = Outside(service);
 
             // Only an explicit False refuses here. Indeterminate still falls back to the centred
             // estimate.
@@ -449,7 +449,7 @@ namespace BWICCompliance.Core.Services
                        ", and the opening states no width and height to fall back on.";
                 return null;
             }
-            if (!penumbra.IsEstablished)
+            if (!envelope.IsEstablished)
             {
                 note = who + " is insulated and the model does not state the thickness, so the clear " +
                        "distance to the opening's edge would be more room than exists.";
@@ -462,12 +462,12 @@ namespace BWICCompliance.Core.Services
             // stating both can be sized differently in the two figures.
             if (service.Width.HasValue && service.Height.HasValue)
             {
-                serviceWidth = penumbra.Grow(service.Width.Value.Millimetres);
-                serviceHeight = penumbra.Grow(service.Height.Value.Millimetres);
+                serviceWidth = envelope.Grow(service.Width.Value.Millimetres);
+                serviceHeight = envelope.Grow(service.Height.Value.Millimetres);
             }
             else if (service.OuterDiameter.HasValue)
             {
-                double d = penumbra.Grow(service.OuterDiameter.Value.Millimetres);
+                double d = envelope.Grow(service.OuterDiameter.Value.Millimetres);
                 serviceWidth = d;
                 serviceHeight = d;
             }
@@ -484,7 +484,7 @@ namespace BWICCompliance.Core.Services
                 opening.Height.Value.Millimetres,
                 serviceWidth.Value,
                 serviceHeight.Value,
-                penumbra.Premise);
+                envelope.Premise);
         }
 
         /// <summary>
@@ -632,15 +632,15 @@ namespace BWICCompliance.Core.Services
                     "describe the arrangement");
             }
             PenetratingService service = penetration.Service;
-            Envelope penumbra = Outside(service);
+            Envelope envelope = Outside(service);
             // An unknown insulation thickness withholds the fill as well as the gap. Fill already
             // refuses for the same service, so its refusal text is preferred over the premise.
-            if (!penumbra.IsEstablished)
+            if (!envelope.IsEstablished)
             {
                 return new AnnularGap(
                     null, null, null,
-                    ValueProvenance.FromGeometry("annular gap", penumbra.Premise),
-                    fillRefusal ?? penumbra.Premise);
+                    ValueProvenance.FromGeometry("annular gap", envelope.Premise),
+                    fillRefusal ?? envelope.Premise);
             }
 
             // Only an opening whose shape uses an annular gap has one; the
@@ -665,7 +665,7 @@ namespace BWICCompliance.Core.Services
                     null, null, fill, FillProvenance(fill, fillNote), fillRefusal);
             }
 
-            double growntDiameter = penumbra.Grow(service.OuterDiameter.Value.Millimetres);
+            double grownDiameter = envelope.Grow(service.OuterDiameter.Value.Millimetres);
 
             // An opening that is not circular has already returned above, so only a missing
             // diameter can fail this test. A circular opening known only by width and height gets
@@ -675,17 +675,17 @@ namespace BWICCompliance.Core.Services
                 double openingDiameter = opening.Diameter.Value.Millimetres;
                 // Equal diameters are treated as too big as well, so the reported gap is always
                 // strictly positive.
-                if (growntDiameter >= openingDiameter)
+                if (grownDiameter >= openingDiameter)
                 {
                     return TooBig(
-                        growntDiameter, openingDiameter.ToString("0.#", Culture) +
+                        grownDiameter, openingDiameter.ToString("0.#", Culture) +
                         " mm opening", fill, fillRefusal);
                 }
 
                 // Example: a 150 mm opening around a 100 mm pipe wrapped in 10 mm of insulation
                 // (120 mm overall) gives (150 − 120) / 2 = 15 mm. Minimum and maximum are the same
                 // because concentricity is assumed.
-                double gap = (openingDiameter - growntDiameter) / 2.0;
+                double gap = (openingDiameter - grownDiameter) / 2.0;
                 return new AnnularGap(
                     Length.FromMillimetres(gap),
                     Length.FromMillimetres(gap),
@@ -693,7 +693,7 @@ namespace BWICCompliance.Core.Services
                     ValueProvenance.FromGeometry(
                         "annular gap",
                         "Calculated from the opening and service diameters, assuming the service is " +
-                        "concentric. " + penumbra.Premise),
+                        "concentric. " + envelope.Premise),
                     fillRefusal);
             }
 
@@ -843,9 +843,9 @@ namespace BWICCompliance.Core.Services
             foreach (Penetration penetration in occupying)
             {
                 PenetratingService service = penetration.Service;
-                Envelope penumbra = Outside(service);
+                Envelope envelope = Outside(service);
 
-                if (!penumbra.IsEstablished)
+                if (!envelope.IsEstablished)
                 {
                     refusal = Name(penetration) + " is insulated to a thickness the model does not state, so " +
                               "what it presents to the opening is unknown";
@@ -859,15 +859,15 @@ namespace BWICCompliance.Core.Services
                 {
                     // Insulation is added to both sides of the barrel. Example: a 100 mm pipe with
                     // 25 mm of insulation presents 150 mm, an area of about 17,671 mm².
-                    double grownt = penumbra.Grow(service.OuterDiameter.Value.Millimetres);
-                    double radius = grownt / 2.0;
+                    double grownDiameter = envelope.Grow(service.OuterDiameter.Value.Millimetres);
+                    double radius = grownDiameter / 2.0;
                     served += Math.PI * radius * radius;
-                    contributions.Add("a " + Mm(grownt) + " diameter service");
+                    contributions.Add("a " + Mm(grownDiameter) + " diameter service");
                 }
                 else if (service.Width != null && service.Height != null)
                 {
-                    double grownWidth = penumbra.Grow(service.Width.Value.Millimetres);
-                    double grownHeight = penumbra.Grow(service.Height.Value.Millimetres);
+                    double grownWidth = envelope.Grow(service.Width.Value.Millimetres);
+                    double grownHeight = envelope.Grow(service.Height.Value.Millimetres);
                     served += grownWidth * grownHeight;
                     contributions.Add("a " + Mm(grownWidth) + " by " + Mm(grownHeight) + " service");
                 }

@@ -72,14 +72,14 @@ public static class ServiceGrouping
                 continue;
             }
 
-            string? service = penetration.Service?.RunId;
-            if (string.IsNullOrEmpty(service))
+            string? runId = penetration.Service?.RunId;
+            if (string.IsNullOrEmpty(runId))
             {
                 unresolved++;
             }
             else
             {
-                distinct.Add(service);
+                distinct.Add(runId);
             }
         }
 
@@ -133,11 +133,11 @@ public static class ServiceGrouping
         IReadOnlyList<Penetration> penetrations,
         Penetration penetration)
     {
-        string? service = penetration?.Service?.RunId;
+        string? runId = penetration?.Service?.RunId;
         // Without a run id there is no run to have answered it, so an unresolved penetration is
         // always kept.
         if (penetrations == null || penetration == null ||
-            string.IsNullOrEmpty(service))
+            string.IsNullOrEmpty(runId))
         {
             return false;
         }
@@ -153,7 +153,7 @@ public static class ServiceGrouping
             // ReferenceEquals excludes only this very object; a second instance with the same run
             // id still counts as another occupant.
             if (other != null && !ReferenceEquals(other, penetration) &&
-                string.Equals(other.Service?.RunId, service, System.StringComparison.Ordinal) &&
+                string.Equals(other.Service?.RunId, runId, System.StringComparison.Ordinal) &&
                 Confirmed(other))
             {
                 return true;
@@ -187,9 +187,9 @@ public static class ServiceGrouping
         IReadOnlyList<Penetration>? penetrations,
         Penetration penetration)
     {
-        string? service = penetration?.Service?.RunId;
+        string? runId = penetration?.Service?.RunId;
         // The penetration need not be in the list; with no matching part it falls through to null.
-        if (penetrations == null || string.IsNullOrEmpty(service))
+        if (penetrations == null || string.IsNullOrEmpty(runId))
         {
             return null;
         }
@@ -198,7 +198,7 @@ public static class ServiceGrouping
         foreach (Penetration part in penetrations)
         {
             if (part?.Service != null &&
-                string.Equals(part.Service.RunId, service, System.StringComparison.Ordinal))
+                string.Equals(part.Service.RunId, runId, System.StringComparison.Ordinal))
             {
                 parts.Add(part);
             }

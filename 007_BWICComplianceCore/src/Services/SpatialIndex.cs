@@ -183,11 +183,11 @@ public sealed class SpatialIndex<T>
 
         diagonals.Sort();
         // Upper median: with four diagonals the third smallest is taken.
-        double medianDiagonal = diagonals[diagonals.Count / 2] * 2d;
+        double twiceMedianDiagonal = diagonals[diagonals.Count / 2] * 2d;
 
         // Example: a median diagonal of 1500 mm doubles to 3000 mm; 100 mm would clamp up to 500
         // mm.
-        return Math.Max(Minimum, Math.Min(medianDiagonal, Maximum));
+        return Math.Max(Minimum, Math.Min(twiceMedianDiagonal, Maximum));
     }
 
     private void InsertIntoCells(int itemIndex, Box3 box)
