@@ -123,7 +123,7 @@ internal static class ComplianceCheckRunner
         // Names are read after the check and never fail it. See NamesFor.
         LibraryNames names = NamesFor(repository);
         var dashboard = ComplianceDashboardSource.Project(run);
-        var context = new CachedRun(
+        var cached = new CachedRun(
             dashboard,
             names,
             ComplianceDashboardSource.ContextOf(run, assessmentSettings),
@@ -131,7 +131,7 @@ internal static class ComplianceCheckRunner
 
         logger?.Info($"Compliance check assessed {run.Total} opening(s) against {verified.Count} verified system(s); {run.Matched} matched.");
 
-        return ComplianceCheckAttempt.Completed(context, Describe(run, verified.Count, ruleset, assessmentSettings));
+        return ComplianceCheckAttempt.Completed(cached, Describe(run, verified.Count, ruleset, assessmentSettings));
     }
 
     private static string Describe(

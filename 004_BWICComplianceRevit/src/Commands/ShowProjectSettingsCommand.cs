@@ -49,7 +49,7 @@ public sealed class ShowProjectSettingsCommand : BwicCommandBase
         var provider = services.GetService<IRulesetProvider>();
         // This stays the engine's default only when the ruleset cannot be read; otherwise it is
         // overwritten with the ruleset's own setting.
-        var debounceLabel = RulesetSettings.Default.MinimumConfidenceForAutomaticMatch.ToString(); // what the engine applies when a ruleset states none
+        var rulesetThreshold = RulesetSettings.Default.MinimumConfidenceForAutomaticMatch.ToString(); // what the engine applies when a ruleset states none
         IReadOnlyList<ReportSection> sections;
         try
         {
@@ -57,7 +57,7 @@ public sealed class ShowProjectSettingsCommand : BwicCommandBase
             // load, so both paths end in the one fallback section.
             var summaryRuleset = provider?.Get("bwic-default", null)
                                  ?? throw new InvalidOperationException("No ruleset provider is registered.");
-            debounceLabel = summaryRuleset.Settings.MinimumConfidenceForAutomaticMatch.ToString();
+            rulesetThreshold = summaryRuleset.Settings.MinimumConfidenceForAutomaticMatch.ToString();
             // The version shown comes from the hash of the same ruleset object, so the summary and
             // the version always describe the same ruleset.
             sections = RulesetSummary.Describe(summaryRuleset, provider!.HashOf(summaryRuleset));
@@ -78,7 +78,7 @@ public sealed class ShowProjectSettingsCommand : BwicCommandBase
             ];
         }
 
-        ProjectSettingsWindowHost.Show(services, projectId, sections, assessmentSettings, debounceLabel,
+        ProjectSettingsWindowHost.Show(services, projectId, sections, assessmentSettings, rulesetThreshold,
             commandData.Application.MainWindowHandle);
         return Result.Succeeded;
     }

@@ -484,10 +484,10 @@ internal static class FabricationPartReader
     }
 
     private static string Millimetres(double feet) =>
-        (feet * 304.8).ToString("0.#", CultureInfo.InvariantCulture) + " mm";
+        (feet * Length.MillimetresPerFoot).ToString("0.#", CultureInfo.InvariantCulture) + " mm";
 
     private static double Feet(Length length) =>
-        length.Millimetres / 304.8;
+        length.Millimetres / Length.MillimetresPerFoot;
 
     /// <summary>
     ///     The part's connectors, taken as one section, with the position of

@@ -81,7 +81,7 @@ internal sealed partial class GeometryService
         _shellCache[key] = GeometryTransforms.ToHostSolids(shells, linkTransform);
 
         // ExtractSolid has already searched Medium and Fine detail, every geometry instance and symbol, so a null here has exhausted all of them.
-        var barren = solid is not null;
+        var extracted = solid is not null;
         if (solid is not null)
         {
             // The body is moved into this model's coordinates before it is cached. Cached solids
@@ -96,7 +96,7 @@ internal sealed partial class GeometryService
         if (solid is null)
         {
             _extractionFailures++;
-            _logger.Info(barren
+            _logger.Info(extracted
                 ? "No geometry for " + Describe(element, source) + ": its solid could not be moved into this model's coordinates, so nothing about it was measured."
                 : "No geometry for " + Describe(element, source) + ": Revit returned no solid for it at either detail level, so whether a service is inside its opening, and how far apart the services are, could not be established. What was there: " + survey + ".");
         }
@@ -399,14 +399,14 @@ internal sealed partial class GeometryService
             // counts keep no guaranteed order.
             reasons.Sort((left, right) => right.Value.CompareTo(left.Value));
             sb.Append(" Not rebuilt because: ");
-            var separator = true;
+            var firstReason = true;
             foreach (var reason in reasons)
             {
-                if (!separator)
+                if (!firstReason)
                 {
                     sb.Append("; ");
                 }
-                separator = false;
+                firstReason = false;
                 sb.Append(reason.Value.ToString(Culture)).Append(" - ").Append(reason.Key);
             }
             sb.Append('.');

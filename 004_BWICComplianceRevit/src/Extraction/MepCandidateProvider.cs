@@ -213,9 +213,9 @@ internal sealed class MepCandidateProvider : IMepCandidateProvider, IUnsearchedE
                 InsulationRecord? wrapping;
                 // A host found in the dictionary is marked as paired. The later pass over the
                 // insulation then skips it, so it is not reported again as an orphan.
-                if (insulation.TryGetValue(elementId, out var asked))
+                if (insulation.TryGetValue(elementId, out var folded))
                 {
-                    wrapping = asked;
+                    wrapping = folded;
                     _ = pairedChildren.Add(elementId);
                 }
                 else
@@ -390,8 +390,8 @@ internal sealed class MepCandidateProvider : IMepCandidateProvider, IUnsearchedE
             }
 
             var elementType = entry.Document.GetElement(element.GetTypeId()) as ElementType;
-            var builtInCategory = _versionAdapter.GetElementIdValue(element.Category.Id);
-            var builtIn = _versionAdapter.GetBuiltInCategoryName(builtInCategory) ?? element.Category.Name ?? string.Empty;
+            var categoryId = _versionAdapter.GetElementIdValue(element.Category.Id);
+            var builtIn = _versionAdapter.GetBuiltInCategoryName(categoryId) ?? element.Category.Name ?? string.Empty;
 
             noticed.Add(new NoticedElement(
                 new ElementRef(element.UniqueId, _versionAdapter.GetElementIdValue(element.Id), entry.Source),

@@ -292,7 +292,7 @@ internal sealed class RevitHostResolver : IHostResolver
             // A crossing's Index points into the footprints list. That list was filled in step
             // with crossed, so the same index finds the host.
             IndexedHost host = crossed[crossing.Index];
-            constructions.Add(Describe(factory, host.Element, host.Source, HostResolutionMethod.PassesThrough));
+            constructions.Add(Describe(factory, host.Element, host.Entry, HostResolutionMethod.PassesThrough));
             log.Append(' ').Append(Describe(host))
                 .Append(" - spans ").Append(crossing.SpannedMillimetres.ToString("0.#", Culture))
                 .Append(" of ").Append(crossing.ThicknessMillimetres.ToString("0.#", Culture)).Append(" mm")
@@ -380,7 +380,7 @@ internal sealed class RevitHostResolver : IHostResolver
         // Revit's internal length unit is the foot and the opening's point is in millimetres, so
         // each coordinate is divided by 304.8 (mm per foot). A centre at X = 3048 mm becomes 10
         // ft.
-        var centre = new Autodesk.Revit.DB.XYZ(c.X / 304.8, c.Y / 304.8, c.Z / 304.8);
+        var centre = new Autodesk.Revit.DB.XYZ(c.X / Length.MillimetresPerFoot, c.Y / Length.MillimetresPerFoot, c.Z / Length.MillimetresPerFoot);
         var candidates = new List<IndexedHost>();
         foreach (IndexedHost host in hosts.Query(opening.BoundingBox.Value, Length.Zero))
         {
@@ -393,7 +393,7 @@ internal sealed class RevitHostResolver : IHostResolver
         for (int i = 0; i < candidates.Count; i++)
         {
             bool? body = _geometry.ContainsPoint(
-                _geometry.GetSolid(candidates[i].Element, candidates[i].Source.Source, candidates[i].Source.Transform),
+                _geometry.GetSolid(candidates[i].Element, candidates[i].Entry.Source, candidates[i].Entry.Transform),
                 centre);
             bodies.Add(body);
             if (body == true)
@@ -438,10 +438,10 @@ internal sealed class RevitHostResolver : IHostResolver
 
             // An ambiguous containment pick is recorded as NearestFace rather than GeometricContainment, so
             // it is counted and flagged with the openings that need review.
-            return Describe(factory, chosen.Element, chosen.Source, HostResolutionMethod.NearestFace);
+            return Describe(factory, chosen.Element, chosen.Entry, HostResolutionMethod.NearestFace);
         }
 
-        return Describe(factory, chosen.Element, chosen.Source, HostResolutionMethod.GeometricContainment);
+        return Describe(factory, chosen.Element, chosen.Entry, HostResolutionMethod.GeometricContainment);
     }
 
     /// <summary>
@@ -536,7 +536,7 @@ internal sealed class RevitHostResolver : IHostResolver
     }
 
     private static string Describe(IndexedHost host)
-        => (host.Element.Category?.Name ?? "?") + ": " + host.Element.Name + " [id " + host.Element.Id + "] in " + host.Source.Source.DisplayName;
+        => (host.Element.Category?.Name ?? "?") + ": " + host.Element.Name + " [id " + host.Element.Id + "] in " + host.Entry.Source.DisplayName;
 
     /// <summary>
     /// The shape a candidate host occupies in plan.
@@ -564,7 +564,7 @@ internal sealed class RevitHostResolver : IHostResolver
             Point3 b = GeometryTransforms.ToHostPoint(line.GetEndPoint(1), entry.Transform);
             // Wall width comes from Revit in feet and is multiplied by 304.8 to give millimetres,
             // matching the box and axis points. A 0.5 ft wall is 152.4 mm wide.
-            return HostFootprint.FromWall(box, a, b, wall.Width * 304.8);
+            return HostFootprint.FromWall(box, a, b, wall.Width * Length.MillimetresPerFoot);
         }
         catch (Exception)
         {
@@ -605,7 +605,7 @@ internal sealed class RevitHostResolver : IHostResolver
             {
                 bestOverlap = overlap;
                 bestElement = host.Element;
-                bestEntry = host.Source;
+                bestEntry = host.Entry;
             }
         }
 
@@ -642,17 +642,17 @@ internal sealed class RevitHostResolver : IHostResolver
     /// <summary>A host together with where it sits in host coordinates and its footprint.</summary>
     private readonly struct IndexedHost
     {
-        public IndexedHost(Element element, ModelSourceRegistry.Entry source, Box3 boundingBox, HostFootprint footprint)
+        public IndexedHost(Element element, ModelSourceRegistry.Entry entry, Box3 boundingBox, HostFootprint footprint)
         {
             Element = element;
-            Source = source;
+            Entry = entry;
             BoundingBox = boundingBox;
             Footprint = footprint;
         }
 
         public Element Element { get; }
 
-        public ModelSourceRegistry.Entry Source { get; }
+        public ModelSourceRegistry.Entry Entry { get; }
 
         public Box3 BoundingBox { get; }
 

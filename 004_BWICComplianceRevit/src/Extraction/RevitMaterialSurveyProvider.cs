@@ -166,7 +166,7 @@ internal sealed class RevitMaterialSurveyProvider : IMaterialSurveyProvider
                 // Host construction is read by direct bounding box, which needs no intersection
                 // test against any service.
                 var facts = _hosts.Read(element, entry, Core.Model.Modelling.HostResolutionMethod.DirectBoundingBox);
-                var type = Describe(element, facts.TypeName);
+                var typeName = Describe(element, facts.TypeName);
                 var categoryName = element.Category.Name ?? string.Empty;
                 var elementId = _versionAdapter.GetElementIdValue(element.Id);
 
@@ -190,7 +190,7 @@ internal sealed class RevitMaterialSurveyProvider : IMaterialSurveyProvider
                             categoryName,
                             facts.Kind,
                             Core.Model.Values.ServiceType.Unknown,
-                            type,
+                            typeName,
                             elementId,
                             entry.Source.IsLink));
                     }
@@ -205,7 +205,7 @@ internal sealed class RevitMaterialSurveyProvider : IMaterialSurveyProvider
                             categoryName,
                             facts.Kind,
                             Core.Model.Values.ServiceType.Unknown,
-                            type,
+                            typeName,
                             elementId,
                             entry.Source.IsLink));
                     }
@@ -221,7 +221,7 @@ internal sealed class RevitMaterialSurveyProvider : IMaterialSurveyProvider
                         categoryName,
                         facts.Kind,
                         Core.Model.Values.ServiceType.Unknown,
-                        type,
+                        typeName,
                         elementId,
                         entry.Source.IsLink));
                 }

@@ -132,7 +132,7 @@ internal sealed class RevitModelSourceProvider : IModelSourceProvider
         var availableLinks = 0;
         var excludedLinks = 0;
         var unavailableLinks = 0;
-        var unlayeredDuplicates = 0;
+        var duplicateLinks = 0;
 
         foreach (var instance in instances)
         {
@@ -191,7 +191,7 @@ internal sealed class RevitModelSourceProvider : IModelSourceProvider
             {
                 // Duplicates are counted apart from excluded and unavailable, and appear in the
                 // summary only when there is at least one.
-                unlayeredDuplicates++;
+                duplicateLinks++;
                 sources.Add(new ModelSourceStatus(source, ModelSourceAvailability.Duplicate,
                     "The same file is already being searched as '" + twin.Source.DisplayName + "', at the same position. Searching it twice would count every service in it twice. Only one placement is searched."));
                 _logger.Warn(
@@ -252,7 +252,7 @@ internal sealed class RevitModelSourceProvider : IModelSourceProvider
         _logger.Info(
             $"Model sources: this model plus {availableLinks} linked model(s) " +
             $"({excludedLinks} excluded by settings, {unavailableLinks} unavailable" +
-            (unlayeredDuplicates > 0 ? $", {unlayeredDuplicates} duplicate placement(s) of a file already searched" : string.Empty) + ").");
+            (duplicateLinks > 0 ? $", {duplicateLinks} duplicate placement(s) of a file already searched" : string.Empty) + ").");
 
         return sources;
     }
