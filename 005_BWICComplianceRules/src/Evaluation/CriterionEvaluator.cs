@@ -254,20 +254,20 @@ namespace BWICCompliance.Rules.Evaluation
             // Each vocabulary is tried independently. `OpeningShape.Other` is not compared as a
             // shape; it falls through to the other vocabularies.
             if (Enum.TryParse<OpeningShape>(modelName, true, out OpeningShape shape)
-                && Enum.TryParse(documentedName, true, out OpeningShape doctrineShape)
-                && shape != OpeningShape.Other && doctrineShape != OpeningShape.Other)
-                return ConstructionTaxonomy.Covers(shape, doctrineShape);
+                && Enum.TryParse(documentedName, true, out OpeningShape documentedShape)
+                && shape != OpeningShape.Other && documentedShape != OpeningShape.Other)
+                return ConstructionTaxonomy.Covers(shape, documentedShape);
 
             // Only reached when the shape vocabulary did not match both names or one side was
             // Other. A name that parses in two vocabularies is judged by the first one that fits
             // both sides.
-            if (Enum.TryParse<HostMaterialFamily>(modelName, true, out HostMaterialFamily anyHost)
-                && Enum.TryParse(documentedName, true, out HostMaterialFamily anyDoctrineHost))
-                return ConstructionTaxonomy.Covers(anyHost, anyDoctrineHost);
+            if (Enum.TryParse<HostMaterialFamily>(modelName, true, out HostMaterialFamily modelHost)
+                && Enum.TryParse(documentedName, true, out HostMaterialFamily documentedHost))
+                return ConstructionTaxonomy.Covers(modelHost, documentedHost);
 
             if (Enum.TryParse<ServiceMaterial>(modelName, true, out ServiceMaterial modelService)
-                && Enum.TryParse(documentedName, true, out ServiceMaterial doctrineService))
-                return ConstructionTaxonomy.Covers(modelService, doctrineService);
+                && Enum.TryParse(documentedName, true, out ServiceMaterial documentedService))
+                return ConstructionTaxonomy.Covers(modelService, documentedService);
 
             // Names that no vocabulary recognises on both sides count as incompatible, not
             // unknown, so free text falls through to Fail.

@@ -292,21 +292,21 @@ namespace BWICCompliance.Rules.Matching
 
             // Every occupier's type must be covered, so the answer is the intersection of their
             // buckets, walked from the smallest one.
-            List<TestedSystem>? pivotCandidate = null;
+            List<TestedSystem>? pivotBucket = null;
             string? pivotKey = null;
             foreach (var key in keys)
             {
                 var bucket = Bucket(key);
-                if (pivotCandidate is null || bucket.Count < pivotCandidate.Count)
+                if (pivotBucket is null || bucket.Count < pivotBucket.Count)
                 {
-                    pivotCandidate = bucket;
+                    pivotBucket = bucket;
                     pivotKey = key;
                 }
             }
 
             // Reached only when no keys were gathered, which the occupier check above already
             // prevents.
-            if (pivotCandidate is null)
+            if (pivotBucket is null)
             {
                 return _all;
             }
@@ -315,25 +315,25 @@ namespace BWICCompliance.Rules.Matching
             // membership in the answer.
             if (keys.Count == 1)
             {
-                return pivotCandidate;
+                return pivotBucket;
             }
 
             var result = new List<TestedSystem>();
-            foreach (var system in pivotCandidate)
+            foreach (var system in pivotBucket)
             {
-                bool tested = true;
+                bool inEveryBucket = true;
                 foreach (var key in keys)
                 {
                     // Unclassified systems are in every bucket, so they always pass this test; the
                     // pivot bucket is skipped since its members are already known to be in it.
                     if (!string.Equals(key, pivotKey, StringComparison.Ordinal) && !Bucket(key).Contains(system))
                     {
-                        tested = false;
+                        inEveryBucket = false;
                         break;
                     }
                 }
 
-                if (tested)
+                if (inEveryBucket)
                 {
                     result.Add(system);
                 }

@@ -131,7 +131,7 @@ namespace BWICCompliance.Rules.Matching
 
             var matching = new List<HostSpec>();
             foreach (var spec in specs) if (spec.HostKind == kind) matching.Add(spec);
-            return matching.Count > 0 ? matching : (IReadOnlyList<HostSpec>)specs;
+            return matching.Count > 0 ? matching : specs;
         }
 
         private static ServiceSpec ChooseService(PenetrationAssessmentContext context, Penetration penetration,
@@ -169,7 +169,7 @@ namespace BWICCompliance.Rules.Matching
 
             var matching = new List<ServiceSpec>();
             foreach (var spec in specs) if (spec.ServiceType == type) matching.Add(spec);
-            return matching.Count > 0 ? matching : (IReadOnlyList<ServiceSpec>)specs;
+            return matching.Count > 0 ? matching : specs;
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace BWICCompliance.Rules.Matching
                 if (spec.Material == ServiceMaterial.Unknown) matching.Add(spec);
                 else if (ConstructionTaxonomy.Covers(material, spec.Material) == Trilean.True) matching.Add(spec);
             }
-            return matching.Count > 0 ? matching : (IReadOnlyList<ServiceSpec>)specs;
+            return matching.Count > 0 ? matching : specs;
         }
 
         private static bool IsBetter(CheckTally candidate, CheckTally incumbent)

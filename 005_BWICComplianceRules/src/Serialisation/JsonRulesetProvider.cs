@@ -113,13 +113,13 @@ namespace BWICCompliance.Rules.Serialisation
                         continue;
                     }
 
-                    var scoping = CheckInheritance(ruleset);
-                    if (scoping != null)
+                    var refusal = CheckInheritance(ruleset);
+                    if (refusal != null)
                     {
                         _rulesets.Remove(Key(ruleset.RulesetId, ruleset.Version));
-                        refused[file] = scoping;
+                        refused[file] = refusal;
                         changed = true;
-                        _logger.Error("'" + Path.GetFileName(file) + "' was refused: " + scoping);
+                        _logger.Error("'" + Path.GetFileName(file) + "' was refused: " + refusal);
                     }
                 }
             }
