@@ -49,8 +49,8 @@ namespace BWICCompliance.Database.Persistence
             var store = new LibraryStore(SqliteConnectionSource.Open(path), path);
             // Apply returns the schema version the file held before it was migrated.
             int was = LibrarySchema.Apply(store, user, logger);
-            if (!existed) logger.Info($"Created library '{path}' at schema version {6}.");
-            else if (was != 6)
+            if (!existed) logger.Info($"Created library '{path}' at schema version {LibrarySchema.CurrentVersion}.");
+            else if (was != LibrarySchema.CurrentVersion)
                 logger.Info($"Upgraded library '{path}' from schema version {was}.");
             return store;
         }
@@ -62,18 +62,18 @@ namespace BWICCompliance.Database.Persistence
             try
             {
                 // The flag makes seeding happen once per library, whatever the outcome was.
-                if (LibraryState.IsSet(store, "demo.seeded")) return;
+                if (LibraryState.IsSet(store, LibraryState.DemoSeeded)) return;
                 // A library that already holds records gets the flag but no demo records, so demo
                 // data is never mixed into a populated library.
                 if (LibraryState.HasSystems(store))
                 {
-                    LibraryState.Set(store, "demo.seeded", "library already had records", clock.UtcNow);
+                    LibraryState.Set(store, LibraryState.DemoSeeded, "library already had records", clock.UtcNow);
                     return;
                 }
                 // The flag is set only after Seed returns. A failed seed leaves it unset, so the
                 // next open tries again.
                 Seed(store, clock, logger);
-                LibraryState.Set(store, "demo.seeded", "seeded", clock.UtcNow);
+                LibraryState.Set(store, LibraryState.DemoSeeded, "seeded", clock.UtcNow);
             }
             catch (Exception ex)
             {

@@ -233,17 +233,17 @@ public sealed class MaterialMapRow : INotifyPropertyChanged
             // three exclusive, so at most one of them holds at a time.
             if (_clearWhatIsRecorded)
             {
-                return "clear";
+                return MeaningChoice.ClearKey;
             }
 
-            return _notTheServiceMaterial ? "not-the-service" : MeaningChoice.KeyFor(_material);
+            return _notTheServiceMaterial ? MeaningChoice.NotTheServiceKey : MeaningChoice.KeyFor(_material);
         }
 
         set
         {
             // The flags are settled before the material. For a material key,
             // IsNotTheServiceMaterial is turned off first, then the material is set from the key.
-            if (string.Equals(value, "clear", StringComparison.Ordinal))
+            if (string.Equals(value, MeaningChoice.ClearKey, StringComparison.Ordinal))
             {
                 IsClearingWhatIsRecorded = true;
                 return;
@@ -251,7 +251,7 @@ public sealed class MaterialMapRow : INotifyPropertyChanged
 
             IsClearingWhatIsRecorded = false;
 
-            if (string.Equals(value, "not-the-service", StringComparison.Ordinal))
+            if (string.Equals(value, MeaningChoice.NotTheServiceKey, StringComparison.Ordinal))
             {
                 IsNotTheServiceMaterial = true;
                 return;
