@@ -239,11 +239,10 @@ public class UiViewModelTests
                 new Product("p-wrap", "m-2", "Pipe wrap", null!, "Wrap", null!, false),
             });
 
-        var dialogs = new Dialogs();
         return new TestedDetailsLibraryViewModel(
             repository,
             new User(),
-            dialogs,
+            new Dialogs(),
             new Clock(),
             new Logger(),
             authoringLauncher: new Authoring(),

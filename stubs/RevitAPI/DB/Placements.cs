@@ -16,7 +16,7 @@ internal static class Placements
     }
 
     /// <summary>A move by <paramref name="offset"/>.</summary>
-    internal static Transform Translation(XYZ offset) => Frame(offset, XYZ.BasisX, new XYZ(0, 1, 0), XYZ.BasisZ);
+    internal static Transform Translation(XYZ offset) => Frame(offset, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
     /// <summary>A turn of <paramref name="radians"/> about the Z axis through the origin, then a move by <paramref name="offset"/>.</summary>
     internal static Transform TurnThenMove(double radians, XYZ offset)

@@ -32,13 +32,12 @@ public class GeometryInstance : GeometryObject
     // outer after inner: a point goes through inner first.
     private static Transform Compose(Transform outer, Transform inner)
     {
-        var composed = new Transform(inner)
+        return new Transform(inner)
         {
             Origin = outer.OfPoint(inner.Origin),
             BasisX = outer.OfVector(inner.BasisX),
             BasisY = outer.OfVector(inner.BasisY),
             BasisZ = outer.OfVector(inner.BasisZ),
         };
-        return composed;
     }
 }

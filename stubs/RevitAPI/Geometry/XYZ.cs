@@ -63,7 +63,7 @@ public class XYZ
     public double DistanceTo(XYZ source) => Subtract(source).GetLength();
 
     /// <summary>True when every coordinate is within Revit's default tolerance of <paramref name="source"/>.</summary>
-    public bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, 1e-9);
+    public bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, Tolerance);
 
     /// <summary>True when every coordinate is within <paramref name="tolerance"/> of <paramref name="source"/>.</summary>
     public bool IsAlmostEqualTo(XYZ source, double tolerance) =>
