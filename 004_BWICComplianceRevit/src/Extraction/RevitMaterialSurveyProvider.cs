@@ -13,7 +13,7 @@ namespace BWICCompliance.Revit.Extraction;
 /// <remarks>
 /// <para>
 /// <b>Every</b> searched model is surveyed, the active document included.
-/// Nothing is opened for this (CLAUDE.md: never open a third-party model);
+/// Nothing is opened for this (a third-party model is never opened);
 /// the documents are already there.
 /// </para>
 /// <para>

@@ -12,7 +12,7 @@ namespace BWICCompliance.Revit.Extraction;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>Never loads a link.</b> CLAUDE.md is explicit: no opening, reloading,
+/// <b>Never loads a link.</b> No opening, reloading,
 /// unloading or importing a third-party document. A link that is not loaded
 /// in this session contributes nothing, and says so, instead of being opened
 /// behind the engineer's back.
@@ -411,7 +411,7 @@ internal sealed class RevitModelSourceProvider : IModelSourceProvider
 
     /// <summary>
     /// What the document was when it was read. Not used to distinguish model
-    /// generations — CLAUDE.md says not to — but so a report can say which
+    /// generations, but so a report can say which
     /// file and saved location the issues were found in.
     /// </summary>
     private static string DescribeRevision(Document document)

@@ -4,6 +4,7 @@ using BWICCompliance.Core.Model.Assessment;
 using BWICCompliance.Core.Model.Library;
 using BWICCompliance.Core.Model.Rules;
 using BWICCompliance.Core.Ports.Rules;
+using BWICCompliance.Rules.Advice;
 using BWICCompliance.Rules.Evaluation;
 
 namespace BWICCompliance.Rules.Matching
@@ -131,7 +132,7 @@ namespace BWICCompliance.Rules.Matching
 
                 if (!approved)
                 {
-                    code = "MANUFACTURER_NOT_APPROVED";
+                    code = FailureCauses.ManufacturerNotApproved;
                     return "The manufacturer is not on this project's approved list.";
                 }
             }
@@ -142,7 +143,7 @@ namespace BWICCompliance.Rules.Matching
                 // withheld when its value exceeds the minimum's.
                 if ((int)system.EvidenceBasis > (int)minimum)
                 {
-                    code = "INSUFFICIENT_EVIDENCE";
+                    code = FailureCauses.InsufficientEvidence;
                     return $"Its evidence is {system.EvidenceBasis}, below this project's minimum of " +
                            $"{minimum}.";
                 }
