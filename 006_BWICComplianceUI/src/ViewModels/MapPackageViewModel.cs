@@ -38,7 +38,6 @@ public sealed class MapPackageViewModel : INotifyPropertyChanged
   private string _packageName = string.Empty;
   private string _statusText = string.Empty;
   private bool _busy;
-  private bool _saveFailed;
 
   public MapPackageViewModel(IReadOnlyList<ScannedOpening> scanned, PackageMappingSettings settings,
     IPackageWriter? writer = null, IPackageParameterBinder? binder = null,
@@ -242,9 +241,9 @@ public sealed class MapPackageViewModel : INotifyPropertyChanged
 
     // Rebuild reads the settings through PackageSurvey.Summarise, so it must follow the assignment
     // for the rows to show the new package.
-    Save();
+    var saved = Save();
     Rebuild();
-    if (_saveFailed)
+    if (!saved)
     {
       return;
     }
@@ -271,9 +270,9 @@ public sealed class MapPackageViewModel : INotifyPropertyChanged
       return;
     }
 
-    Save();
+    var saved = Save();
     Rebuild();
-    if (_saveFailed)
+    if (!saved)
     {
       return;
     }
@@ -544,18 +543,18 @@ public sealed class MapPackageViewModel : INotifyPropertyChanged
   }
 
   /// <summary>Writes the mapping back through the host's persistence. If that fails, the mapping still exists in
-  /// memory and the status says so.</summary>
-  private void Save()
+  /// memory, the status says so and this returns false.</summary>
+  private bool Save()
   {
-    _saveFailed = false;
     try
     {
       _persist?.Invoke();
+      return true;
     }
     catch (Exception error) when (error is InvalidOperationException or ArgumentException)
     {
-      _saveFailed = true;
       StatusText = $"The mappings could not be saved: {error.Message}";
+      return false;
     }
   }
 

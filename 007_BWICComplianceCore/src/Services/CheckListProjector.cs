@@ -37,7 +37,8 @@ namespace BWICCompliance.Core.Services
             {
                 HashSet<string> readings;
                 var check = checks[i];
-                var key = check.CriterionId + "\u0001" + Reading(check);
+                var reading = Reading(check);
+                var key = check.CriterionId + "\u0001" + reading;
                 string subject;
                 if (!firstSubject.TryGetValue(key, out subject))
                 {
@@ -52,7 +53,7 @@ namespace BWICCompliance.Core.Services
                     readings = new HashSet<string>(StringComparer.Ordinal);
                     readingsByCriterion[check.CriterionId] = readings;
                 }
-                readings.Add(Reading(check));
+                readings.Add(reading);
             }
 
             var collapsed = new List<CheckOutcome>(checks.Count);

@@ -216,10 +216,13 @@ namespace BWICCompliance.Core.Services
                     "Nothing to verify against: the record cites no evidence document.");
 
             // A draft approved directly skips submission, so it meets the completeness check here.
-            IReadOnlyList<ValidationProblem> problems = TestedSystemValidator.Validate(system, strictForApproval: true);
-            if (system.LifecycleState == LifecycleState.Draft && TestedSystemValidator.HasErrors(problems))
-                return ActionAvailability.Unavailable(action, label,
-                    "The record is not complete enough to approve: " + Summarise(problems));
+            if (system.LifecycleState == LifecycleState.Draft)
+            {
+                IReadOnlyList<ValidationProblem> problems = TestedSystemValidator.Validate(system, strictForApproval: true);
+                if (TestedSystemValidator.HasErrors(problems))
+                    return ActionAvailability.Unavailable(action, label,
+                        "The record is not complete enough to approve: " + Summarise(problems));
+            }
 
             return ActionAvailability.Available(action, label);
         }
