@@ -1,7 +1,8 @@
 // The example host that does Revit's part, and no more: it reads an add-in's .addin manifest, loads the assembly
 // it names, starts the application with the stand-in's UIControlledApplication (Revit 2025), prints the ribbon,
 // opens a model file as the active document, presses ribbon buttons (asking each one's availability class
-// first), runs pending external events when idle, and shuts the application down.
+// first; with none, a button is greyed out while no document is open), runs pending external events when idle,
+// and shuts the application down.
 //
 // Usage: RevitHost <path-to.addin> <model.json> [button ...]   (a button is named by its name or its caption)
 using System.Reflection;
@@ -142,7 +143,8 @@ static void Press(PushButtonData button, UIApplication ui)
     Console.WriteLine($"[Revit] Pressing '{Caption(button)}' ({button.ClassName})");
     if (!Try($"{button.AvailabilityClassName}.IsCommandAvailable", () =>
             button.AvailabilityClassName.Length == 0
-            || ((IExternalCommandAvailability)Create(button.AssemblyName, button.AvailabilityClassName))
+                ? ui.ActiveUIDocument is not null
+                : ((IExternalCommandAvailability)Create(button.AssemblyName, button.AvailabilityClassName))
                 .IsCommandAvailable(ui, new CategorySet()), out var available) || !available)
     {
         Console.WriteLine("[Revit] The button is greyed out: the command is not available now.");

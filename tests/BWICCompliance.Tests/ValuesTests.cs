@@ -169,6 +169,7 @@ public class ValuesTests
     [InlineData("EI 60", "EW 60", Trilean.True)]          // insulation implies radiation
     [InlineData("EI 60", "REI 60", Trilean.True)]         // load-bearing is the wall's own criterion
     [InlineData("-/60/60", "60/60/60", Trilean.True)]     // as is stability
+    [InlineData("EI 30", "R 120", Trilean.Indeterminate)] // and is not compared when it is all that is required
     [InlineData("120", "EI 60", Trilean.Indeterminate)]   // a duration alone may not be insulation
     [InlineData("EI 120", "90", Trilean.Indeterminate)]
     [InlineData("30", "EI 60", Trilean.False)]            // shorter whatever its criteria

@@ -80,13 +80,14 @@ namespace BWICCompliance.Revit.Application
         {
             var panel = application.CreateRibbonPanel(TabName, "Review");
 
-            // No availability class, so the dashboard can be opened with no document open.
+            // Available with no document open, so the dashboard can be opened then.
             AddButton(
                 panel, "BwicDashboard", "Compliance\nDashboard",
                 typeof(Commands.ShowDashboardCommand).FullName, "dashboard",
                 "RAG summary of the current model's assessment results.",
                 "Shows totals by status, breakdowns by level, service and fire rating, and the most " +
-                "common blocking reasons. Selecting a row selects and zooms to that opening in the model.");
+                "common blocking reasons. Selecting a row selects and zooms to that opening in the model.",
+                typeof(Commands.AvailableWithoutDocument).FullName);
 
             // Below the dashboard because that is what it extends: the dashboard reads one
             // assessment and the history keeps the ones it reads from.
@@ -114,13 +115,14 @@ namespace BWICCompliance.Revit.Application
                 "itself. Records are never overwritten.",
                 typeof(Commands.RequiresOpenDocument).FullName);
 
-            // No availability class, so the library can be opened with no document open.
+            // Available with no document open, so the library can be opened then.
             AddButton(
                 panel, "BwicLibrary", "Tested Details\nLibrary",
                 typeof(Commands.ShowLibraryCommand).FullName, "library",
                 "Browse, add and review Tested Systems and their evidence.",
                 "The evidence-backed library that compliance results are matched against. Only " +
-                "systems in the VERIFIED state are used for automatic matching.");
+                "systems in the VERIFIED state are used for automatic matching.",
+                typeof(Commands.AvailableWithoutDocument).FullName);
         }
 
         private void BuildConfigurationPanel(UIControlledApplication application)
@@ -183,13 +185,14 @@ namespace BWICCompliance.Revit.Application
 
             panel.AddSeparator();
 
-            // No availability class, so help is available with no document open.
+            // Available with no document open, so help can be read then.
             AddButton(
                 panel, "BwicHelp", "Help",
                 typeof(Commands.HelpCommand).FullName, "help",
                 "Documentation, version information and support.",
                 "Shows the plugin, ruleset and library versions, the log file location, and how to " +
-                "get support.");
+                "get support.",
+                typeof(Commands.AvailableWithoutDocument).FullName);
         }
 
         private void AddButton(
@@ -210,7 +213,7 @@ namespace BWICCompliance.Revit.Application
                 LongDescription = longDescription
             };
 
-            // Without an availability class, Revit leaves the button enabled in every context.
+            // Without an availability class, Revit greys the button out while no document is open.
             if (availabilityClass != null)
             {
                 data.AvailabilityClassName = availabilityClass;

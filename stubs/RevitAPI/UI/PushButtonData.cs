@@ -34,7 +34,7 @@ public class PushButtonData : RibbonItemData
 
     /// <summary>
     /// The full name of an <see cref="IExternalCommandAvailability"/> class in the same assembly that says when the
-    /// button is enabled; empty when it always is.
+    /// button is enabled; empty when it is enabled whenever a document is open, as in Revit.
     /// </summary>
     public string AvailabilityClassName { get; set; } = string.Empty;
 }

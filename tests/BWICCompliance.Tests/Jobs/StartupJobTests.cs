@@ -1,3 +1,4 @@
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BWICCompliance.Core.Ports.Data;
 using BWICCompliance.Core.Ports.Platform;
@@ -19,20 +20,21 @@ namespace BWICCompliance.Tests.Jobs;
 public class StartupJobTests
 {
     private const string Open = "BWICCompliance.Revit.Commands.RequiresOpenDocument";
+    private const string Anytime = "BWICCompliance.Revit.Commands.AvailableWithoutDocument";
 
-    /// <summary>Panel, button name, command class and availability class ("" for none), in ribbon order.</summary>
+    /// <summary>Panel, button name, command class and availability class, in ribbon order.</summary>
     private static readonly (string Panel, string Name, string Command, string Availability)[] Ribbon =
     {
         ("Analysis", "BwicScanModel", "ScanModelCommand", Open),
-        ("Review", "BwicDashboard", "ShowDashboardCommand", ""),
+        ("Review", "BwicDashboard", "ShowDashboardCommand", Anytime),
         ("Review", "BwicAssessmentHistory", "ShowAssessmentHistoryCommand", Open),
         ("Review", "BwicRecordAssessment", "RecordAssessmentCommand", Open),
-        ("Review", "BwicLibrary", "ShowLibraryCommand", ""),
+        ("Review", "BwicLibrary", "ShowLibraryCommand", Anytime),
         ("Configuration", "BwicSettings", "ShowProjectSettingsCommand", Open),
         ("Configuration", "BwicMapPackage", "MapPackageCommand", Open),
         ("Output", "BwicWriteResults", "WriteResultsCommand", Open),
         ("Output", "BwicExport", "ExportReportCommand", Open),
-        ("Output", "BwicHelp", "HelpCommand", ""),
+        ("Output", "BwicHelp", "HelpCommand", Anytime),
     };
 
     [Fact]
@@ -67,15 +69,16 @@ public class StartupJobTests
             Assert.Equal(Ribbon.Select(b => (b.Panel, b.Name, "BWICCompliance.Revit.Commands." + b.Command, b.Availability)),
                 buttons.Select(b => (b.Name, b.data.Name, b.data.ClassName, b.data.AvailabilityClassName)));
             var addinAssembly = typeof(BwicApplication).Assembly;
+            // With no document open, Revit greys out a button with no availability class: only the dashboard, the
+            // library and help stay available then.
+            var noDocument = new UIApplication(addin.Controlled.Application);
             foreach (var (_, data) in buttons)
             {
                 Assert.Equal(addinAssembly.Location, data.AssemblyName);
                 Assert.IsAssignableFrom<IExternalCommand>(Activator.CreateInstance(addinAssembly.GetType(data.ClassName, true)!));
-                if (data.AvailabilityClassName.Length > 0)
-                {
-                    Assert.IsAssignableFrom<IExternalCommandAvailability>(
-                        Activator.CreateInstance(addinAssembly.GetType(data.AvailabilityClassName, true)!));
-                }
+                var availability = Assert.IsAssignableFrom<IExternalCommandAvailability>(
+                    Activator.CreateInstance(addinAssembly.GetType(data.AvailabilityClassName, true)!));
+                Assert.Equal(data.AvailabilityClassName == Anytime, availability.IsCommandAvailable(noDocument, new CategorySet()));
             }
 
             // The background refresh asks the stand-in, which issues nothing: the machine stays unlicensed.

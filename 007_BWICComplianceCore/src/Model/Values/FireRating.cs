@@ -93,7 +93,8 @@ namespace BWICCompliance.Core.Model.Values {
         /// Whether this rating covers <paramref name="required"/>. True when it holds every
         /// criterion the requirement asks of a seal for at least as long; False when it is
         /// shorter or lacks one; Indeterminate when either side cannot be read or states a
-        /// duration without criteria and the durations alone do not decide it. The construction's
+        /// duration without criteria and the durations alone do not decide it, or when the
+        /// requirement states only the construction's own criteria. The construction's
         /// own criteria (load-bearing, leakage, stability) are not compared.
         /// </summary>
         /// <exception cref="ArgumentNullException"><paramref name="required"/> is null.</exception>
@@ -117,6 +118,10 @@ namespace BWICCompliance.Core.Model.Values {
             }
 
             FireCriteria needed = required.Criteria & ~ConstructionOnly;
+            // A requirement of the construction's own criteria alone states nothing a seal is compared on.
+            if (needed == FireCriteria.None && required.HasStatedCriteria) {
+                return Trilean.Indeterminate;
+            }
             if (needed == FireCriteria.None || !HasStatedCriteria) {
                 // Durations alone can only say no: 60 minutes of anything does not cover 120
                 // minutes, but 120 minutes of an unnamed criterion may not be insulation.
